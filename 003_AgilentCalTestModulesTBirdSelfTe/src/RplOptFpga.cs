@@ -1,0 +1,141 @@
+using System;
+using System.ComponentModel;
+using Agilent.CalTest.ModuleCommon;
+using Agilent.CalTest.Modules.TBirdSelfTest.Utilities;
+using Agilent.CalTest.StdLib;
+using Agilent.Apa.MfgTools.MfgUtils;
+using Agilent.Etms.DutDrivers.SS;
+using Agilent.TMFramework.ComponentModel;
+
+namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
+{
+    /// <summary>
+    /// Contains code for the Rear Panel FPGA Test as required by the CalTestModule it inherits from.
+    /// </summary>
+    [CalTestAlgorithm(1502, "Rear Panel FPGA Test", OperationTypeEnum.None, OperationRecoverTypeEnum.None)]
+    [DesignerCategory("Code")]
+    internal class RplOptFpga : TBirdSelfTestBase
+    {
+        /// <summary>
+        /// latchValues is sized from this count, not from latchList, so both must be changed
+        /// together when a latch is added.
+        /// </summary>
+        static int numLatches = 1;
+
+        private static string[] latchList = new string[]
+        {
+            "RPL: TEST_REG"
+        };
+        private static uint[] latchValues = new uint[numLatches];
+
+        public RplOptFpga(IContainer container) : base(container)
+        {
+        }
+
+        public RplOptFpga() : base()
+        {
+        }
+
+        public override PrimaryOutcome UserRun(object[] passParameters)
+        {
+            InitSelfTestUtils();
+
+            bool       my_pass = false;    // track number of measurements that passed
+            bool       my_restart = false; // whether or not to restart the operation
+            bool       my_repeat = false;  // Track if "repeat" was selected
+            double     objDatum = -99999.0;    // measurement to be evaluated
+
+            int        currentIndex = 0; // Index of current test condition
+
+            int        OpIdSave = OperationNumber;
+
+            base.SetProgressBarTotalSteps(1);
+
+            // Saves the test register before fpgaComm overwrites it; RecallLatches after the loop
+            // writes it back.
+            SelfTestUtils.SaveLatches(latchList, latchValues);
+
+            PrimaryOutcome myOutcome;
+
+            do {
+                ((TBirdDutBase)Dut).CheckInstErrors();
+
+                myOutcome = PrimaryOutcome.Pass;
+
+                my_repeat = false;
+
+                for (int j = 0; ((j < 1) && (!my_repeat) && (!AbortRequested)); j++)
+                {
+                    currentIndex = j; // tells AddTestResult and PauseForUser which condition was being measured.
+
+                    string testCondition = "Rear Panel FPGA Test";
+
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, Environment.NewLine);
+
+                    string Mysprintf = string.Format("Test Condition: {0}", testCondition);
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ExtraVerbose, Mysprintf);
+ 
+                    do
+                    {
+                        // The boolean pattern result is stored as 1.0 or 0.0 for the limit check
+                        // at index 0.
+                        objDatum = fpgaComm()?1.0:0.0;
+
+                        Mysprintf = string.Format("  ** Datum: {0}", objDatum);
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ExtraVerbose, Mysprintf);
+
+                        // Test Limit Checking
+                        if (!CompareDatumToLimits(currentIndex, objDatum, testCondition))
+                            myOutcome = PrimaryOutcome.Fail;
+
+                        // Pause for the user and set the retry and repeat flag, if necessary.
+                        CheckFlagsAndPause(currentIndex, objDatum, testCondition, out my_restart, 
+                            out my_repeat, out my_pass);
+
+                    } while(my_restart); // while the user has indicated s/he wants to retry this measurement.
+
+                    // Add the result to the ResultsCollection
+                    AddTestResult(currentIndex, objDatum, testCondition);
+                    IncrementProgress();
+
+                } // for (int j = 0; (!my_repeat && (j < 1)); j++)
+
+                // Cancel overrides Fail for the pass in which abort was requested.
+                if (AbortRequested) myOutcome = PrimaryOutcome.Cancel;
+                // Write a new line to the log file due to "Repeat" loop ending.
+                LoggingUtils.WriteTextBasedOnVerbosity(
+                        LogVerbosityEnum.Normal, Environment.NewLine);
+                ((TBirdDutBase)Dut).CheckInstErrors();
+            } while (my_repeat); // while the user has indicated s/he wants to repeat the test.
+
+            SelfTestUtils.RecallLatches(latchList, latchValues);
+            return myOutcome;
+
+        } // public override PrimaryOutcome UserRun()
+
+        /// <summary>
+        /// Ten 24-bit patterns, each followed by its complement, so every register bit is written
+        /// both 0 and 1.
+        /// </summary>
+        private bool fpgaComm()
+        {
+            bool   my_pass = true;
+            string Latch = "RPL: TEST_REG";
+
+            // The &= operator does not short-circuit, so all patterns run even after a mismatch.
+            my_pass &= SelfTestUtils.TestLatch( Latch, 0x000000, 24);
+            my_pass &= SelfTestUtils.TestLatch( Latch, 0xFFFFFF, 24);
+            my_pass &= SelfTestUtils.TestLatch( Latch, 0xFF00FF, 24);
+            my_pass &= SelfTestUtils.TestLatch( Latch, 0x00FF00, 24);
+            my_pass &= SelfTestUtils.TestLatch( Latch, 0x0F0F0F, 24);
+            my_pass &= SelfTestUtils.TestLatch( Latch, 0xF0F0F0, 24);
+            my_pass &= SelfTestUtils.TestLatch( Latch, 0x333333, 24);
+            my_pass &= SelfTestUtils.TestLatch( Latch, 0xCCCCCC, 24);
+            my_pass &= SelfTestUtils.TestLatch( Latch, 0x555555, 24);
+            my_pass &= SelfTestUtils.TestLatch( Latch, 0xAAAAAA, 24);
+
+            return my_pass;
+        }
+
+    } // class RplOptFpga : TBirdSelfTestBase
+} // namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
