@@ -18,6 +18,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
     /// Runs the board's DRAM initialization, then the min, mid and max clock delay checks for each
     /// of the DIMM groups C0, C1 and C2, and reports each reading against limits.
     /// </summary>
+    [CalTestAlgorithm(207, "Baseband IF Gen DRAM Init Test")]
     internal class BbgDramInit : TBird2SelfTestBase
     {
 

@@ -13,6 +13,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
     /// <summary>
     /// Class for testing the Baseband K7 to V7 communications
     /// </summary>
+    [CalTestAlgorithm(211, "Baseband IF Gen K7 to V7 Comms Test")]
     internal class BbgK7toV7Comms : TBird2SelfTestBase
     {
         /// <summary>

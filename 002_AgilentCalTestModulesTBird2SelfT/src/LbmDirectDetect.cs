@@ -4,6 +4,7 @@ using System.ComponentModel.Design;
 using Agilent.Etms.Drivers;
 using Agilent.Etms.Drivers.SS;
 using Agilent.Etms.DutDrivers;
+using Agilent.Etms.DutDrivers.SS;
 using Agilent.TMFramework.ComponentModel;
 using Agilent.TMFramework;
 using Agilent.Apa.MfgTools.MfgUtils;
@@ -13,6 +14,7 @@ using Agilent.CalTest.Modules.TBird2SelfTest.Utilities;
 
 namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
 {
+	[CalTestAlgorithm(1007, "Low-Band Module Direct Detect Test")]
 	internal class LbmDirectDetect : TBird2SelfTestBase
 	{ 
 		public LbmDirectDetect(System.ComponentModel.IContainer container) : base(container)

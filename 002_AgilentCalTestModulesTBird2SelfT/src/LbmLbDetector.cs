@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.ComponentModel.Design;
 using Agilent.Etms.DutDrivers;
+using Agilent.Etms.DutDrivers.SS;
 using Agilent.Etms.Drivers;
 using Agilent.Etms.Drivers.SS;
 using Agilent.TMFramework.ComponentModel;

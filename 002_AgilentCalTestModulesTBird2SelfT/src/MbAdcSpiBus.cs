@@ -15,6 +15,7 @@ using Agilent.CalTest.Common.CalTestHelp;
 using Agilent.Etms.Drivers.Standalone;
 using Agilent.Etms.DutDrivers.Standalone;
 using Agilent.Etms.DutDrivers.SS.Standalone;
+using Agilent.Etms.DutDrivers.SS;
 
 
 
@@ -129,9 +130,9 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                 //---------------------------------------------------------------
                 if (!retestFlag && !base.AbortRequested)
                 {
+                    string condition = "LB & HB ADC SPI Bus Check";
                     do
                     {
-                        string condition = "LB & HB ADC SPI Bus Check";
 
                         // Data Collection
                         //  Perform the data collection required for this test condition and

@@ -15,6 +15,7 @@ using Agilent.CalTest.Common.CalTestHelp;
 using Agilent.Etms.Drivers.Standalone;
 using Agilent.Etms.DutDrivers.Standalone;
 using Agilent.Etms.DutDrivers.SS.Standalone;
+using Agilent.Etms.DutDrivers.SS;
 
 
 
@@ -24,6 +25,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
     /// This class reads both external modulation channels twice. It reads the analog cal-signal
     /// node with a given MISC_CONTROL setting, then reads the ADC cal data averaged over 10 reads.
     /// </summary>
+    [CalTestAlgorithm(305, "Motherboard Ext Mod Inputs Test")]
     internal class MbExtModInputs : TBird2SelfTestBase
     {
         /// <summary>

@@ -15,6 +15,7 @@ using Agilent.CalTest.Common.CalTestHelp;
 using Agilent.Etms.Drivers.Standalone;
 using Agilent.Etms.DutDrivers.Standalone;
 using Agilent.Etms.DutDrivers.SS.Standalone;
+using Agilent.Etms.DutDrivers.SS;
 
 
 

@@ -125,12 +125,12 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
             // value it had on entry.
             SelfTestUtils.SaveLatches(latchList, latchValues);
             // The board temperature read here is passed to every limit comparison below.
-            FpgaTempCdegrees = this.Dut.AbusRead("RPL: FPGA_TEMP", Convert.ToUInt32(1 << 10), 20, 0);
+            FpgaTempCdegrees = this.Dut.AbusRead("RPL: FPGA_TEMP", Convert.ToInt32(1 << 10), 20, 0);
             string CharArray = String.Format("Measured Ethernet Rear Panel FPGA temperature is {0} C.", FpgaTempCdegrees); 
             LoggingUtils.WriteTextBasedOnVerbosity( LogVerbosityEnum.NONFILE_LOW, CharArray);
 
             // BoardTempCdegrees is read once, before the loop, and is not refreshed on a rerun.
-            BoardTempCdegrees = this.Dut.AbusRead("RPL: REG_TEMP", Convert.ToUInt32(1 << 10), 20, 0);
+            BoardTempCdegrees = this.Dut.AbusRead("RPL: REG_TEMP", Convert.ToInt32(1 << 10), 20, 0);
             CharArray = String.Format("Measured Ethernet Rear Panel board temperature is {0} C.\n", BoardTempCdegrees);
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NONFILE_LOW, CharArray);
 
@@ -201,7 +201,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                                 CharArray = String.Format("  ** Clock in Free-Run Mode...");
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NONFILE_LOW, CharArray);
                                 //Get rear panel voltages...
-                                resultsArray[elementIndex] = Dut.AbusRead(testConditions[elementIndex].abusName, Convert.ToUInt32(1 << 10), 20, 0);
+                                resultsArray[elementIndex] = Dut.AbusRead(testConditions[elementIndex].abusName, Convert.ToInt32(1 << 10), 20, 0);
                                 CharArray = String.Format("  ** Raw Abus Data: {0}", resultsArray[elementIndex]);
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NONFILE_LOW, CharArray);
                                 
@@ -330,11 +330,11 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
 
             this.SetProgressBarTotalSteps(barGraphStepCounts);
             SelfTestUtils.SaveLatches(latchList, latchValues);
-            FpgaTempCdegrees = this.Dut.AbusRead("RPL: FPGA_TEMP", Convert.ToUInt32(1 << 10), 20, 0);
+            FpgaTempCdegrees = this.Dut.AbusRead("RPL: FPGA_TEMP", Convert.ToInt32(1 << 10), 20, 0);
             string CharArray = String.Format("Measured Ethernet Rear Panel FPGA temperature is {0} C.", FpgaTempCdegrees);
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NONFILE_LOW, CharArray);
 
-            BoardTempCdegrees = this.Dut.AbusRead("RPL: REG_TEMP", Convert.ToUInt32(1 << 10), 20, 0);
+            BoardTempCdegrees = this.Dut.AbusRead("RPL: REG_TEMP", Convert.ToInt32(1 << 10), 20, 0);
             CharArray = String.Format("Measured Ethernet Rear Panel board temperature is {0} C.\n", BoardTempCdegrees);
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NONFILE_LOW, CharArray);
 
@@ -366,7 +366,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                         do
                         {
                             //Get rear panel voltages...
-                            resultsArray[elementIndex] = Dut.AbusRead(testConditions[elementIndex].abusName, Convert.ToUInt32(1 << 10), 20, 0);
+                            resultsArray[elementIndex] = Dut.AbusRead(testConditions[elementIndex].abusName, Convert.ToInt32(1 << 10), 20, 0);
                             CharArray = String.Format("  ** Raw Abus Data: {0}", resultsArray[elementIndex]);
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NONFILE_LOW, CharArray);
 
@@ -494,11 +494,11 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
             // No latches are saved or restored here, because this test only reads nodes and never
             // writes a latch.
             this.SetProgressBarTotalSteps(barGraphStepCounts);
-            FpgaTempCdegrees = this.Dut.AbusRead("RPL: FPGA_TEMP", Convert.ToUInt32(1 << 10), 20, 0);
+            FpgaTempCdegrees = this.Dut.AbusRead("RPL: FPGA_TEMP", Convert.ToInt32(1 << 10), 20, 0);
             string CharArray = String.Format("Measured Ethernet Rear Panel FPGA temperature is {0} C.", FpgaTempCdegrees);
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NONFILE_LOW, CharArray);
 
-            BoardTempCdegrees = this.Dut.AbusRead("RPL: REG_TEMP", Convert.ToUInt32(1 << 10), 20, 0);
+            BoardTempCdegrees = this.Dut.AbusRead("RPL: REG_TEMP", Convert.ToInt32(1 << 10), 20, 0);
             CharArray = String.Format("Measured Ethernet Rear Panel board temperature is {0} C.\n", BoardTempCdegrees);
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NONFILE_LOW, CharArray);
 
@@ -525,7 +525,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                         do
                         {
                             //Get rear panel voltages...
-                            resultsArray[elementIndex] = Dut.AbusRead(testConditions[elementIndex].abusName, Convert.ToUInt32(1 << 10), 20, 0);
+                            resultsArray[elementIndex] = Dut.AbusRead(testConditions[elementIndex].abusName, Convert.ToInt32(1 << 10), 20, 0);
                             CharArray = String.Format("  ** Raw Abus Data: {0}", resultsArray[elementIndex]);
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NONFILE_LOW, CharArray);
 

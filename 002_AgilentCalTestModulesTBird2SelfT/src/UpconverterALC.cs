@@ -9,6 +9,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
 {	/// <summary>
 	/// Summary description for UpconverterALC.
 	/// </summary>
+	[Agilent.CalTest.ModuleCommon.CalTestAlgorithm(806, "Upconverter ALC Test")]
 	internal class UpconverterALC : TBird2SelfTestBase
 	{			
         //latchList[], latchValues[] define the latches that should be initialized before

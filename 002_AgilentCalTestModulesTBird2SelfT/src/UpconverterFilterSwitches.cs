@@ -9,6 +9,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
 {	/// <summary>
 	/// Summary description for UpconverterFilterSwitches.
 	/// </summary>
+	[Agilent.CalTest.ModuleCommon.CalTestAlgorithm(804, "Upconverter Filter Switches Test")]
 	internal class UpconverterFilterSwitches : TBird2SelfTestBase
 	{			
         //latchList[], latchValues[] define the latches that should be initialized before

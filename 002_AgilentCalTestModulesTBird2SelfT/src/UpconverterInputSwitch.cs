@@ -9,6 +9,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
 {	/// <summary>
 	/// Summary description for UpconverterInputSwitch.
 	/// </summary>
+	[Agilent.CalTest.ModuleCommon.CalTestAlgorithm(802, "Upconverter Input Switch Test")]
 	internal class UpconverterInputSwitch : TBird2SelfTestBase
 	{			
         //latchList[], latchValues[] define the latches that should be initialized before

@@ -9,6 +9,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
 {	/// <summary>
 	/// Summary description for UpconverterLODetector.
 	/// </summary>
+	[Agilent.CalTest.ModuleCommon.CalTestAlgorithm(803, "Upconverter LO Detector Test")]
 	internal class UpconverterLODetector : TBird2SelfTestBase
 	{			
         //latchList[], latchValues[] define the latches that should be initialized before

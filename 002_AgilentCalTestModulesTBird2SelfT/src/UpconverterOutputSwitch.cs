@@ -9,6 +9,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
 {	/// <summary>
 	/// Summary description for UpconverterOutputSwitch.
 	/// </summary>
+	[Agilent.CalTest.ModuleCommon.CalTestAlgorithm(808, "Upconverter Output Switch Test")]
 	internal class UpconverterOutputSwitch : TBird2SelfTestBase
 	{			
         //latchList[], latchValues[] define the latches that should be initialized before

@@ -9,6 +9,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
 {	/// <summary>
 	/// Summary description for UpconverterPulseMod.
 	/// </summary>
+	[Agilent.CalTest.ModuleCommon.CalTestAlgorithm(807, "Upconverter Pulse Mod Test")]
 	internal class UpconverterPulseMod : TBird2SelfTestBase
 	{			
         //latchList[], latchValues[] define the latches that should be initialized before

@@ -9,6 +9,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
 {	/// <summary>
 	/// Summary description for UpconverterRFPaths.
 	/// </summary>
+	[Agilent.CalTest.ModuleCommon.CalTestAlgorithm(805, "Upconverter RF Paths Test")]
 	internal class UpconverterRFPaths : TBird2SelfTestBase
 	{			
         //latchList[], latchValues[] define the latches that should be initialized before

@@ -13,6 +13,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements {
    /// currents from the drops between them; entries 0-13 are voltages and 14-25 are currents
    /// computed from those voltages.
    /// </summary>
+   [CalTestAlgorithm(801, "Upconverter Voltages Test")]
    internal class UpconverterVoltages : TBird2SelfTestBase {
 
       /// <summary>

@@ -10,6 +10,7 @@ using Agilent.Etms.DutDrivers.SS;
 using Agilent.TMFramework.Framework;
 
 using Agilent.Apa.MfgTools.MfgUtils;
+using MfgUtils = Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.CalTest.MeasurementDrivers.SS.Interfaces;
 using Agilent.TMFramework.ComponentModel.Loggers; 
 using Agilent.TMFramework.ComponentModel;

@@ -132,7 +132,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
             // Set up for accessing the DUTs PCB temperature sensor:
             double tempSensorGainDivisor = 20.0;
             double tempSensorOffsetVolts = 0.0;
-            uint tempSensorBitResolution = 1024;
+            int tempSensorBitResolution = 1024;
             double tempSensorVolts;
 
             // Access the Agile Mod Filter's PCB temperature sensor:

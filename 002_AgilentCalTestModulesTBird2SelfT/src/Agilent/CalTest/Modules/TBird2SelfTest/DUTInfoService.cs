@@ -88,7 +88,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest
         public virtual bool OptionPresent(string optionString)
         {
             byte[] m;
-            Int32 nonzero;
+            Boolean nonzero;
 
             // The option name is sent as UTF-8 bytes with an explicit byte count, not a terminated
             // string.
@@ -96,8 +96,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest
 
             mDirectIO.TestSupportRpc.IsOptionPresent(m, m.Length, out nonzero);
 
-            // Any positive reply counts as present; zero or negative means absent.
-            if (nonzero > 0) 
+            if (nonzero) 
                 return true;
             else
                 return false;
@@ -124,14 +123,14 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest
         /// <returns>true if present, false if not</returns>
         public bool IsVersionOfDevicePresent (string moduleName, string version)
         {
-            Int32 nonzero;
+            Boolean nonzero;
 
             byte[] m = Encoding.UTF8.GetBytes(moduleName);
             byte[] n = Encoding.UTF8.GetBytes(version);
 
             mDirectIO.TestSupportRpc.IsVersionOfDevicePresent(m, m.Length, n, n.Length, out nonzero);
 
-            if (nonzero > 0)
+            if (nonzero)
                 return true;
             else
                 return false;
