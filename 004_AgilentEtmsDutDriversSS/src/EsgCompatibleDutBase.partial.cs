@@ -8,7 +8,6 @@ using System.Threading;
 using System.Globalization;
 
 using Agilent.Apa.MfgTools.MfgUtils;
-using Agilent.Apa.Math;
 using Agilent.Etms.Drivers.Interfaces;
 
 
@@ -2538,13 +2537,13 @@ namespace Agilent.Etms.DutDrivers.SS
         #endregion
 
         #region ABUS
-        #region public virtual double AbusRead(string abusName, int numSamples, double period_Usec, double delay_ms)
+        #region public virtual double AbusRead(string abusName, int numSamples = 1024, double period_Usec = 20, double delay_ms = 0)
         /// <summary>
         /// The named analog bus node is selected, and the method waits delay_ms so the reading
         /// reflects the new node. It then averages numSamples readings taken period_Usec apart.
         /// delay_ms is truncated to whole milliseconds.
         /// </summary>
-        public virtual double AbusRead(string abusName, int numSamples, double period_Usec, double delay_ms)
+        public virtual double AbusRead(string abusName, int numSamples = 1024, double period_Usec = 20, double delay_ms = 0)
         {
             WriteDevice(string.Format(CultureInfo.InvariantCulture,"diag:bloc:abus \"{0}\"",abusName));
             Agilent.Apa.MfgTools.MfgUtils.MiscUtils.sleep((int)delay_ms); //wait for displayed abus node to update;

@@ -1,7 +1,6 @@
 using Agilent.Etms.Drivers.Interfaces.CF;
 using Agilent.CalTest.MeasurementDrivers.SS.Interfaces.CF;
 using Agilent.Apa.MfgTools.MfgUtils.CF;
-using Agilent.Apa.Math;
 using Agilent.Etms.Drivers.Interfaces;
 
 

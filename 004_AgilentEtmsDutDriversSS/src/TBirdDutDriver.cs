@@ -14,7 +14,7 @@ using System.Globalization;
 
 namespace Agilent.Etms.DutDrivers.SS
 {
-    public class TBirdDutDriver : Agilent.Etms.DutDrivers.Standalone.TBirdDutBase, Agilent.Etms.MeasurementDrivers.Interfaces.ITBirdAdjustment, Agilent.Etms.MeasurementDrivers.Interfaces.ITBirdBaseAdjustment
+    public class TBirdDutDriver : Agilent.Etms.DutDrivers.SS.TBirdDutBase, Agilent.Etms.MeasurementDrivers.Interfaces.ITBirdAdjustment, Agilent.Etms.MeasurementDrivers.Interfaces.ITBirdBaseAdjustment
     {
         #region "Constructor"
         /// <summary>
