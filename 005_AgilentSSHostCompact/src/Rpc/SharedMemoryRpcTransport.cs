@@ -257,7 +257,7 @@ namespace Agilent.SS.Host.Compact.Rpc
             }
 
             // Move the shared memory pointer past the first 64 bytes to write the data to the proper location
-            IntPtr ptrData = new IntPtr(ptr.ToInt32() + TRANSMIT_HEADER_BYTES + bytesStored);
+            IntPtr ptrData = new IntPtr(ptr.ToInt64() + TRANSMIT_HEADER_BYTES + bytesStored);
 
             // Transfer the data into the shared memory
             Marshal.Copy(buf, 0, ptrData, bytesToStore);
@@ -335,7 +335,7 @@ namespace Agilent.SS.Host.Compact.Rpc
             }
 
             // Move the shared memory pointer past the first 64 bytes to read the data
-            IntPtr ptrData = new IntPtr(ptr.ToInt32() + TRANSMIT_HEADER_BYTES);
+            IntPtr ptrData = new IntPtr(ptr.ToInt64() + TRANSMIT_HEADER_BYTES);
 
             Marshal.Copy(ptrData, buf, 0, transferAmount);
             bytesRead = transferAmount;

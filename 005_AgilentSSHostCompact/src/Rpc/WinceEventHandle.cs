@@ -81,7 +81,7 @@ namespace Agilent.SS.Host.Compact.Rpc
         m_event = CreateEvent(IntPtr.Zero, manualReset, initialState, m_name);
         // A handle of zero means creation failed; SetLastError on the import makes the error
         // readable.
-        if (m_event.ToInt32() != 0)
+        if (m_event.ToInt64() != 0)
         {
           // if event already exists, creation has failed
           if (Marshal.GetLastWin32Error() != 183)
@@ -107,7 +107,7 @@ namespace Agilent.SS.Host.Compact.Rpc
       {
         // Fails when the event has not been created yet, as it does when no server is running.
         m_event = OpenEvent(EVENT_ALL_ACCESS, false, m_name);
-        if (m_event.ToInt32() != 0)
+        if (m_event.ToInt64() != 0)
         {
           success = true;
         }
