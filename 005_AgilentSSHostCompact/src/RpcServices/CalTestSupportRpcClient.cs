@@ -522,5 +522,33 @@ public class CalTestSupportRpcClient : RpcClient
 		return ret;
     }
 
+
+    public Boolean GetDeviceInfo(byte[] nameBuf, int nameBufSize, int partNumBufSize, int serialNumBufSize, int hwRevBufSize, int ofRevBufSize, int hwidBufSize, byte[] partNumBuf, out int partNumBufNumReturned, byte[] serialNumBuf, out int serialNumBufNumReturned, byte[] hwRevBuf, out int hwRevBufNumReturned, byte[] ofRevBuf, out int ofRevBufNumReturned, byte[] hwidBuf, out int hwidBufNumReturned)
+    {
+		Boolean ret = beginCall(40, 0);
+		int[] _nameBufSize; int[] _partNumBufSize; int[] _serialNumBufSize; int[] _hwRevBufSize; int[] _ofRevBufSize; int[] _hwidBufSize;
+		int[] _partNumBufNumReturned; int[] _serialNumBufNumReturned; int[] _hwRevBufNumReturned; int[] _ofRevBufNumReturned; int[] _hwidBufNumReturned;
+		ret = ret && put(_nameBufSize = new int[] {nameBufSize}, 1);
+		ret = ret && put(nameBuf, nameBufSize);
+		ret = ret && put(_partNumBufSize = new int[] {partNumBufSize}, 1);
+		ret = ret && put(_serialNumBufSize = new int[] {serialNumBufSize}, 1);
+		ret = ret && put(_hwRevBufSize = new int[] {hwRevBufSize}, 1);
+		ret = ret && put(_ofRevBufSize = new int[] {ofRevBufSize}, 1);
+		ret = ret && put(_hwidBufSize = new int[] {hwidBufSize}, 1);
+		ret = ret && processResponse();
+		ret = ret && get(partNumBuf, partNumBufSize);
+		_partNumBufNumReturned = new int[1]; ret = ret && get(_partNumBufNumReturned, 1); partNumBufNumReturned=_partNumBufNumReturned[0];
+		ret = ret && get(serialNumBuf, serialNumBufSize);
+		_serialNumBufNumReturned = new int[1]; ret = ret && get(_serialNumBufNumReturned, 1); serialNumBufNumReturned=_serialNumBufNumReturned[0];
+		ret = ret && get(hwRevBuf, hwRevBufSize);
+		_hwRevBufNumReturned = new int[1]; ret = ret && get(_hwRevBufNumReturned, 1); hwRevBufNumReturned=_hwRevBufNumReturned[0];
+		ret = ret && get(ofRevBuf, ofRevBufSize);
+		_ofRevBufNumReturned = new int[1]; ret = ret && get(_ofRevBufNumReturned, 1); ofRevBufNumReturned=_ofRevBufNumReturned[0];
+		ret = ret && get(hwidBuf, hwidBufSize);
+		_hwidBufNumReturned = new int[1]; ret = ret && get(_hwidBufNumReturned, 1); hwidBufNumReturned=_hwidBufNumReturned[0];
+		endCall();
+		return ret;
+    }
+
 }
 }

@@ -1,0 +1,43 @@
+// Stand-in for the instrument (the signal generator's firmware side): a console program that loads a
+// simulated instrument from a state file and serves CalTestSupport to the SS host over a socket.
+using System;
+using System.Net;
+using System.Threading;
+using Agilent.SS.Host.Compact.Rpc;
+
+namespace Instrument
+{
+  public class Program
+  {
+    static int Main(string[] args)
+    {
+      if (args.Length < 1)
+      {
+        Console.WriteLine("usage: Instrument.exe STATEFILE [PORT]   (port 0 or none: a free port)");
+        return 1;
+      }
+      InstrumentState state = InstrumentState.Load(args[0]);
+      int port = args.Length > 1 ? int.Parse(args[1]) : 0;
+
+      Thread server = StartServer(state, port, out port);
+      Console.WriteLine("{0} {1}: CalTestSupport on {2} port {3}", state.Model, state.Serial, Dns.GetHostName(), port);
+
+      server.Join();
+      return 0;
+    }
+
+    /// <summary>
+    /// Serves CalTestSupport on port (0: a free one, given back in portGot) on a background thread,
+    /// one client at a time: when a client disconnects the next one is accepted.
+    /// </summary>
+    public static Thread StartServer(InstrumentState state, int port, out int portGot)
+    {
+      SocketRpcTransport transport = new SocketRpcTransport(port);
+      portGot = transport.GetConnectionId();
+      CalTestSupportRpcServer server = new CalTestSupportRpcServer(state, transport);
+      Thread thread = new Thread(server.serviceThread) { IsBackground = true, Name = "CalTestSupport" };
+      thread.Start();
+      return thread;
+    }
+  }
+}
