@@ -7,7 +7,7 @@
 //   fwrev = A.01.20                    firmware revision (*IDN? field 3, GetFwRevision)
 //   serial = US00000001                serial number (*IDN? field 2)
 //   options = 1EA,UNT,540              options (*OPT?, IsOptionPresent)
-//   board REF = 3,E0000-60001,US0001,1,A,Reference    a fitted board and its card data:
+//   board REF = 3,P0000-60001,US0001,1,A,Reference    a fitted board and its card data:
 //                                      hwid,partno,serial,vuf,ofrev,name
 //   latch REF: REV_NUMBER = 5          a latch value (an integer)
 //   abus AMF: TEMP_SENSE = 1.2, 1.3    ABUS reading(s) of a node: successive reads step through the

@@ -19,10 +19,10 @@ namespace Instrument
       InstrumentState state = InstrumentState.Load(args[0]);
       int port = args.Length > 1 ? int.Parse(args[1]) : 0;
 
-      Thread server = StartServer(state, port, out port);
+      StartServer(state, port, out port);
       Console.WriteLine("{0} {1}: CalTestSupport on {2} port {3}", state.Model, state.Serial, Dns.GetHostName(), port);
 
-      server.Join();
+      Thread.Sleep(Timeout.Infinite);
       return 0;
     }
 
@@ -30,14 +30,13 @@ namespace Instrument
     /// Serves CalTestSupport on port (0: a free one, given back in portGot) on a background thread,
     /// one client at a time: when a client disconnects the next one is accepted.
     /// </summary>
-    public static Thread StartServer(InstrumentState state, int port, out int portGot)
+    public static CalTestSupportRpcServer StartServer(InstrumentState state, int port, out int portGot)
     {
       SocketRpcTransport transport = new SocketRpcTransport(port);
       portGot = transport.GetConnectionId();
       CalTestSupportRpcServer server = new CalTestSupportRpcServer(state, transport);
-      Thread thread = new Thread(server.serviceThread) { IsBackground = true, Name = "CalTestSupport" };
-      thread.Start();
-      return thread;
+      new Thread(server.serviceThread) { IsBackground = true, Name = "CalTestSupport" }.Start();
+      return server;
     }
   }
 }
