@@ -47,6 +47,34 @@ namespace Agilent.Tests
     public bool SendRaw(int[] words) { return internalPut(words, words.Length * 4) && flushOutput(); }
   }
 
+  /// <summary>A client transport that sends each write in 5-byte pieces, so the server's reads come short.</summary>
+  class TrickleTransport : IRpcTransport
+  {
+    readonly SocketRpcTransport m_inner;
+    public TrickleTransport(SocketRpcTransport inner) { m_inner = inner; }
+    public bool ClientOpen() { return m_inner.ClientOpen(); }
+    public bool ClientClose() { return m_inner.ClientClose(); }
+    public bool ServerAccept() { return m_inner.ServerAccept(); }
+    public bool ServerClose() { return m_inner.ServerClose(); }
+    public int GetOptimalBufferSize() { return m_inner.GetOptimalBufferSize(); }
+    public int GetConnectionId() { return m_inner.GetConnectionId(); }
+    public bool Write(byte[] buf, int bufCount, out int bytesWritten) { return Write((System.Array)buf, 0, bufCount, out bytesWritten); }
+    public bool Write(System.Array buf, int bufOffset, int bufCount, out int bytesWritten)
+    {
+      for (bytesWritten = 0; bytesWritten < bufCount; bytesWritten += 5)
+      {
+        m_inner.Write(buf, bufOffset + bytesWritten, System.Math.Min(5, bufCount - bytesWritten), out int n);
+        Thread.Sleep(5);
+      }
+      return true;
+    }
+    public bool Read(byte[] buf, int bufOffset, int numToRead, out int bytesRead) { return m_inner.Read(buf, bufOffset, numToRead, out bytesRead); }
+    public bool Read(System.Array buf, int bufOffset, int numToRead, out int bytesRead) { return m_inner.Read(buf, bufOffset, numToRead, out bytesRead); }
+    public bool Flush() { return m_inner.Flush(); }
+    public bool Abort() { return m_inner.Abort(); }
+    public void Dispose() { m_inner.Dispose(); }
+  }
+
   public class RpcSocketTests
   {
     internal static EchoServer StartServer(out int port)
@@ -58,18 +86,20 @@ namespace Agilent.Tests
       return server;
     }
 
-    static EchoClient Connect(int port)
+    static EchoClient Connect(int port, bool trickle = false)
     {
       var transport = new SocketRpcTransport(Dns.GetHostName(), port);
       Assert.True(transport.ClientOpen());
-      return new EchoClient(transport);
+      return new EchoClient(trickle ? (IRpcTransport)new TrickleTransport(transport) : transport);
     }
 
-    [Fact]
-    public void EveryParameterTypeGoesToTheServerAndBack()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void EveryParameterTypeGoesToTheServerAndBack(bool arrivingInPieces)
     {
       var server = StartServer(out int port);
-      var client = Connect(port);
+      var client = Connect(port, arrivingInPieces);
       int[] i = { 7, -8, 9 }; bool[] b = { true, false, true }; byte[] y = { 1, 2, 254 };
       float[] f = { 1.5f, -2.25f, 3f }; double[] d = { 0.125, -1e300, 2.5 }; long[] l = { 1L << 40, -5, 6 };
       Assert.True(client.Echo(i, b, y, f, d, l));

@@ -320,30 +320,20 @@ namespace Agilent.SS.Host.Compact.Rpc
         int bytesInTrans;
 
         // Large middle parts are read straight into buf, skipping m_commBuffer.
-        while ((bufCount - bytesRead) > m_commBufferMax)
+        while ((bufCount - bytesRead) > m_commBufferMax && m_transport.Read(buf, bytesRead, m_commBufferMax, out bytesInTrans))
         {
-          // Get what we can...
-          m_transport.Read(buf, bytesRead, m_commBufferMax, out bytesInTrans);
           bytesRead += bytesInTrans;
         }
 
-        if (bytesRead < bufCount)
+        // Need to do less than what the input buffer requires, so fill it up until the rest has arrived
+        retStatus = true;
+        while (retStatus && bytesRead < bufCount)
         {
-          // Need to do less than what the input buffer requires, so just fill it up
-          if (m_transport.Read(m_commBuffer, 0, m_commBufferMax, out m_commBufferCount))
-          {
-            // A short transfer copies only what arrived, yet still reports success.
-            int readAmount = ((bufCount - bytesRead) > m_commBufferCount  ?  m_commBufferCount  :  (bufCount - bytesRead));
-            Buffer.BlockCopy(m_commBuffer, 0, buf, bytesRead, readAmount);
-            m_commBufferIndex = readAmount;
-
-            retStatus = true;
-          }
-        }
-        else
-        {
-          // Caller got it all, yay!
-          retStatus = true;
+          retStatus = m_transport.Read(m_commBuffer, 0, m_commBufferMax, out m_commBufferCount);
+          int readAmount = ((bufCount - bytesRead) > m_commBufferCount  ?  m_commBufferCount  :  (bufCount - bytesRead));
+          Buffer.BlockCopy(m_commBuffer, 0, buf, bytesRead, readAmount);
+          m_commBufferIndex = readAmount;
+          bytesRead += readAmount;
         }
       }
       return retStatus;
