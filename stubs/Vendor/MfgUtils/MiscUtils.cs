@@ -13,9 +13,9 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         public static int clip(int value, int min, int max) => System.Math.Min(System.Math.Max(value, min), max);
         public static double clip(double value, double min, double max) => System.Math.Min(System.Math.Max(value, min), max);
 
-        /// <summary>True when firmware revision fwRev ("A.01.25") is the same as or later than rev; the
-        /// letter counts as a field compared by its character.</summary>
-        public static bool FwRevAfter(string fwRev, string rev)
+        /// <summary>True when firmware revision fwRev ("A.01.25") is later than rev; fields compare as
+        /// numbers, the letter by its character.</summary>
+        public static bool FwRevAfter(this string fwRev, string rev)
         {
             string[] a = fwRev.Trim().Split('.'), b = rev.Trim().Split('.');
             for (int i = 0; i < System.Math.Max(a.Length, b.Length); i++)
@@ -24,7 +24,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
                 int c = int.TryParse(x, out int xi) && int.TryParse(y, out int yi) ? xi.CompareTo(yi) : string.CompareOrdinal(x, y);
                 if (c != 0) return c > 0;
             }
-            return true;
+            return false;
         }
     }
 }
