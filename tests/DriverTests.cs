@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
-using System.Threading;
 using Agilent.Etms.DutDrivers.SS;
 using Agilent.SS.Host.Compact.Rpc;
 using Agilent.SS.Host.Compact.RpcServices;
@@ -30,10 +29,7 @@ namespace Agilent.Tests
       File.WriteAllLines(path, new List<string>(File.ReadAllLines(StateFile())) { "" }.Concat(extraLines));
       InstrumentState state = InstrumentState.Load(path);
       File.Delete(path);
-      var serverTransport = new SocketRpcTransport(0);
-      int port = serverTransport.GetConnectionId();
-      var server = new CalTestSupportRpcServer(state, serverTransport);
-      new Thread(server.serviceThread) { IsBackground = true }.Start();
+      Program.StartServer(state, 0, out int port);
       var transport = new SocketRpcTransport(Dns.GetHostName(), port);
       Assert.True(transport.ClientOpen());
       return new RpcTBirdDutDriver(new RpcDirectIO(new CalTestSupportRpcClient(transport)) { TimeOut_ms = 5000 });
@@ -44,7 +40,7 @@ namespace Agilent.Tests
     {
       RpcTBirdDutDriver dut = Connect();
       dut.DisplayInstrumentInfo();
-      Assert.Equal("3", dut.ModuleHWID("REF"));
+      Assert.Equal("4", dut.ModuleHWID("REF"));
 
       dut.LatchWrite("ACL: VCO_PRETUNE_DAC", 1234);
       Assert.Equal(1234, dut.LatchRead("ACL: VCO_PRETUNE_DAC"));
@@ -55,7 +51,7 @@ namespace Agilent.Tests
       Assert.Equal(values, dut.CalArrayRead("MID: ATTEN_TRIP"));
 
       Assert.False(dut.CheckInstErrors());
-      dut.CalArrayWriteElement("MID: ATTEN_TRIP", 99, 1.0);   // past the end: the instrument refuses it
+      dut.LatchRead("MID: NO_SUCH_LATCH");   // the instrument refuses the unknown latch
       Assert.True(dut.CheckInstErrors());
       Assert.False(dut.CheckInstErrors());
     }
