@@ -1,89 +1,90 @@
 // Placeholders for the vendor namespaces that only using lines of the TBird self-test module (003)
-// name: no type of theirs is used.
-namespace A33xx.Utilities.Common { }
-namespace Agilent.Apa.MfgTools { }
-namespace Agilent.Apa.MfgTools.MfgAbstractions { }
-namespace Agilent.Apa.MfgTools.MfgUtils { }
-namespace Agilent.Apa.MfgTools.MfgUtils.Symbols { }
-namespace Agilent.CalTest.Common { }
-namespace Agilent.CalTest.Common.AbusElement { }
-namespace Agilent.CalTest.Common.AuxDrivers { }
-namespace Agilent.CalTest.Common.BaseTypes { }
-namespace Agilent.CalTest.Common.CF { }
-namespace Agilent.CalTest.Common.CommonSL { }
-namespace Agilent.CalTest.Common.CommonTypes { }
-namespace Agilent.CalTest.Common.Constants { }
-namespace Agilent.CalTest.Common.DUTDrivers { }
-namespace Agilent.CalTest.Common.Data { }
-namespace Agilent.CalTest.Common.DriversFramework { }
-namespace Agilent.CalTest.Common.MeasComponentWrapper { }
-namespace Agilent.CalTest.Common.MeasurementDrivers { }
-namespace Agilent.CalTest.Common.Measurements { }
-namespace Agilent.CalTest.Common.ModuleInterfaces { }
-namespace Agilent.CalTest.Common.PlugInCommon { }
-namespace Agilent.CalTest.Common.Services { }
-namespace Agilent.CalTest.Common.Storage { }
-namespace Agilent.CalTest.Common.TestEquipComponentWrapper { }
-namespace Agilent.CalTest.Common.UserControls.CalTestSelector { }
-namespace Agilent.CalTest.DutDrivers { }
-namespace Agilent.CalTest.GeneratedCCodeMeasurementProject.Measurements { }
-namespace Agilent.CalTest.MasterInstControl { }
-namespace Agilent.CalTest.MeasurementDrivers { }
-namespace Agilent.CalTest.MeasurementDrivers.Interfaces { }
-namespace Agilent.CalTest.MeasurementDrivers.SS.Interfaces { }
-namespace Agilent.CalTest.MeasurementDrivers.SS.Interfaces.CF { }
-namespace Agilent.CalTest.MeasurementDrivers.SS.Standalone { }
-namespace Agilent.CalTest.MeasurementDrivers.SS.StandaloneCF { }
-namespace Agilent.CalTest.ModuleCommon { }
-namespace Agilent.CalTest.ModuleCommon.DataRecords { }
-namespace Agilent.CalTest.ModuleCommon.EventParams { }
-namespace Agilent.CalTest.ModuleCommon.MeasurementResults { }
-namespace Agilent.CalTest.ModuleCommon.Messages { }
-namespace Agilent.CalTest.ModuleCommon.ParameterCategories { }
-namespace Agilent.CalTest.ModuleCommon.Support { }
-namespace Agilent.CalTest.StdLib { }
-namespace Agilent.CalTest.TestAssemblyInfo { }
-namespace Agilent.CalTest.Utilities { }
-namespace Agilent.Common.Ranging { }
-namespace Agilent.Etms.Common { }
-namespace Agilent.Etms.Drivers { }
-namespace Agilent.Etms.Drivers.Interfaces { }
-namespace Agilent.Etms.Drivers.Interfaces.CF { }
-namespace Agilent.Etms.Drivers.Interfaces.MainframeDrivers { }
-namespace Agilent.Etms.Drivers.Interfaces.SS { }
-namespace Agilent.Etms.Drivers.Interfaces.SourceDrivers { }
-namespace Agilent.Etms.Drivers.Standalone { }
-namespace Agilent.Etms.DutDrivers { }
-namespace Agilent.Etms.DutDrivers.Base { }
-namespace Agilent.Etms.DutDrivers.SS.EsgFamily { }
-namespace Agilent.Etms.DutDrivers.SS.Standalone { }
-namespace Agilent.Etms.DutDrivers.SS.Standalone.CF { }
-namespace Agilent.Etms.DutDrivers.Standalone { }
-namespace Agilent.Etms.ISDrivers.Standalone { }
-namespace Agilent.Etms.ISDrivers.Symbols { }
-namespace Agilent.Etms.MeasSystems.Standalone.ExtraDrivers { }
-namespace Agilent.Etms.MeasurementDrivers.Interfaces { }
-namespace Agilent.Etms.MeasurementDrivers.Interfaces.SavedStates { }
-namespace Agilent.Etms.MeasurementDrivers.SS.Interfaces { }
-namespace Agilent.Etms.Utilities.Common { }
-namespace Agilent.ManagedVisa488 { }
-namespace Agilent.TMDeveloper.ComponentModel.Common { }
-namespace Agilent.TMFramework { }
-namespace Agilent.TMFramework.ComponentModel { }
-namespace Agilent.TMFramework.ComponentModel.Common { }
-namespace Agilent.TMFramework.DataAccess.TestData { }
-namespace Agilent.TMFramework.DataStorage { }
-namespace Agilent.TMFramework.Drivers.Interfaces.MiscDrivers { }
-namespace Agilent.TMFramework.InstrumentIO { }
-namespace Agilent.TMFramework.InstrumentIO.InstrumentLookup { }
-namespace Agilent.TMFramework.InstrumentInterfaces { }
-namespace Agilent.TMFramework.InstrumentationLibrary.Interfaces { }
-namespace Agilent.TMFramework.MeasHardwareModel { }
-namespace Agilent.TMFramework.MeasPrimitives { }
-namespace Agilent.TMFramework.MeasurementFunctions.ComponentModel { }
-namespace Agilent.TMFramework.MeasurementLibrary.DataTypes { }
-namespace Agilent.TMFramework.MeasurementLibrary.Interfaces { }
-namespace Agilent.TMFramework.MeasurementModules { }
-namespace Agilent.TMFramework.TestAutomation { }
-namespace Agilent.TMFramework.Utilities { }
-namespace Agilent.TMFramework.Utilities.Common { }
+// name: no type of theirs is used. A namespace exists in the built library only when it holds a type,
+// so each holds one internal class.
+namespace A33xx.Utilities.Common { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Apa.MfgTools { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Apa.MfgTools.MfgAbstractions { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Apa.MfgTools.MfgUtils { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Apa.MfgTools.MfgUtils.Symbols { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.AbusElement { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.AuxDrivers { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.BaseTypes { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.CF { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.CommonSL { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.CommonTypes { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.Constants { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.DUTDrivers { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.Data { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.DriversFramework { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.MeasComponentWrapper { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.MeasurementDrivers { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.Measurements { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.ModuleInterfaces { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.PlugInCommon { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.Services { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.Storage { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.TestEquipComponentWrapper { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Common.UserControls.CalTestSelector { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.DutDrivers { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.GeneratedCCodeMeasurementProject.Measurements { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.MasterInstControl { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.MeasurementDrivers { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.MeasurementDrivers.Interfaces { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.MeasurementDrivers.SS.Interfaces { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.MeasurementDrivers.SS.Interfaces.CF { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.MeasurementDrivers.SS.Standalone { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.MeasurementDrivers.SS.StandaloneCF { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.ModuleCommon { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.ModuleCommon.DataRecords { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.ModuleCommon.EventParams { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.ModuleCommon.MeasurementResults { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.ModuleCommon.Messages { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.ModuleCommon.ParameterCategories { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.ModuleCommon.Support { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.StdLib { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.TestAssemblyInfo { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.CalTest.Utilities { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Common.Ranging { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.Common { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.Drivers { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.Drivers.Interfaces { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.Drivers.Interfaces.CF { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.Drivers.Interfaces.MainframeDrivers { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.Drivers.Interfaces.SS { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.Drivers.Interfaces.SourceDrivers { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.Drivers.Standalone { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.DutDrivers { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.DutDrivers.Base { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.DutDrivers.SS.EsgFamily { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.DutDrivers.SS.Standalone { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.DutDrivers.SS.Standalone.CF { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.DutDrivers.Standalone { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.ISDrivers.Standalone { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.ISDrivers.Symbols { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.MeasSystems.Standalone.ExtraDrivers { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.MeasurementDrivers.Interfaces { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.MeasurementDrivers.Interfaces.SavedStates { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.MeasurementDrivers.SS.Interfaces { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.Etms.Utilities.Common { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.ManagedVisa488 { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMDeveloper.ComponentModel.Common { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.ComponentModel { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.ComponentModel.Common { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.DataAccess.TestData { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.DataStorage { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.Drivers.Interfaces.MiscDrivers { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.InstrumentIO { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.InstrumentIO.InstrumentLookup { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.InstrumentInterfaces { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.InstrumentationLibrary.Interfaces { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.MeasHardwareModel { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.MeasPrimitives { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.MeasurementFunctions.ComponentModel { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.MeasurementLibrary.DataTypes { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.MeasurementLibrary.Interfaces { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.MeasurementModules { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.TestAutomation { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.Utilities { internal static class FwNamespacePlaceholder { } }
+namespace Agilent.TMFramework.Utilities.Common { internal static class FwNamespacePlaceholder { } }
