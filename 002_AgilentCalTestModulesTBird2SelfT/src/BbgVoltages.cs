@@ -107,5 +107,78 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
             //call the base class UserCleanup method
             base.UserCleanup();
         }     
+
+        /// <summary>
+        /// Reads the Baseband IF Generator supply nodes and checks each against the limits of its
+        /// condition at the board temperature. The array position is the limit index.
+        /// </summary>
+        public override PrimaryOutcome UserRun(object[] passParameters)
+        {
+            InitSelfTestUtils();
+
+            bool waitAtEndOfMeasurement = false;
+            bool anotherRun = false;
+            bool repeatTest = false;
+            double testResult = -99999;
+            string feedbackMessage;
+
+            testParams[] testList = {   new testParams("+5V Voltage",       "DAC: +5V"),
+                                        new testParams("+3.3V Voltage",     "DAC: +3.3V"),
+                                        new testParams("+2.5V Voltage",     "DAC: +2.5V"),
+                                        new testParams("+1.8V Voltage",     "DAC: +1.8V"),
+                                        new testParams("+1.35V Voltage",    "DAC: +1.35V"),
+                                        new testParams("+1.2V_FLD Voltage", "DAC: +1.2V_FLD"),
+                                        new testParams("+1.2V Voltage",     "DAC: +1.2V"),
+                                        new testParams("-2.5V Voltage",     "DAC: -2.5V"),
+                                        new testParams("-3.3V Voltage",     "DAC: -3.3V"),
+                                        new testParams("-5V Voltage",       "DAC: -5V"),
+                                        new testParams("-12V Voltage",      "DAC: -12V")
+                                    };
+            SetProgressBarTotalSteps(testList.Length);
+            SelfTestUtils.SaveLatches(latchList, latchValues);
+
+            double boardTemp = SelfTestUtils.GetBoardTemp(SelfTestUtils.BoardTempPca.DAC);
+            feedbackMessage = String.Format("Measured Baseband IF Generator Board temperature is {0} C.\n", boardTemp);
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, feedbackMessage);
+
+            PrimaryOutcome result;
+            do
+            {
+                Dut.CheckInstErrors();
+                result = PrimaryOutcome.Passed;
+                anotherRun = false;
+
+                for (int ii = 0; ii < testList.Length; ii++)
+                {
+                    if ((anotherRun == false) && (AbortRequested == false))
+                    {
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, System.Environment.NewLine);
+                        feedbackMessage = String.Format("Test Condition: {0}", testList[ii].testConditionName);
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, feedbackMessage);
+                        do
+                        {
+                            testResult = Dut.AbusRead(testList[ii].abusName, 1024, 20, 0.0);
+                            feedbackMessage = String.Format("  ** Raw Abus Data: {0}", testResult);
+                            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, feedbackMessage);
+
+                            if (!CompareDatumToLimits(ii, ref testResult, boardTemp, testList[ii].testConditionName))
+                                result = PrimaryOutcome.Failed;
+
+                            CheckFlagsAndPause(ii, testResult, testList[ii].testConditionName, out waitAtEndOfMeasurement, out anotherRun, out repeatTest);
+                        } while (waitAtEndOfMeasurement);
+
+                        AddTestResult(ii, testResult, testList[ii].testConditionName);
+                        IncrementProgress();
+                    }
+                }
+                if (AbortRequested) result = PrimaryOutcome.Aborted;
+
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, System.Environment.NewLine);
+                Dut.CheckInstErrors();
+            } while (anotherRun);
+
+            SelfTestUtils.RecallLatches(latchList, latchValues);
+            return result;
+        }
     }
 }

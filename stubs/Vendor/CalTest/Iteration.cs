@@ -36,9 +36,9 @@ namespace Agilent.Apa.MfgTools.MfgUtils
 
         public double Quantize(double value)
         {
-            value = Math.Max(Minimum, Math.Min(Maximum, value));
+            value = System.Math.Max(Minimum, System.Math.Min(Maximum, value));
             if (StepSize > 0)
-                value = Math.Min(Maximum, Minimum + Math.Round((value - Minimum) / StepSize) * StepSize);
+                value = System.Math.Min(Maximum, Minimum + System.Math.Round((value - Minimum) / StepSize) * StepSize);
             return value;
         }
 
@@ -242,7 +242,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
 
             while (true)
             {
-                if (Math.Abs(bestE) <= iteration.Tolerance)
+                if (System.Math.Abs(bestE) <= iteration.Tolerance)
                 {
                     exitCondition = Converged;
                     break;
@@ -258,13 +258,13 @@ namespace Agilent.Apa.MfgTools.MfgUtils
                 if (double.IsNaN(slope))
                 {
                     // No slope yet: probe one step up (down at the top); flat: keep going the same way.
-                    direction = double.IsNaN(prevS) ? (s + step > setting.Maximum ? -1 : 1) : Math.Sign(s - prevS);
+                    direction = double.IsNaN(prevS) ? (s + step > setting.Maximum ? -1 : 1) : System.Math.Sign(s - prevS);
                     next = setting.Quantize(s + direction * step);
                 }
                 else
                 {
                     double wanted = s - e / slope;
-                    direction = Math.Sign(wanted - s);
+                    direction = System.Math.Sign(wanted - s);
                     next = setting.Quantize(wanted);
                     if (next == s)
                     {
@@ -281,7 +281,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
                 if (tried.Contains(next))
                 {
                     // Nothing new on the grid that way: the untried neighbour of the best point, if any.
-                    double toward = double.IsNaN(slope) ? direction : -Math.Sign(bestE / slope);
+                    double toward = double.IsNaN(slope) ? direction : -System.Math.Sign(bestE / slope);
                     next = setting.Quantize(bestS + toward * step);
                     if (tried.Contains(next))
                     {
@@ -297,7 +297,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
                 e = iteration.Offset(iteration.MakeMeas(s));
                 tried.Add(s);
                 numIterations++;
-                if (Math.Abs(e) < Math.Abs(bestE) || double.IsNaN(bestE))
+                if (System.Math.Abs(e) < System.Math.Abs(bestE) || double.IsNaN(bestE))
                 {
                     bestS = s;
                     bestE = e;

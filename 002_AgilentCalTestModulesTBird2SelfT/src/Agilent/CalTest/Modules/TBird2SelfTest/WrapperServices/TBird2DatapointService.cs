@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using Agilent.CalTest.Common.BaseTypes;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.Etms.DutDrivers.SS;
 using Agilent.SS.Host.Compact.RpcServices;
@@ -44,13 +45,11 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.WrapperServices
         }
 
         /// <summary>
-        /// The instrument serves no temperature compensation data, so there is none for any
-        /// condition: false, with NaN outputs.
+        /// The instrument serves no temperature compensation data, so no condition has any: false,
+        /// with target and tc left as they are.
         /// </summary>
-        public override bool GetTempComp(object operation, Dictionary<string, object> conditions, out double target, out double tc)
+        public override bool GetTempComp(object operation, Dictionary<string, object> conditions, ref double target, ref double tc)
         {
-            target = Double.NaN;
-            tc = Double.NaN;
             return false;
         }
     }
