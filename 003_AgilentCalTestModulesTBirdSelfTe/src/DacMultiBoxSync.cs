@@ -93,11 +93,11 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             };
                                             
             // The whole pass over every test condition is repeated while the operator's abort-test
-            // choice is set, and the outcome is reset to Success at the start of each pass.
+            // choice is set, and the outcome is reset to Pass at the start of each pass.
             do
             {
                 ((TBirdDutBase)(this.Dut)).CheckInstErrors();
-                genPassStatus = (PrimaryOutcome)Success;
+                genPassStatus = PrimaryOutcome.Pass;
                 bAbortTest = false;
 
                 // Loop index doubles as the limit/result slot, so the order of testSpec must match
@@ -123,11 +123,11 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                             // decide whether 1 is required.
                             buW[arrayIdx] = (testMultiBoxSync(testSpec[testNum].testModeName)) ? 1 : 0;
 
-                            // An out-of-limit reading marks the run Indeterminate but does not
+                            // An out-of-limit reading marks the run Inconclusive but does not
                             // stop the remaining conditions.
                             if( !CompareDatumToLimits(arrayIdx, buW[arrayIdx],
                                                      testSpec[testNum].testConditionName) )
-                                genPassStatus = (PrimaryOutcome)Indeterminate;
+                                genPassStatus = PrimaryOutcome.Inconclusive;
 
                             // While the operator asks to retest, the same condition is measured
                             // again; only the last reading is recorded.
@@ -145,7 +145,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 
                 // Cancellation overrides any pass or fail found so far.
                 if(AbortRequested)
-                    genPassStatus = (PrimaryOutcome)Cancelled;
+                    genPassStatus = PrimaryOutcome.Cancelled;
 
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, System.Environment.NewLine);
                 ((TBirdDutBase)(this.Dut)).CheckInstErrors();

@@ -112,7 +112,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements {
             do
             {
                 ((TBirdDutBase)(this.Dut)).CheckInstErrors();
-                genPassStatus = (PrimaryOutcome)Success;
+                genPassStatus = PrimaryOutcome.Pass;
                 bAbortTest = false;
 
                 // Continue loop only if user has not already cancelled the measurement
@@ -133,7 +133,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements {
                         dMeasVal = TestSdramAll() ? 1 : 0;                        
 
                         if (!CompareDatumToLimits(arrayIdx, dMeasVal, testName))
-                            genPassStatus = (PrimaryOutcome)Indeterminate;
+                            genPassStatus = PrimaryOutcome.Inconclusive;
 
                         CheckFlagsAndPause(arrayIdx, dMeasVal, testName, out bTempBool, out bAbortTest, out bRetestIt);
                     } while (bTempBool);
@@ -145,7 +145,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements {
                 } // if not aborted
 
                 if (AbortRequested)
-                    genPassStatus = (PrimaryOutcome)Cancelled;
+                    genPassStatus = PrimaryOutcome.Cancelled;
 
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, System.Environment.NewLine);
                 ((TBirdDutBase)(this.Dut)).CheckInstErrors();

@@ -157,7 +157,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             do
             {
                 ((TBirdDutBase)(this.Dut)).CheckInstErrors();
-                genPassStatus = (PrimaryOutcome)Success;
+                genPassStatus = PrimaryOutcome.Pass;
                 bAbortTest = false;
 
                 //run each spec. test
@@ -202,7 +202,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                             // adjusted for it; the call can also change dMeasVal through ref, and
                             // the changed value is what gets recorded.
                             if (!CompareDatumToLimits(arrayIdx, ref dMeasVal, fpgaTemp, testSpec[testNum].testConditionName))
-                                genPassStatus = (PrimaryOutcome)Indeterminate;
+                                genPassStatus = PrimaryOutcome.Inconclusive;
                                                         
                             CheckFlagsAndPause(arrayIdx, dMeasVal, testSpec[testNum].testConditionName, 
                                                out bTempBool, out bAbortTest, out bRetestIt);
@@ -216,7 +216,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                 } // for loop through each test
 
                 if(AbortRequested)
-                    genPassStatus = (PrimaryOutcome)Cancelled;
+                    genPassStatus = PrimaryOutcome.Cancelled;
 
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, System.Environment.NewLine);
                 ((TBirdDutBase)(this.Dut)).CheckInstErrors();

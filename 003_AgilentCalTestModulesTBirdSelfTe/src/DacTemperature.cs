@@ -101,7 +101,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             do
             {
                 ((TBirdDutBase)(this.Dut)).CheckInstErrors();
-                genPassStatus = (PrimaryOutcome)Success;
+                genPassStatus = PrimaryOutcome.Pass;
                 bAbortTest = false;
   
                 //run each spec. test
@@ -136,7 +136,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                             // The board temperature adjusts the lower limit; dMeasVal is passed by
                             // ref and may be changed before it is recorded.
                             if (!CompareDatumToLimits(arrayIdx, ref dMeasVal, fpgaTemp, testSpec[testNum].testConditionName))
-                                genPassStatus = (PrimaryOutcome)Indeterminate;
+                                genPassStatus = PrimaryOutcome.Inconclusive;
                                                         
                             CheckFlagsAndPause(arrayIdx, dMeasVal, testSpec[testNum].testConditionName, 
                                                out bTempBool, out bAbortTest, out bRetestIt);
@@ -151,7 +151,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 
                 // Cancellation takes precedence over any pass or fail result.
                 if(AbortRequested)
-                    genPassStatus = (PrimaryOutcome)Cancelled;
+                    genPassStatus = PrimaryOutcome.Cancelled;
 
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, System.Environment.NewLine);
                 ((TBirdDutBase)(this.Dut)).CheckInstErrors();

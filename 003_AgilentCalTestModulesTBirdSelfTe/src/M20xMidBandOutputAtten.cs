@@ -99,6 +99,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             bool procFailure = false;
             bool measureAgain = false;
             bool pass = true;
+            PrimaryOutcome currentTestResult;
 
             double rawData = ErrorValues.PlaceHolderMeasurementValue;
             double freq = 1e9;

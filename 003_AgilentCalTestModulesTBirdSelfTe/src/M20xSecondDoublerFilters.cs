@@ -93,6 +93,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             bool procFailure = false;
             bool measureAgain = false;
             bool pass = true;
+            PrimaryOutcome currentTestResult;
 
             double freqSet = 0.0;
             double freqSet2 = 0.0;

@@ -8,6 +8,7 @@ using Agilent.CalTest.Modules.TBirdSelfTest;
 using Agilent.CalTest.Modules.TBirdSelfTest.Utilities;
 using Agilent.Etms.DutDrivers.SS;
 using Agilent.Apa.MfgTools.MfgUtils;
+using Agilent.TMFramework.ComponentModel;
 
 namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 {

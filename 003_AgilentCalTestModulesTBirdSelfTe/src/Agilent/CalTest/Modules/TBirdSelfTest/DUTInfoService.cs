@@ -36,11 +36,11 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest
 				int bytesRead = 0;
 				// One 4096-byte buffer is reused for both queries; bytesRead bounds each decode,
 				// so stale bytes from the first reply are never read.
-				mDirectIO.TestSupportRpc.GetModelNumber(BIResponse.Length, BIResponse, ref bytesRead);
+				mDirectIO.TestSupportRpc.GetModelNumber(BIResponse.Length, BIResponse, out bytesRead);
 				mModelNumber = Encoding.UTF8.GetString(BIResponse, 0, bytesRead);
 
 				// Get the FW Revision
-				mDirectIO.TestSupportRpc.GetFwRevision(BIResponse.Length, BIResponse, ref bytesRead);
+				mDirectIO.TestSupportRpc.GetFwRevision(BIResponse.Length, BIResponse, out bytesRead);
 				mFwRevision = Encoding.UTF8.GetString(BIResponse, 0, bytesRead);
 			}
 		}
@@ -73,7 +73,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest
 			bool boolResponse = false;
 
 			// Perform query
-			mDirectIO.TestSupportRpc.IsOptionPresent(BIRequest, BIRequest.Length, ref boolResponse);
+			mDirectIO.TestSupportRpc.IsOptionPresent(BIRequest, BIRequest.Length, out boolResponse);
 
 			// Return Scaler result
 			return boolResponse;
@@ -109,7 +109,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest
 			byte[] BIRequest1 = System.Text.Encoding.UTF8.GetBytes(moduleName);
 			byte[] BIRequest2 = System.Text.Encoding.UTF8.GetBytes(version);
 
-			mDirectIO.TestSupportRpc.IsVersionOfDevicePresent(BIRequest1, BIRequest1.Length, BIRequest2, BIRequest2.Length, ref present);
+			mDirectIO.TestSupportRpc.IsVersionOfDevicePresent(BIRequest1, BIRequest1.Length, BIRequest2, BIRequest2.Length, out present);
 
 			return present;
 		}
@@ -154,7 +154,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest
 
 		/// <summary>
 		/// This is a single RPC returning five fixed-size fields. The buffer lengths are passed so
-		/// the device can bound each field, and each size comes back by ref.
+		/// the device can bound each field, and each size comes back as an out value.
 		/// </summary>
 		private void GetDeviceInfo(string moduleName, out string partNum, out string serialNum,
 		                           out string picMatlHwRev, out string ofRev, out string hwid)
@@ -184,8 +184,8 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest
 
 			mDirectIO.TestSupportRpc.GetDeviceInfo(BIRequest, BIRequest.Length, response1.Length,
 			                                       response2.Length, response3.Length, response4.Length,
-			                                       response5.Length, response1, ref psize, response2, ref ssize,
-			                                       response3, ref hsize, response4, ref osize, response5, ref wsize);
+			                                       response5.Length, response1, out psize, response2, out ssize,
+			                                       response3, out hsize, response4, out osize, response5, out wsize);
 
 			//Response 1, part num string.
 			partNum = Encoding.UTF8.GetString(response1, 0, psize);

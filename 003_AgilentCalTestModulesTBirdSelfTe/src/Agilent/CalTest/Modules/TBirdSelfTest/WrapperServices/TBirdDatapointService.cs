@@ -77,7 +77,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.WrapperServices
         /// <param name="target">target</param>
         /// <param name="tc">tc</param>
         /// <returns>true or false</returns>
-        public override bool GetTempComp(object operation, Dictionary<string, object> conditions, out double target, out double tc)
+        public override bool GetTempComp(object operation, Dictionary<string, object> conditions, ref double target, ref double tc)
         {
             int OpNum = ((TBirdSelfTestBase)operation).OperationNumber;
 
