@@ -116,6 +116,54 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             }
         }
         /// <summary>
+        /// Locks the ACL PLL at 1125 MHz and checks the digital phase frequency detector output,
+        /// which sits near 0 V when the loop holds lock and near +/-0.3 V when it does not.
+        /// </summary>
+        public override PrimaryOutcome UserRun(object[] passParameters)
+        {
+            InitSelfTestUtils();
+
+            int loopCount = 0;
+            string testName = "PLL Lock at 1125 MHz";
+            double testResult;
+            bool reTest = false, stop = false, pass = false;
+
+            SelfTestUtils.SaveLatches(latchList, latchValues);
+
+            PrimaryOutcome mOutcome;
+            do
+            {
+                Dut.CheckInstErrors();
+                mOutcome = PrimaryOutcome.Pass;
+
+                reTest = false;
+                InitialSetup();
+                if (!AbortRequested)
+                {
+                    do
+                    {
+                        MiscUtils.sleep(100);       // let the loop settle after it is engaged
+                        testResult = Dut.AbusRead("ACL: DPFD_OUT", 256, 20.0, 100.0);
+
+                        if (!CompareDatumToLimits(loopCount, testResult, testName)) mOutcome = PrimaryOutcome.Fail;
+
+                        CheckFlagsAndPause(loopCount, testResult, testName, out pass, out reTest, out stop);
+                    }
+                    while (pass);
+
+                    AddTestResult(loopCount, testResult, testName);
+                }
+                if (AbortRequested) mOutcome = PrimaryOutcome.Aborted;
+                Dut.CheckInstErrors();
+
+            } while (reTest);
+
+            SelfTestUtils.RecallLatches(latchList, latchValues);
+
+            return mOutcome;
+        }
+
+        /// <summary>
         /// Sets up the board for a lock test at 1125 MHz. The tuning value found at the end is not
         /// kept; the search only leaves the VCO near the right point before the loop is closed.
         /// </summary>

@@ -95,6 +95,26 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
         }
 
         /// <summary>
+        /// Sets the cleanup loop up at 1 GHz with the PFD and offset loop engaged, and reads the
+        /// VCO pretune voltage it settles to.
+        /// </summary>
+        public override PrimaryOutcome UserRun(object[] passParameters)
+        {
+            InitSelfTestUtils();
+
+            SelfTestUtils.SaveLatches(latchList, latchValues);
+
+            aclCalSetup(0, 8, 8192, 1.0e9, 225, true, true);
+            MiscUtils.sleep(100);
+            double vtune = Dut.AbusRead("ACL: VCO_PRETUNE", 256, 20.0, 10.0);
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, string.Format("VCO pretune voltage: {0}", vtune));
+
+            SelfTestUtils.RecallLatches(latchList, latchValues);
+
+            return AbortRequested ? PrimaryOutcome.Aborted : PrimaryOutcome.Pass;
+        }
+
+        /// <summary>
         /// "ACL: PLL_OFFSET_SEL" appears twice, so it is saved twice. "DAC: V6_MOD_FW_CTL_L" is
         /// saved here but aclCalSetup never writes it.
         /// </summary>

@@ -74,6 +74,99 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 
 
         /// <summary>
+        /// User Run - opens the 100 MHz loop with the Vtune pot at its top and reads the MUAT tune
+        /// voltage at the Kv digpot's minimum, middle and maximum.
+        /// </summary>
+        public override PrimaryOutcome UserRun(object[] passParameters)
+        {
+            InitSelfTestUtils();
+
+            double measValue = 0;
+            double boardTemp = 0;
+            bool skipMeas = false;
+            bool keepGoing = false;
+            bool goOn = false;
+            int currentTest = 0;
+            String messageString;
+            PrimaryOutcome instrOutcome = PrimaryOutcome.Pass;
+
+            testParams[] testCondition = new testParams[3];
+            testCondition[0] = new testParams("Kv Digpot Min", 0);
+            testCondition[1] = new testParams("Kv Digpot Mid", 128);
+            testCondition[2] = new testParams("Kv Digpot Max", 255);
+
+            SetProgressBarTotalSteps(3);
+            SelfTestUtils.SaveLatches(latchList, latchValues);
+
+            if (!mIsProto)
+            {
+                boardTemp = ((EsgCompatibleDutBase)Dut).AbusRead("REF: BOARD_TEMP", 1024, 20, 0.0);
+                messageString = String.Format("Measured Reference Main board temperature is {0} C.\n", boardTemp);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, messageString);
+            }
+            else
+            {
+                boardTemp = 46.0; // Arbitrary temp
+                messageString = String.Format("No Temperature sensor available.  Using {0} C.\n", boardTemp);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, messageString);
+            }
+
+            do {
+                ((TBirdDutBase)Dut).CheckInstErrors();
+
+                instrOutcome = PrimaryOutcome.Pass;
+                keepGoing = false;
+
+                // The test is made using a fixed VCO_TUNE, so the control loop should be opened:
+                ((EsgCompatibleDutBase)Dut).LatchWrite("REF: INT_ENABLE", 0);
+                ((EsgCompatibleDutBase)Dut).LatchWrite("REF: IC_CTRL_OCXO_ENABLE", 1);
+                ((EsgCompatibleDutBase)Dut).LatchWrite("REF: SWITCH_REF_SELECT", 6);
+                ((EsgCompatibleDutBase)Dut).LatchWrite("REF: SWITCH_MODE_SELECT", 156);
+                ((EsgCompatibleDutBase)Dut).LatchWrite("REF: SWITCH_PLL_BW_SEL", 24);
+                ((EsgCompatibleDutBase)Dut).LatchWrite("REF: OCXO_DAC", 32768);
+                ((EsgCompatibleDutBase)Dut).LatchWrite("REF: MUAT_VTUNE_POT", 255);
+                ((InstrumentBase)Dut).OperationComplete();
+
+                for (int i = 0; i < testCondition.Length; i++) {
+                    if (!keepGoing && !base.AbortRequested) {
+                        currentTest = i;
+
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Moderate, Environment.NewLine);
+                        messageString = String.Format("Test Condition: {0}", testCondition[i].testConditionName);
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, messageString);
+                        messageString = String.Format("  Kv Digpot: {0}", testCondition[i].kvDigpot);
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, messageString);
+                        do {
+                            ((EsgCompatibleDutBase)Dut).LatchWrite("REF: KV_DIGPOT", testCondition[i].kvDigpot);
+                            measValue = ((EsgCompatibleDutBase)Dut).AbusRead("REF: 100MHZ_MUAT_VTUNE", 1024, 20, 100);
+                            messageString = String.Format("  ** Raw Data: {0}", measValue);
+                            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, messageString);
+
+                            if (!base.CompareDatumToLimits(currentTest, ref measValue, boardTemp, testCondition[i].testConditionName)) {
+                                instrOutcome = PrimaryOutcome.ResultsNotWithinLimits;
+                            }
+
+                            base.CheckFlagsAndPause(currentTest, measValue, testCondition[i].testConditionName, out skipMeas, out keepGoing, out goOn);
+                        } while (skipMeas);
+
+                        base.AddTestResult(currentTest, measValue, testCondition[i].testConditionName);
+                        base.IncrementProgress();
+                    }
+                }
+
+                if (AbortRequested) instrOutcome = PrimaryOutcome.Fail;
+
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Moderate, Environment.NewLine);
+                ((TBirdDutBase)Dut).CheckInstErrors();
+
+            } while (keepGoing);
+
+            SelfTestUtils.RecallLatches(latchList, latchValues);
+            return instrOutcome;
+        }
+
+
+        /// <summary>
         /// User Cleanup - Called once after Autorun
         /// </summary>
         protected override void UserCleanup()

@@ -6,7 +6,7 @@ using Agilent.Etms.DutDrivers.SS;
 
 namespace Agilent.CalTest.Modules.TBirdSelfTest.Utilities
 {
-    static class SelfTestUtils
+    static partial class SelfTestUtils
     {
         public enum AdcSpiBus {DET,EXT};
         public enum DetectorBand {Low,High};

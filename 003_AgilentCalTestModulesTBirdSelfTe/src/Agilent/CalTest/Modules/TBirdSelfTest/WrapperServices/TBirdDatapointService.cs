@@ -31,6 +31,12 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.WrapperServices
         /// <param name="dut">T-Bird DUT Driver</param>
         public TBirdDatapointService(IConfigurationService configurationService, TBirdDutDriver dut)
         {
+            // The limits file ships beside the module assembly; its fw, model, board and option
+            // filters are resolved against this DUT when the limits are loaded.
+            SelfTestLimit.Filename = Path.Combine(Path.GetDirectoryName(typeof(TBirdDatapointService).Assembly.Location), SELFTEST_XML_LIMITS);
+            SelfTestLimit.Instrument = dut;
+            m_limit = SelfTestLimit.getSelfTestLimit();
+            m_limit.loadLimits();
         }
 
         #region Get Limits
@@ -52,8 +58,6 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.WrapperServices
             // guaranteed, so callers should pass a single condition.
             int condition = (int)Conditions[0];
 
-            // m_limit is never assigned in the shown code. Reaching this line with it null throws
-            // NullReferenceException.
             bool isCondition = m_limit.limitExists(((TBirdSelfTestBase)operation).OperationNumber, condition);
 
             if (isCondition)
@@ -197,15 +201,14 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.WrapperServices
 
                 try
                 {
-                    m_xmlString = new byte[1];
+                    m_xmlString = File.ReadAllBytes(s_filename);
                 }
                 catch
                 {
+                    // A missing or unreadable file parses as invalid, which clears all limits.
                     m_xmlString = new byte[1];
                 }
 
-                // m_xmlString is a one-byte buffer here, so the load fails to parse and
-                // readXmlLimitString clears all limits.
                 readXmlLimitString();
             }
 
