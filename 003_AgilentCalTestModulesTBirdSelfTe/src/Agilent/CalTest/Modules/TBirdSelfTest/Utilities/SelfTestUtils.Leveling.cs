@@ -197,9 +197,8 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Utilities
         {
             FindMinMaxIteration tankTrim = new FindMinMaxIteration(
                 "100 MHz VCO Tank Trim Iteration",
-                setting => sDut.LatchWrite("REF: MUAT_TANK_TRIM_POT", setting),
-                () => sDut.AbusRead("REF: 100MHZ_VCXO_DET", 0x400, 20.0, 0.0),
-                0, 255);
+                new DelegateDacSettingObj(setting => sDut.LatchWrite("REF: MUAT_TANK_TRIM_POT", setting), "REF: MUAT_TANK_TRIM_POT", 0, 0, 255),
+                new DelegateAbusMeasObj(sDut.AbusRead, "REF: 100MHZ_VCXO_DET", "REF: 100MHZ_VCXO_DET", 0x400, 20.0, 0.0));
 
             bool found = FindOscillationBounds(tankTrim, MUAT_OSC_THRESHOLD);
             optDac = (int)tankTrim.SettingValue;
