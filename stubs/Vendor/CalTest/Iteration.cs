@@ -215,12 +215,12 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         public const int Converged = 0;
         /// <summary>No setting on the step grid comes nearer (the best one is kept).</summary>
         public const int Resolution = 1;
-        /// <summary>The aim needs a setting below the minimum.</summary>
-        public const int AtMinimum = 2;
-        /// <summary>The aim needs a setting above the maximum.</summary>
-        public const int AtMaximum = 3;
         /// <summary>Ran out of iterations.</summary>
-        public const int MaxIterations = 4;
+        public const int MaxIterations = 2;
+        /// <summary>The aim needs a setting below the minimum (002's callers read 4 as "at minimum").</summary>
+        public const int AtMinimum = 4;
+        /// <summary>The aim needs a setting above the maximum (5, "at maximum").</summary>
+        public const int AtMaximum = 5;
 
         /// <summary>
         /// Secant search of the setting (assumed monotonic near the aim) from the start setting; where
