@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Runtime.CompilerServices;
+using Agilent.CalTest.ModuleCommon;
+using Agilent.CalTest.Modules.TBird2SelfTest;
+using Agilent.CalTest.Modules.TBird2SelfTest.Measurements;
+using Agilent.CalTest.Modules.TBird2SelfTest.Utilities;
+using Agilent.CalTest.Modules.TBird2SelfTest.WrapperServices;
+using Agilent.SS.Host.Compact.Rpc;
+using Agilent.SS.Host.Compact.RpcServices;
+using Instrument;
+using RpcDrivers;
+using Xunit;
+
+namespace Agilent.Tests
+{
+  /// <summary>
+  /// The TBird2 self-test module (002) through its real classes, the DUT driver over RpcDirectIO to
+  /// the instrument stand-in started from the TBird2 state file.
+  /// </summary>
+  public class TBird2SelfTestTests
+  {
+    static string StateFile([CallerFilePath] string self = "")
+      => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(self)), "stubs", "Instrument", "states", "TBird2.txt");
+
+    /// <summary>The "DUT" RpcDirectIO to a stand-in started from the TBird2 state plus extra (overriding) lines.</summary>
+    static RpcDirectIO Connect(params string[] extraLines)
+    {
+      string path = Path.GetTempFileName();
+      File.WriteAllLines(path, File.ReadAllLines(StateFile()).Concat(extraLines));
+      InstrumentState state = InstrumentState.Load(path);
+      File.Delete(path);
+      Program.StartServer(state, 0, out int port);
+      var transport = new SocketRpcTransport(Dns.GetHostName(), port);
+      Assert.True(transport.ClientOpen());
+      return new RpcDirectIO(new CalTestSupportRpcClient(transport)) { TimeOut_ms = 5000 };
+    }
+
+    /// <summary>The host's equipment service as far as the module needs it: the "DUT" device.</summary>
+    [DesignerCategory("Code")]
+    class Equipment : Component, IEquipmentService
+    {
+      readonly object mDut;
+      public Equipment(object dut) { mDut = dut; }
+      public object GetDevice(string name, Type type) => name == "DUT" && type.IsInstanceOfType(mDut) ? mDut : null;
+    }
+
+    static TBird2SelfTestModule Module(params string[] extraLines)
+    {
+      var module = new TBird2SelfTestModule();
+      module.Add(new Equipment(Connect(extraLines)));
+      return module;
+    }
+
+    /// <summary>The driver SelfTestUtils works through, on a stand-in with the extra lines.</summary>
+    static RpcTBird2DutDriver Dut(params string[] extraLines)
+    {
+      var dut = new RpcTBird2DutDriver(Connect(extraLines));
+      SelfTestUtils.Dut = dut;
+      return dut;
+    }
+
+    [Fact]
+    public void OperationsAreFilteredByTheHbdHwidAndOption540()
+    {
+      int[] upc = Enumerable.Range(801, 8).ToArray();
+
+      // HBD hwid 3 and option 540: every operation is listed.
+      int[] ids = Module().GetOperationIds(OperationTypeEnum.None);
+      Assert.Equal(78, ids.Length);
+      Assert.Contains(701, ids);
+      Assert.Subset(new HashSet<int>(ids), new HashSet<int>(upc));
+
+      // HBD2 fitted: the HBD1 voltages test (701) is dropped, the other HBD tests stay.
+      ids = Module("board HBD = 2,P0000-61016,US0000HBD2,1,A,High Band Deck").GetOperationIds(OperationTypeEnum.None);
+      Assert.DoesNotContain(701, ids);
+      Assert.Contains(703, ids);
+
+      // HBD1 fitted: 701 is listed.
+      Assert.Contains(701, Module("board HBD = 1,P0000-61016,US0000HBD2,1,A,High Band Deck").GetOperationIds(OperationTypeEnum.None));
+
+      // Without option 540 the upconverter tests 801-808 are dropped, nothing else.
+      ids = Module("options = 1EA,UNT,BBM").GetOperationIds(OperationTypeEnum.None);
+      Assert.Empty(ids.Intersect(upc));
+      Assert.Equal(70, ids.Length);
+    }
+
+    [Fact]
+    public void GroupNamesGoByBlocksOfHundred()
+    {
+      var module = new TBird2SelfTestModule();
+      Assert.Equal("PSI: Power Supply Self Tests", module.GetOperationGroupName(100));
+      Assert.Equal("PSI: Power Supply Self Tests", module.GetOperationGroupName(199));
+      Assert.Equal("ARB: Baseband IF Generator Self Tests", module.GetOperationGroupName(200));
+      Assert.Equal("MB: Motherboard Self Tests", module.GetOperationGroupName(305));
+      Assert.Equal("LOG: Fixed LO Generator Self Tests", module.GetOperationGroupName(405));
+      Assert.Equal("ALUM1: Linear Upconverter #1 Self Tests", module.GetOperationGroupName(510));
+      Assert.Equal("ALUM2: Linear Upconverter #2 Self Tests", module.GetOperationGroupName(607));
+      Assert.Equal("HBD: High-Band Detector Self Tests", module.GetOperationGroupName(704));
+      Assert.Equal("UPC: 44GHz Upconverter Self Tests", module.GetOperationGroupName(808));
+      Assert.Equal("AMF: Agile Mod Filter Self Tests", module.GetOperationGroupName(911));
+      Assert.Equal("LBM: Low-Band Module Self Tests", module.GetOperationGroupName(1008));
+      Assert.Equal("EAT: Electronic Attenuator Self Tests", module.GetOperationGroupName(1199));
+      Assert.Equal("RPL: Rear Panel Self Tests", module.GetOperationGroupName(1200));
+      Assert.Equal("Diagnostic Self Tests", module.GetOperationGroupName(9999));
+      Assert.Equal("TBird2 Self Tests", module.GetOperationGroupName(99));
+      Assert.Equal("TBird2 Self Tests", module.GetOperationGroupName(1300));
+      Assert.Equal("TBird2 Self Tests", module.GetOperationGroupName(10000));
+    }
+
+    [Fact]
+    public void DatapointLimitsComeFromTheInstrumentByTestAndCondition()
+    {
+      var module = Module("limit 101 3 = 4.75, 5.25", "limit 102 3 = -1, 1");
+      var datapoints = (IDatapointService)module.GetService(typeof(IDatapointService));
+      Assert.IsType<TBird2DatapointService>(datapoints);
+      double lower, upper;
+
+      datapoints.GetLimits(new PowerSupplyVoltages(), new Dictionary<string, object> { { "+5V", 3 } }, out lower, out upper);
+      Assert.Equal((4.75, 5.25), (lower, upper));
+      datapoints.GetLimits(new PowerSupplySyncClock(), new Dictionary<string, object> { { "+5V", 3 } }, out lower, out upper);
+      Assert.Equal((-1.0, 1.0), (lower, upper));
+      datapoints.GetLimits(new PowerSupplyVoltages(), new Dictionary<string, object> { { "+3.3V", 1 } }, out lower, out upper);
+      Assert.Equal((-0.5, 0.5), (lower, upper));
+
+      // No temperature compensation is served: false, the caller's values left alone.
+      double target = 25, tc = 0.5;
+      Assert.False(datapoints.GetTempComp(new PowerSupplyVoltages(), new Dictionary<string, object> { { "+5V", 3 } }, ref target, ref tc));
+      Assert.Equal((25.0, 0.5), (target, tc));
+    }
+
+    [Fact]
+    public void GriffinLevelingReachesTheTargetOrReportsTheSourceLimit()
+    {
+      // The detector follows the source: 0.1 V at the start, 0.2 V one step up, 0.3 V (the target) the next.
+      var dut = Dut("abus AMF: RF_DET = 0.1, 0.2, 0.3");
+      double level = -1, measured;
+      int iterations, status;
+      SelfTestUtils.AdjustRfLvlViaGriffin("AMF: RF_DET", 0.3, ref level, out measured, out iterations, out status);
+      Assert.Equal((0, 3), (status, iterations));
+      Assert.Equal(0.3, measured, 9);
+      Assert.Equal(-0.9998, level, 6);
+      Assert.Equal(level, double.Parse(dut.QueryDevice(":DIAG:PROD:DAC:POW?")), 6);
+
+      // Short of the target even at the top level 6: status 5, the source left at 6.
+      dut = Dut("abus AMF: RF_DET = 0.2, 0.1");
+      level = 6;
+      SelfTestUtils.AdjustRfLvlViaGriffin("AMF: RF_DET", 0.3, ref level, out measured, out iterations, out status);
+      Assert.Equal(5, status);
+      Assert.Equal((6.0, 0.2), (level, measured));
+      Assert.Equal(6.0, double.Parse(dut.QueryDevice(":DIAG:PROD:DAC:POW?")));
+
+      // Above the target even at the bottom level -20: status 4.
+      Dut("abus LBM: RF_DET_IN = 0.4, 0.5");
+      level = -20;
+      SelfTestUtils.AdjustRfLvlViaGriffin("LBM: RF_DET_IN", 0.3, ref level, out measured, out iterations, out status);
+      Assert.Equal(4, status);
+      Assert.Equal((-20.0, 0.4), (level, measured));
+    }
+
+    [Fact]
+    public void AmfAt1TakesHalfTheErrorIn2dBStepsWhenOffByMoreThan4dB()
+    {
+      // AT1 starts at 6 (bits 4-7), AT0 at 3 (bits 0-3, kept). Target 0.1 V; the readings are
+      // +9 dB, +3 dB and -40 dB off it.
+      var dut = Dut("latch MB: OR_AMF_ATTN_PATH_CONTROL = 99", "abus AMF: RF_DET = 0.28184, 0.14125, 0.001", "abus LBM: RF_DET_IN = 1.0");
+      SelfTestUtils.adjustAmfAT1Atten(0.1, SelfTestUtils.RfDet.AMFDet);
+      Assert.Equal(0xA3, dut.LatchRead("MB: OR_AMF_ATTN_PATH_CONTROL"));    // 6 + Round(2.25)*2 = 10
+      SelfTestUtils.adjustAmfAT1Atten(0.1, SelfTestUtils.RfDet.AMFDet);
+      Assert.Equal(0xA3, dut.LatchRead("MB: OR_AMF_ATTN_PATH_CONTROL"));    // within 4 dB: unchanged
+      SelfTestUtils.adjustAmfAT1Atten(0.1, SelfTestUtils.RfDet.AMFDet);
+      Assert.Equal(0x03, dut.LatchRead("MB: OR_AMF_ATTN_PATH_CONTROL"));    // -20 held at 0
+      SelfTestUtils.adjustAmfAT1Atten(0.1, SelfTestUtils.RfDet.LBDet);
+      Assert.Equal(0xA3, dut.LatchRead("MB: OR_AMF_ATTN_PATH_CONTROL"));    // LBM detector, +20 dB: +10
+    }
+
+    [Fact]
+    public void Alum1InputAttenTakesTheErrorInQuarterDecibelSteps()
+    {
+      // AT1 0.5 (code 4, bits 1-3) beside AT2 4 and AT4 2, which are kept. Target 0.1 V; the
+      // readings are +0.75 dB, -0.1 dB and +6 dB off it.
+      var dut = Dut("latch MB: OR_ALUM1_ATTN_IF_CONTROL = 580", "abus AMF: RF_DET = 0.10902, 0.09886, 0.2");
+      SelfTestUtils.adjustAlum1InputAtten(0.1, SelfTestUtils.RfDet.AMFDet);
+      Assert.Equal(0x24A, dut.LatchRead("MB: OR_ALUM1_ATTN_IF_CONTROL"));   // 1.25 dB
+      SelfTestUtils.adjustAlum1InputAtten(0.1, SelfTestUtils.RfDet.AMFDet);
+      Assert.Equal(0x24A, dut.LatchRead("MB: OR_ALUM1_ATTN_IF_CONTROL"));   // under a step: unchanged
+      SelfTestUtils.adjustAlum1InputAtten(0.1, SelfTestUtils.RfDet.AMFDet);
+      Assert.Equal(0x24E, dut.LatchRead("MB: OR_ALUM1_ATTN_IF_CONTROL"));   // held at 1.75 dB
+    }
+
+    [Fact]
+    public void Alum2OutputLevelStartsAtTheGivenAt2AndTakesHalfTheError()
+    {
+      // Target 0.1 V; the AMF detector reads -9 dB, then +20 dB off it; the LBM detector +1.6 dB.
+      var dut = Dut("abus AMF: RF_DET = 0.035481, 1.0", "abus LBM: RF_DET_IN = 0.12");
+      SelfTestUtils.adjustAlum2OutputLevel(6, 0.1, SelfTestUtils.RfDet.AMFDet);
+      Assert.Equal(2, dut.LatchRead("MB: OR_ALUM2_ATTN_PATH_CONTROL"));     // 6 + Round(-2.25)*2
+      SelfTestUtils.adjustAlum2OutputLevel(6, 0.1, SelfTestUtils.RfDet.LBDet);
+      Assert.Equal(6, dut.LatchRead("MB: OR_ALUM2_ATTN_PATH_CONTROL"));     // within 4 dB: at2 as given
+      SelfTestUtils.adjustAlum2OutputLevel(12, 0.1, SelfTestUtils.RfDet.AMFDet);
+      Assert.Equal(14, dut.LatchRead("MB: OR_ALUM2_ATTN_PATH_CONTROL"));    // +10 held at 14
+    }
+  }
+}
