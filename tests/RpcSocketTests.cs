@@ -117,6 +117,7 @@ namespace Agilent.Tests
     {
       var server = StartServer(out int port);
       var client = Connect(port);
+      Assert.True(client.Echo(new int[3], new bool[3], new byte[3], new float[3], new double[3], new long[3]));
       server.Dispose();
       var call = Task.Run(() => client.Echo(new int[3], new bool[3], new byte[3], new float[3], new double[3], new long[3]));
       Assert.True(call.Wait(10000), "the call hung");
