@@ -1,5 +1,6 @@
 // Stand-in for the instrument (the signal generator's firmware side): a console program that loads a
-// simulated instrument from a state file and serves CalTestSupport to the SS host over a socket.
+// simulated instrument from a state file and serves CalTestSupport to the SS host over a socket; as the
+// firmware's front end it takes typed commands for the host's Core and CalTest services.
 using System;
 using System.Net;
 using System.Threading;
@@ -13,7 +14,7 @@ namespace Instrument
     {
       if (args.Length < 1)
       {
-        Console.WriteLine("usage: Instrument.exe STATEFILE [PORT]   (port 0 or none: a free port)");
+        Console.WriteLine("usage: Instrument.exe STATEFILE [PORT [HOST_CORE_PORT [HOST]]]   (port 0 or none: a free port)");
         return 1;
       }
       InstrumentState state = InstrumentState.Load(args[0]);
@@ -22,6 +23,16 @@ namespace Instrument
       StartServer(state, port, out port);
       Console.WriteLine("{0} {1}: CalTestSupport on {2} port {3}", state.Model, state.Serial, Dns.GetHostName(), port);
 
+      FrontEnd frontEnd = new FrontEnd(args.Length > 3 ? args[3] : Dns.GetHostName(), args.Length > 2 ? int.Parse(args[2]) : 0);
+      string line;
+      while ((line = Console.ReadLine()) != null)
+      {
+        Console.Write(frontEnd.Execute(line));
+        if (line.Trim() == "quit")
+        {
+          return 0;
+        }
+      }
       Thread.Sleep(Timeout.Infinite);
       return 0;
     }
