@@ -268,9 +268,9 @@ namespace Agilent.Etms.DutDrivers.SS
 
         /// <summary>
         /// Cal and result frequencies of each LO config, keyed by HW config and then LO config, at
-        /// RF and at the IF. An LO config covers its bands, each from its CW switch point up to the
-        /// next one (the last band up to the instrument maximum), clamped to MinFreqMHz and the
-        /// maximum, and is stepped by its ABS_FREQ_STEP entry. The IF of an RF frequency is
+        /// RF and at the IF. An LO config covers its bands, each from its CW switch point up to 1 Hz
+        /// below the next one (the last band up to the instrument maximum), clamped to MinFreqMHz
+        /// and the maximum, and is stepped by its ABS_FREQ_STEP entry. The IF of an RF frequency is
         /// RF - LO + offset with IF polarity 0, and LO - RF - offset otherwise.
         /// </summary>
         public void GetCalFrequenciesByHwcAndLoc(List<double> cwSwitch, List<double> loFreqTable, List<double> absFreqStep,
@@ -304,7 +304,7 @@ namespace Agilent.Etms.DutDrivers.SS
                 foreach (int band in frequencyBandsByLoc[loc])
                 {
                     minCalFrequency = Math.Max(lowerBound, Math.Min(minCalFrequency, cwSwitch[band]));
-                    maxCalFrequency = Math.Min(upperBound, Math.Max(maxCalFrequency, (band < cwSwitch.Count - 1) ? cwSwitch[band + 1] : upperBound));
+                    maxCalFrequency = Math.Min(upperBound, Math.Max(maxCalFrequency, (band < cwSwitch.Count - 1) ? cwSwitch[band + 1] - 1 : upperBound));
                 }
                 // Bands wholly below the minimum frequency leave nothing to calibrate.
                 if (minCalFrequency > maxCalFrequency)
