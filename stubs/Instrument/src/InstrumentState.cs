@@ -18,6 +18,9 @@
 //   setting :SOURce:FREQuency = 1e9    the starting value of a SCPI setting, which the query of the
 //                                      same header returns (any long/short form; "setting HDR ARG"
 //                                      answers the query "HDR? ARG" only)
+//   memory :DIAG:BBG:SRAM:DATA = 0     a memory written with "HDR ARGS,#<block>" and read with
+//                                      "HDR? ARGS,COUNT": the block last written with the same
+//                                      leading ARGS, else COUNT bytes of the value (a byte)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -42,6 +45,10 @@ namespace Instrument
     public Dictionary<string, double[]> Limits = new Dictionary<string, double[]>();
     // SCPI settings by normalized header (see ScpiSession.Normalize)
     public Dictionary<string, string> Settings = new Dictionary<string, string>();
+    // memories: the fill byte of unwritten memory by normalized header, and the blocks written, by
+    // normalized header and the arguments before the block
+    public Dictionary<string, byte> Memories = new Dictionary<string, byte>();
+    public Dictionary<string, byte[]> Blocks = new Dictionary<string, byte[]>();
     public List<string> Errors = new List<string>();
 
     public static InstrumentState Load(string path)
@@ -95,6 +102,7 @@ namespace Instrument
             s.Limits[LimitKey(name)] = lim.ToArray();
             break;
           case "setting": s.Settings[ScpiSession.SettingKey(name)] = value; break;
+          case "memory": s.Memories[ScpiSession.Normalize(name)] = byte.Parse(value, CultureInfo.InvariantCulture); break;
           default:
             throw new FormatException(string.Format("{0}({1}): unknown entry '{2}'", path, lineNo, kind));
         }

@@ -193,7 +193,7 @@ namespace Instrument
             int latch;
             if (!s.Latches.TryGetValue(m_latch, out latch))
               s.AddError(-224, "Illegal parameter value; no latch " + m_latch);
-            return Text(latch.ToString(CultureInfo.InvariantCulture));
+            return Text(((uint)latch).ToString(CultureInfo.InvariantCulture));
           case "DIAG:BLOC:ABUS": return Text(m_abusNode);
           case "DIAG:BLOC:ABUS:AVER": return Number(s.ReadAbus(m_abusNode));
           case "SERV:PROD:CARD:DAT": return Text("\"" + CardData(p0) + "\"");
@@ -219,11 +219,19 @@ namespace Instrument
             List<double> cal = Cal(p0);
             byte[] data = new byte[cal.Count * 8];
             Buffer.BlockCopy(cal.ToArray(), 0, data, 0, data.Length);
-            string len = data.Length.ToString(CultureInfo.InvariantCulture);
-            List<byte> reply = new List<byte>(Encoding.ASCII.GetBytes("#" + len.Length + len));
-            reply.AddRange(data);
-            return reply.ToArray();
+            return Block(data);
           }
+        }
+        byte fill;
+        if (s.Memories.TryGetValue(key, out fill))
+        {
+          foreach (KeyValuePair<string, byte[]> written in s.Blocks)
+            if ((key + " " + args.ToUpperInvariant()).StartsWith(written.Key + ",", StringComparison.Ordinal))
+              return Block(written.Value);
+          byte[] unwritten = new byte[p.Count > 0 ? Math.Max(0, ParseInt(p[p.Count - 1])) : 0];
+          for (int k = 0; k < unwritten.Length; k++)
+            unwritten[k] = fill;
+          return Block(unwritten);
         }
         string value;
         if (s.Settings.TryGetValue(key + " " + args.ToUpperInvariant(), out value) || s.Settings.TryGetValue(key, out value))
@@ -236,7 +244,7 @@ namespace Instrument
       {
         case "*CLS": s.Errors.Clear(); break;
         case "DIAG:LATC:SEL": m_latch = p0; break;
-        case "DIAG:LATC:VAL": s.Latches[m_latch] = (int)ParseDouble(p0); break;
+        case "DIAG:LATC:VAL": s.Latches[m_latch] = unchecked((int)(uint)(long)ParseDouble(p0)); break;
         case "DIAG:BLOC:ABUS": m_abusNode = p0; break;
         case "SERV:PROD:CAL:LIST": m_calListIndex = 0; break;
         case "SERV:PROD:CAL:SIZ":
@@ -271,7 +279,11 @@ namespace Instrument
           break;
         }
         default:
-          s.Settings[key] = SettingValue(args);
+          // A block written to a memory (state file "memory") is kept by its leading arguments.
+          if (block != null && s.Memories.ContainsKey(key))
+            s.Blocks[key + " " + args.TrimEnd(',').ToUpperInvariant()] = block;
+          else
+            s.Settings[key] = SettingValue(args);
           break;
       }
       return null;
@@ -410,6 +422,15 @@ namespace Instrument
     static byte[] Text(string s)
     {
       return Encoding.ASCII.GetBytes(s);
+    }
+
+    /// <summary>A definite-length block: #, the digit count, the byte count, the bytes.</summary>
+    static byte[] Block(byte[] data)
+    {
+      string len = data.Length.ToString(CultureInfo.InvariantCulture);
+      List<byte> reply = new List<byte>(Encoding.ASCII.GetBytes("#" + len.Length + len));
+      reply.AddRange(data);
+      return reply.ToArray();
     }
 
     static byte[] Number(double d)
