@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.CalTest.Modules.TBird2SelfTest;
 using Agilent.CalTest.Modules.TBird2SelfTest.Measurements;
@@ -205,4 +206,74 @@ namespace Agilent.Tests
       Assert.Equal(14, dut.LatchRead("MB: OR_ALUM2_ATTN_PATH_CONTROL"));    // +10 held at 14
     }
   }
+}
+
+namespace Agilent.Tests
+{
+  /// <summary>
+  /// The TBird2 self tests through the program: the instrument stand-in lists a group's operations of
+  /// the host on the 002 module and performs each. One class per group, all in one collection: the
+  /// sessions run one at a time.
+  /// </summary>
+  public static class TBird2Groups
+  {
+    const string Module002 = "Agilent.CalTest.Modules.TBird2SelfTest.dll";
+
+    /// <summary>
+    /// Performs every listed operation of the group on the state file; each records its conditions
+    /// and ends Pass (0) or Fail (1), not Error (3, an exception). Returns the statuses by id.
+    /// </summary>
+    public static Dictionary<int, int> PerformGroup(string group, string stateFile = "TBird2.txt")
+    {
+      var statuses = new Dictionary<int, int>();
+      using (var session = new HostSession(Module002, stateFile, ""))
+      {
+        string list = session.Type("list", "^\\d+ operations");
+        foreach (Match m in Regex.Matches(list, "^ *(\\d+) +" + group + ": ", RegexOptions.Multiline))
+        {
+          int id = int.Parse(m.Groups[1].Value);
+          string output = session.Type("perform " + id, "^perform " + id + ": ", 180000);
+          Assert.True(output.Contains("Record " + id + ": "), output);
+          statuses[id] = int.Parse(Regex.Match(output, "CloseRecord " + id + " status (\\d+)").Groups[1].Value);
+          Assert.True(statuses[id] <= 1, output);
+        }
+      }
+      Assert.NotEmpty(statuses);
+      return statuses;
+    }
+  }
+
+  [Collection("TBird2 groups")]
+  public class TBird2PsiGroup
+  {
+    [Fact]
+    public void PsiPassesInItsLimitsAndFailsOutOfThem()
+    {
+      Assert.Equal(new[] { 0, 0 }, TBird2Groups.PerformGroup("PSI", "TBird2-PSI-pass.txt").Values);
+      Assert.Equal(new[] { 1, 1 }, TBird2Groups.PerformGroup("PSI", "TBird2-PSI-fail.txt").Values);
+    }
+  }
+
+  [Collection("TBird2 groups")]
+  public class TBird2BbgGroup { [Fact] public void BbgPerforms() => Assert.Equal(14, TBird2Groups.PerformGroup("ARB").Count); }
+  [Collection("TBird2 groups")]
+  public class TBird2MbGroup { [Fact] public void MbPerforms() => Assert.Equal(5, TBird2Groups.PerformGroup("MB").Count); }
+  [Collection("TBird2 groups")]
+  public class TBird2LogGroup { [Fact] public void LogPerforms() => Assert.Equal(5, TBird2Groups.PerformGroup("LOG").Count); }
+  [Collection("TBird2 groups")]
+  public class TBird2Alum1Group { [Fact] public void Alum1Performs() => Assert.Equal(10, TBird2Groups.PerformGroup("ALUM1").Count); }
+  [Collection("TBird2 groups")]
+  public class TBird2Alum2Group { [Fact] public void Alum2Performs() => Assert.Equal(7, TBird2Groups.PerformGroup("ALUM2").Count); }
+  [Collection("TBird2 groups")]
+  public class TBird2HbdGroup { [Fact] public void HbdPerforms() => Assert.Equal(3, TBird2Groups.PerformGroup("HBD").Count); }
+  [Collection("TBird2 groups")]
+  public class TBird2UpcGroup { [Fact] public void UpcPerforms() => Assert.Equal(8, TBird2Groups.PerformGroup("UPC").Count); }
+  [Collection("TBird2 groups")]
+  public class TBird2AmfGroup { [Fact] public void AmfPerforms() => Assert.Equal(11, TBird2Groups.PerformGroup("AMF").Count); }
+  [Collection("TBird2 groups")]
+  public class TBird2LbmGroup { [Fact] public void LbmPerforms() => Assert.Equal(8, TBird2Groups.PerformGroup("LBM").Count); }
+  [Collection("TBird2 groups")]
+  public class TBird2EatGroup { [Fact] public void EatPerforms() => Assert.Equal(1, TBird2Groups.PerformGroup("EAT").Count); }
+  [Collection("TBird2 groups")]
+  public class TBird2RplGroup { [Fact] public void RplPerforms() => Assert.Equal(4, TBird2Groups.PerformGroup("RPL").Count); }
 }

@@ -84,6 +84,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
             base.UserAssemble();
             // The DUT driver is bound here, so Dut is null until assembly has run.
             mDut = (TBird2DutDriver)base.SubmoduleService.GetSubmodule(this, "DUT", typeof(TBird2DutDriver), true);
+            InitSelfTestUtils();
         }
 
         /// <summary>
