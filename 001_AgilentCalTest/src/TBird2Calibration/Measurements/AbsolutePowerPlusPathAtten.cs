@@ -12,6 +12,7 @@ using Agilent.Etms.MeasurementDrivers.Standalone;
 using Agilent.Etms.Drivers.Interfaces;
 using Agilent.Etms.DutDrivers.SS.Standalone;
 using Agilent.Apa;
+using Math = System.Math;
 using Agilent.CalTest.TBirdCalibrationModule.Measurements;
 using System.Text.RegularExpressions;
 

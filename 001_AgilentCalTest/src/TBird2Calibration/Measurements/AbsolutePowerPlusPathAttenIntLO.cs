@@ -7,6 +7,7 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
     using Agilent.TMFramework.ComponentModel;
     using Agilent.CalTest.Common;
     using Agilent.Apa;
+    using Math = System.Math;
     using System.Text.RegularExpressions;
     using Agilent.CalTest.ModuleCommon;
     using Agilent.Apa.MfgTools.MfgUtils;

@@ -9,6 +9,7 @@ using Agilent.Etms.MeasurementDrivers.Interfaces;
 using Agilent.Etms.MeasurementDrivers.Standalone;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Apa;
+using Math = System.Math;
 using Agilent.TMDeveloper.ComponentModel.Common;
 using Agilent.TMFramework.ComponentModel;
 using Agilent.CalTest.Common.Configuration;

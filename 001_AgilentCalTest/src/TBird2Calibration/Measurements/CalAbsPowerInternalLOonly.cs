@@ -22,8 +22,8 @@ using Agilent.CalTest.Modules.TBirdCalibrationModule.Measurements.Internal;
 using Agilent.TMFramework.DUTApplications;
 using Agilent.Etms.MeasurementDrivers.Standalone;
 using Agilent.Apa;
+using Math = System.Math;
 using Agilent.Apa.MfgTools.MfgUtils;
-using Agilent.Apa.Math;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 using System.Linq;
 

@@ -11,6 +11,7 @@ using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Apa.MfgTools.MfgUtils.TestData2;
 using Agilent.TMDeveloper.ComponentModel;
 using Agilent.Apa;
+using Math = System.Math;
 
 using Agilent.Etms.Common.Utilities;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
@@ -390,7 +391,7 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
             {
                 // The graph's frequency span comes from the cal set frequencies, converted from Hz
                 // to MHz.
-                CreateGraph(graphTitle, "Frequency (MHz)", "IF GAIN", ArrayMath.MinValue(mCalFreqsByIfCalset[plotNum]) / 1E6, ArrayMath.MaxValue(mCalFreqsByIfCalset[plotNum]) / 1E6, out thisGraph);
+                CreateGraph(graphTitle, "Frequency (MHz)", "IF GAIN", ArrayMath.MinValue(mCalFreqsByIfCalset[plotNum]) / 1E6, ArrayMath.MaxValue(mCalFreqsByIfCalset[plotNum]) / 1E6, ref thisGraph);
                 mGraphs.Add(graphTitle, thisGraph);
             }
 

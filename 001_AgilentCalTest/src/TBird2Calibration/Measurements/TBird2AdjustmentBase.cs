@@ -6,6 +6,7 @@ using Agilent.Etms.MeasurementDrivers.Interfaces;
 using Agilent.TMFramework.ComponentModel;
 using Agilent.TMDeveloper.ComponentModel;
 using Agilent.Apa;
+using Math = System.Math;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.CalTest.TBirdCalibration.Measurements;
 
