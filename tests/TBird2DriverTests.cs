@@ -69,6 +69,10 @@ namespace Agilent.Tests
 
     static double[] Steps(double first, double step, int count) => Enumerable.Range(0, count).Select(i => first + i * step).ToArray();
 
+    /// <summary>Cal points: the range edges with the step's multiples between them.</summary>
+    static double[] Cal(double low, double first, double step, int count, double high)
+      => new[] { low }.Concat(Steps(first, step, count)).Concat(new[] { high }).ToArray();
+
     [Fact]
     public void DriverReadsAndSetsTheTBird2OverRpc()
     {
@@ -90,6 +94,30 @@ namespace Agilent.Tests
       dut.RestoreFwOverrideMuxSel();
       for (int i = 0; i <= 6; i++)
         Assert.Equal(0, dut.LatchRead("MB: FW_OVERRIDE_MUX_SEL_" + i));
+      Assert.False(dut.CheckInstErrors());
+    }
+
+    [Fact]
+    public void OverridesHoldAValueAndMinusOneReleasesThem()
+    {
+      RpcTBird2DutDriver dut = Connect();
+      dut.PathAttenValueSet(3);
+      dut.FinePathAttenValueSet(2);
+      dut.LOConfigSet(4);
+      dut.HardWareConfigSet(2);
+      dut.SetModScale(dut.ModScaleNominal(3));
+      Assert.Equal(new[] { "1", "3", "1", "2", "1", "4", "1", "2", "0" }, new[] { "DIAG:POW:ATT:PATH:OVER:STAT?", "DIAG:POW:ATT:PATH:OVER?",
+        "DIAG:POW:ATT:FINE:OVER:STAT?", "DIAG:POW:ATT:FINE:OVER?", ":DIAG:PROD:HWC:LOC:LOCK?", ":DIAG:PROD:HWC:LOC?",
+        ":DIAG:PROD:HWC:LOCK?", ":DIAG:PROD:HWC?", ":DIAG:PROD:MOD:SCAL:AUTO?" }.Select(dut.QueryDevice));
+      Assert.Equal(-6, dut.ModScaleGet());   // HW config 3 has 6 dB of modulator headroom
+
+      dut.PathAttenValueSet(-1);
+      dut.FinePathAttenValueSet(-1);
+      dut.LOConfigSet(-1);
+      dut.HardWareConfigSet(-1);
+      dut.UnSetModScale();
+      Assert.Equal(new[] { "0", "0", "0", "0", "1" }, new[] { "DIAG:POW:ATT:PATH:OVER:STAT?", "DIAG:POW:ATT:FINE:OVER:STAT?",
+        ":DIAG:PROD:HWC:LOC:LOCK?", ":DIAG:PROD:HWC:LOCK?", ":DIAG:PROD:MOD:SCAL:AUTO?" }.Select(dut.QueryDevice));
       Assert.False(dut.CheckInstErrors());
     }
 
@@ -130,22 +158,22 @@ namespace Agilent.Tests
       var plan = new Plan(dut);
       plan.FreqsByHwcAndLoc(dut);
 
-      // the cal edges are the band edges (up to the next CW switch point), the result edges lie
-      // on the LO config's step
-      Assert.Equal(new[] { 10e6, 250e6, 500e6, 750e6, 1e9 }, plan.Cal[0][0]);
-      Assert.Equal(new[] { 0, 250e6, 500e6, 750e6, 1e9 }, plan.Result[0][0]);
-      Assert.Equal(Steps(1e9, 100e6, 6), plan.Cal[1][1]);
+      // the cal edges are the band edges (up to 1 Hz below the next CW switch point), the result
+      // edges lie on the LO config's step
+      Assert.Equal(Cal(10e6, 250e6, 250e6, 3, 1e9 - 1), plan.Cal[0][0]);
+      Assert.Equal(Steps(0, 250e6, 5), plan.Result[0][0]);
+      Assert.Equal(Cal(1e9, 1.1e9, 100e6, 4, 1.5e9 - 1), plan.Cal[1][1]);
       Assert.Equal(new[] { 1, 2 }, plan.Cal[1].Keys);
       Assert.Equal(5 + 6 + 6 + 6 + 6 + 5, plan.Total);
       // IF polarity 0: RF - LO + offset; otherwise LO - RF - offset
-      Assert.Equal(Steps(0.5e9, 100e6, 6), plan.CalAtIF[1][1]);
-      Assert.Equal(Steps(0.99e9, -100e6, 6), plan.CalAtIF[2][3]);
+      Assert.Equal(Cal(0.5e9, 0.6e9, 100e6, 4, 1e9 - 1), plan.CalAtIF[1][1]);
+      Assert.Equal(Cal(0.99e9, 0.89e9, -100e6, 4, 0.49e9 + 1), plan.CalAtIF[2][3]);
       Assert.Equal(plan.Cal[3][5], plan.CalAtIF[3][5]);   // a direct path (no LO, no offset)
 
       // a raised minimum frequency moves the low edge
       dut.MinFreqMHz = 100;
       plan.FreqsByHwcAndLoc(dut);
-      Assert.Equal(new[] { 100e6, 250e6, 500e6, 750e6, 1e9 }, plan.Cal[0][0]);
+      Assert.Equal(Cal(100e6, 250e6, 250e6, 3, 1e9 - 1), plan.Cal[0][0]);
     }
 
     [Fact]
@@ -164,25 +192,25 @@ namespace Agilent.Tests
 
       // RF: a calset spans the HW configs mapped to it, on its own step
       ByCalset(plan.Cal, "MB: RF_CAL_SET_MAPPING", "MB: PATH_FREQ_STEP", "RF");
-      Assert.Equal(new[] { 10e6, 250e6, 500e6, 750e6, 1e9 }, cal[0]);
-      Assert.Equal(Steps(1e9, 500e6, 5), cal[1]);
+      Assert.Equal(Cal(10e6, 250e6, 250e6, 3, 1e9 - 1), cal[0]);
+      Assert.Equal(Cal(1e9, 1.5e9, 500e6, 3, 3e9 - 1), cal[1]);
       Assert.Equal(new[] { 0, 3 }, calByHwc[0].Keys);
-      Assert.Equal(Steps(2e9, 500e6, 3), calByHwc[1][2]);
+      Assert.Equal(Cal(2e9, 2.5e9, 500e6, 1, 3e9 - 1), calByHwc[1][2]);
       Assert.Equal(10, total);
 
       // IF: IF frequencies; unmapped HW configs and direct (zero LO) paths have no IF calset
       ByCalset(plan.CalAtIF, "MB: IF_CAL_SET_MAPPING", "MB: IF_FREQ_STEP", "IF");
       Assert.Equal(new[] { 1 }, calByHwc[0].Keys);
-      Assert.Equal(Steps(0.5e9, 100e6, 6), cal[0]);
-      Assert.Equal(new[] { 0.49e9 }.Concat(Steps(0.5e9, 100e6, 5)).Concat(new[] { 0.99e9 }), cal[1]);
+      Assert.Equal(Cal(0.5e9, 0.6e9, 100e6, 4, 1e9 - 1), cal[0]);
+      Assert.Equal(Cal(0.49e9 + 1, 0.5e9, 100e6, 5, 0.99e9), cal[1]);
       Assert.Equal(Steps(0.4e9, 100e6, 7), result[1]);
       Assert.Equal(6 + 7, total);
 
       // OA: its own mapping and step
       ByCalset(plan.Cal, "MB: OA_CAL_SET_MAPPING", "HBD: OA_FREQ_STEP", "OA");
-      Assert.Equal(new[] { 10e6, 1e9, 2e9, 3e9 }, cal[0]);
-      Assert.Equal(new[] { 0, 1e9, 2e9, 3e9 }, result[0]);
-      Assert.Equal(new[] { 10e6, 0.5e9, 1e9 }, cal[1]);
+      Assert.Equal(Cal(10e6, 1e9, 1e9, 2, 3e9 - 1), cal[0]);
+      Assert.Equal(Steps(0, 1e9, 4), result[0]);
+      Assert.Equal(Cal(10e6, 0.5e9, 0.5e9, 1, 1e9 - 1), cal[1]);
       Assert.Equal(new[] { 0, 1, 2 }, calByHwc[0].Keys);
 
       Assert.Contains("not a valid calset type", Assert.ThrowsAny<Exception>(
