@@ -12,6 +12,8 @@ namespace RpcDrivers
         public RpcTBird2DutDriver(IDirectIO directIO)
             : base(directIO)
         {
+            // On the instrument the modules run as internal alignments: no service preset.
+            InternalAlignment = true;
         }
     }
 }
