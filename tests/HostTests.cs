@@ -21,15 +21,18 @@ namespace Agilent.Tests
     readonly StringBuilder m_output = new StringBuilder();
     readonly string m_state = Path.GetTempFileName();
 
-    /// <summary>Starts both programs; stateLines are added to (and override) the shipped state file.</summary>
-    public HostSession(string module, string stateFile, string stateLines)
+    /// <summary>
+    /// Starts both programs, over sockets or, with a sharedMemoryId, over shared memory; stateLines are
+    /// added to (and override) the shipped state file.
+    /// </summary>
+    public HostSession(string module, string stateFile, string stateLines, int sharedMemoryId = 0)
     {
       File.WriteAllText(m_state, File.ReadAllText(Path.Combine(Bin, "states", stateFile)) + "\n" + stateLines + "\n");
-      int supportPort = FreePort(), corePort = FreePort();
-      m_instrument = Start("Instrument.exe", string.Format("\"{0}\" {1} {2}", m_state, supportPort, corePort));
+      string link = sharedMemoryId != 0 ? "-shm " + sharedMemoryId : FreePort() + " " + FreePort();
+      m_instrument = Start("Instrument.exe", string.Format("\"{0}\" {1}", m_state, link));
       WaitFor("CalTestSupport on", 20000);
-      m_host = Start("Agilent.SS.Host.Compact.exe", string.Format("\"{0}\" {1} {2}", Path.Combine(Bin, module), supportPort, corePort));
-      WaitFor("Log: .*Core on port", 20000);
+      m_host = Start("Agilent.SS.Host.Compact.exe", string.Format("\"{0}\" {1}", Path.Combine(Bin, module), link));
+      WaitFor("Log: .*Core on", 20000);
     }
 
     Process Start(string exe, string args)
@@ -132,6 +135,17 @@ namespace Agilent.Tests
 
         Assert.Equal(3, session.Perform(4242, out output));    // Error: not an operation of the module
         Assert.Contains("does not list operation 4242", output);
+      }
+    }
+
+    [Fact]
+    public void InstrumentListsAndPerformsOverSharedMemory()
+    {
+      using (var session = new HostSession(Module003, "TBird.txt", PsiInLimits, 7000 + Environment.TickCount % 1000 * 3))
+      {
+        Assert.Matches("101 +PSI: .* Power Supply Voltages Test", session.Type("list", "^\\d+ operations"));
+        string output;
+        Assert.Equal(0, session.Perform(101, out output));
       }
     }
 

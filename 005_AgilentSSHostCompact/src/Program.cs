@@ -21,13 +21,16 @@ namespace Agilent.SS.Host.Compact
       if (args.Length < 3)
       {
         Console.WriteLine("usage: Agilent.SS.Host.Compact.exe MODULE.dll SUPPORT_PORT CORE_PORT [INSTRUMENT_HOST]");
+        Console.WriteLine("       Agilent.SS.Host.Compact.exe MODULE.dll -shm ID   (shared memory: Core on ID, CalTest on ID+1, CalTestSupport on ID+2)");
         return 1;
       }
+      bool sharedMemory = args[1] == "-shm";
+      int id = int.Parse(args[2]);
       string host = args.Length > 3 ? args[3] : Dns.GetHostName();
-      SocketRpcTransport supportTransport = new SocketRpcTransport(host, int.Parse(args[1]));
+      IRpcTransport supportTransport = sharedMemory ? (IRpcTransport)new SharedMemoryRpcTransport(id + 2) : new SocketRpcTransport(host, int.Parse(args[1]));
       if (!supportTransport.ClientOpen())
       {
-        Console.WriteLine("no CalTestSupport service at {0} port {1}", host, args[1]);
+        Console.WriteLine("no CalTestSupport service at {0} {1}", host, sharedMemory ? id + 2 : int.Parse(args[1]));
         return 1;
       }
       CalTestSupportRpcClient support = new CalTestSupportRpcClient(supportTransport);
@@ -39,14 +42,15 @@ namespace Agilent.SS.Host.Compact
       module.Add(new HostServices(support, new RpcDirectIO(support)));
 
       CoreRpcDispatch coreDispatch = new CoreRpcDispatch();
-      SocketRpcTransport coreTransport = new SocketRpcTransport(int.Parse(args[2]));
+      IRpcTransport coreTransport = sharedMemory ? (IRpcTransport)new SharedMemoryRpcTransport(id) : new SocketRpcTransport(id);
       CoreRpcServer core = new CoreRpcServer(coreDispatch, coreTransport);
-      CalTestRpcServer calTest = new CalTestRpcServer(new CalTestRpcDispatch(module, support), new SocketRpcTransport(0));
+      CalTestRpcServer calTest = new CalTestRpcServer(new CalTestRpcDispatch(module, support),
+                                                      sharedMemory ? (IRpcTransport)new SharedMemoryRpcTransport(id + 1) : new SocketRpcTransport(0));
       coreDispatch.Attach(support, core, calTest);
       Thread coreThread = new Thread(core.serviceThread);
       coreThread.Start();
       new Thread(calTest.serviceThread) { IsBackground = true }.Start();
-      Console.WriteLine("{0}: Core on port {1}", assembly.GetName().Name, coreTransport.GetConnectionId());
+      Console.WriteLine("{0}: Core on {1} {2}", assembly.GetName().Name, sharedMemory ? "shared memory id" : "port", coreTransport.GetConnectionId());
 
       coreThread.Join();
       return 0;

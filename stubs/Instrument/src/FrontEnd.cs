@@ -9,14 +9,17 @@ namespace Instrument
 {
   public class FrontEnd
   {
-    private string m_host;
+    private Func<int, IRpcTransport> m_open;
     private int m_corePort;
     private CoreRpcClient m_core;
     private CalTestRpcClient m_calTest;
 
-    public FrontEnd(string host, int corePort)
+    /// <summary>
+    /// open gives a client transport to a connect id (a port, or a shared-memory id).
+    /// </summary>
+    public FrontEnd(Func<int, IRpcTransport> open, int corePort)
     {
-      m_host = host;
+      m_open = open;
       m_corePort = corePort;
     }
 
@@ -32,7 +35,7 @@ namespace Instrument
       }
       if (!connect())
       {
-        return string.Format("no CalTest service at {0} port {1}", m_host, m_corePort);
+        return string.Format("no CalTest service through Core at {0}\n", m_corePort);
       }
       StringBuilder output = new StringBuilder();
       byte[] text = new byte[256];
@@ -84,7 +87,7 @@ namespace Instrument
     {
       if (m_calTest == null)
       {
-        SocketRpcTransport coreTransport = new SocketRpcTransport(m_host, m_corePort);
+        IRpcTransport coreTransport = m_open(m_corePort);
         if (!coreTransport.ClientOpen())
         {
           return false;
@@ -99,7 +102,7 @@ namespace Instrument
           m_core.GetServiceData(i, name.Length, name, out int serviceRevision, out int connectId);
           if (Encoding.ASCII.GetString(name).TrimEnd('\0') == "CalTest")
           {
-            SocketRpcTransport transport = new SocketRpcTransport(m_host, connectId);
+            IRpcTransport transport = m_open(connectId);
             if (transport.ClientOpen())
             {
               m_calTest = new CalTestRpcClient(transport);
