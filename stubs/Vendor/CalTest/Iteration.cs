@@ -7,6 +7,8 @@ using System.Threading;
 
 namespace Agilent.Apa.MfgTools.MfgUtils
 {
+    using Math = System.Math;
+
     public delegate void SettingDelegate(double value);
     public delegate double MeasDelegate();
     /// <summary>Reads an ABUS node, in the form of the DUT drivers' AbusRead.</summary>
