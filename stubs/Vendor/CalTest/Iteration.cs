@@ -339,11 +339,10 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         public double SettingLowerLimit { get; set; }
         public double SettingUpperLimit { get; set; }
 
-        /// <summary>Applies the value (the setting keeps what it writes in range); SettingValue is the value asked.</summary>
+        /// <summary>Applies the value, kept within the setting's range and grid.</summary>
         public void ApplySetting(double value)
         {
-            mSetting.Apply(value);
-            SettingValue = value;
+            SettingValue = mSetting.Apply(value);
         }
 
         public double MakeMeas()
