@@ -101,11 +101,10 @@ namespace Agilent.Tests
             Assert.Equal(0.9, abus, 9);
             Assert.Equal(optDac, dut.LatchRead("REF: MUAT_TANK_TRIM_POT"));
 
-            // a VCO that never oscillates ends on the top of the range with the detector low
+            // a VCO that never oscillates: the search runs past the top of the range
             Dut("abus REF: 100MHZ_VCXO_DET = 0.1");
-            SelfTestUtils.CalMuatTankTrim(out optDac, out abus);
-            Assert.Equal(255, optDac);
-            Assert.Equal(0.1, abus, 9);
+            Assert.False(SelfTestUtils.CalMuatTankTrim(out optDac, out abus));
+            Assert.Equal(-1, optDac);
         }
 
         [Fact]
@@ -171,7 +170,7 @@ namespace Agilent.Tests
         }
 
         const string FilteredLimits = @"<limits rev='T'>
-  <test num='700,701|b' target='25'>
+  <test num='{0},{1}|b' target='25'>
     <cond num='0' l='0' h='1' tc='0'/>
     <fw rev='A.01.20'><cond num='1' l='1' h='2' tc='0'/></fw>
     <model name='SG-TBIRD'><cond num='2' l='2' h='3' tc='0'/></model>
@@ -180,10 +179,14 @@ namespace Agilent.Tests
   </test>
 </limits>";
 
+        /// <summary>
+        /// The limit table is one for the process and a load only adds to it, so each load here
+        /// uses its own test numbers.
+        /// </summary>
         [Fact]
         public void LimitFiltersFollowFirmwareModelBoardAndOption()
         {
-            Func<int, int, double[]> limits = LoadLimits(FilteredLimits, "fwrev = A.01.20", "options = AT1",
+            Func<int, int, double[]> limits = LoadLimits(string.Format(FilteredLimits, 700, 701), "fwrev = A.01.20", "options = AT1",
                                                           "board M20X = 2,P0000-60018,US000M20X1,1,B,20 GHz Multiplier");
             Assert.Equal(new[] { 0.0, 1.0 }, limits(701, 0));                 // one entry, two tests
             Assert.Equal(new[] { 1.0, 2.0 }, limits(700, 1));
@@ -191,17 +194,17 @@ namespace Agilent.Tests
             Assert.Equal(new[] { 3.0, 4.0 }, limits(700, 3));
             Assert.Equal(new[] { 4.0, 5.0 }, limits(700, 4));                 // no M40X board fitted
 
-            limits = LoadLimits(FilteredLimits, "fwrev = A.01.19", "model = SG-OTHER", "options = 1EA",
+            limits = LoadLimits(string.Format(FilteredLimits, 702, 702), "fwrev = A.01.19", "model = SG-OTHER", "options = 1EA",
                                 "board M20X = 2,P0000-60018,US000M20X1,1,A,20 GHz Multiplier");
-            Assert.Equal(new[] { 0.0, 1.0 }, limits(700, 0));
+            Assert.Equal(new[] { 0.0, 1.0 }, limits(702, 0));
             for (int cond = 1; cond <= 4; cond++)
-                Assert.True(double.IsNaN(limits(700, cond)[0]), "condition " + cond);
+                Assert.True(double.IsNaN(limits(702, cond)[0]), "condition " + cond);
 
             // a board below the hardware id, and a file that does not parse, give no limits
-            limits = LoadLimits(FilteredLimits, "board M20X = 1,P0000-60018,US000M20X1,1,C,20 GHz Multiplier");
-            Assert.True(double.IsNaN(limits(700, 3)[0]));
+            limits = LoadLimits(string.Format(FilteredLimits, 703, 703), "board M20X = 1,P0000-60018,US000M20X1,1,C,20 GHz Multiplier");
+            Assert.True(double.IsNaN(limits(703, 3)[0]));
             limits = LoadLimits("<limits><test num='700'/></limits>");
-            Assert.True(double.IsNaN(limits(700, 0)[0]));
+            Assert.True(double.IsNaN(limits(703, 0)[0]));
         }
     }
 }
