@@ -339,10 +339,11 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         public double SettingLowerLimit { get; set; }
         public double SettingUpperLimit { get; set; }
 
-        /// <summary>Applies the value, kept within the setting's range and grid.</summary>
+        /// <summary>Applies the value (the setting keeps what it writes in range); SettingValue is the value asked.</summary>
         public void ApplySetting(double value)
         {
-            SettingValue = mSetting.Apply(value);
+            mSetting.Apply(value);
+            SettingValue = value;
         }
 
         public double MakeMeas()
