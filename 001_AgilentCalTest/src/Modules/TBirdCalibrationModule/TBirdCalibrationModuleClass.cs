@@ -8,7 +8,7 @@ namespace Agilent.CalTest.Modules.TBirdCalibrationModule
     /// module's, internal ones included), found by GetAllPossibleAlgorithms.
     /// </summary>
     [System.ComponentModel.DesignerCategory("Code")]
-    public class TBirdCalibrationModuleClass : TmrCalTestModule
+    public abstract class TBirdCalibrationModuleClass : TmrCalTestModule
     {
         public TBirdCalibrationModuleClass()
         {

@@ -85,13 +85,15 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
             mArraysThatWontBeDefaulted = new List<string>(dutArrays.FindAll(name => !locked.Contains(name)));
             mEntriesNotLoaded.Clear();
 
-            StringReader masterList = GetMasterListReader();
-            string entry;
-            int entryLine = 0;
-            while ((entry = masterList.ReadLine()) != null && !AbortRequested)
+            List<string> masterList = new List<string>();
+            StringReader masterListReader = GetMasterListReader();
+            for (string line = masterListReader.ReadLine(); line != null; line = masterListReader.ReadLine())
+                masterList.Add(line.Trim());
+            SetProgressBarTotalSteps(masterList.FindAll(line => line != "" && !line.StartsWith("'")).Count);
+
+            for (int entryLine = 1; entryLine <= masterList.Count && !AbortRequested; entryLine++)
             {
-                entryLine++;
-                entry = entry.Trim();
+                string entry = masterList[entryLine - 1];
                 if (entry == "" || entry.StartsWith("'"))
                     continue;
                 string[] fields = entry.Split(',');
@@ -130,7 +132,7 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
                     mEntriesNotLoaded.Add(resourceName);
                     LoggingUtils.logErrorMessage("Cal Array Default", string.Format("master list line {0} ({1}): {2}", entryLine, resourceName, e.Message + (e.InnerException != null ? " " + e.InnerException.Message : "")));
                 }
-                IncrementProgress();
+                IncrementProgress(resourceName);
             }
             Dut.CalRefresh();
 
