@@ -15,6 +15,7 @@ namespace Agilent.Tests
     /// (TBirdDatapointService), through the TBird driver over RpcDirectIO to the instrument stand-in.
     /// SelfTestUtils and the limits are static, so these tests run one after the other.
     /// </summary>
+    [Collection("TBird self-test statics")]
     public class TBirdSelfTestUtilsTests
     {
         static TBirdDutDriver Dut(params string[] stateLines)

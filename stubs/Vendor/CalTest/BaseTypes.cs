@@ -7,6 +7,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.CalTest.Common.Services;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.TMFramework.ComponentModel;
@@ -206,7 +207,7 @@ namespace Agilent.CalTest.Common.BaseTypes
             }
             catch (Exception e)
             {
-                Console.Error.WriteLine("Operation {0} ({1}) failed with an error: {2}", operationID, info.OperationName, e);
+                LoggingUtils.logErrorMessage(GetType().Name + ".Perform", string.Format("operation {0} ({1}): {2}", operationID, info.OperationName, e));
                 status = CalTestStatusEnum.Error;
             }
             try
@@ -254,12 +255,12 @@ namespace Agilent.CalTest.Common.BaseTypes
 
         public virtual void WriteLogfileHeader(TmrMeasurementModule measurement)
         {
-            Console.WriteLine("Start: {0} {1} ({2})", measurement.OperationNumber, measurement.OperationName, DateTime.Now);
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Quiet, string.Format("Start: {0} {1} ({2})", measurement.OperationNumber, measurement.OperationName, DateTime.Now));
         }
 
         public virtual void WriteLogfileFooter(TmrMeasurementModule measurement, CalTestStatusEnum outcome)
         {
-            Console.WriteLine("Stop: {0} {1}: {2} ({3})", measurement.OperationNumber, measurement.OperationName, outcome, DateTime.Now);
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Quiet, string.Format("Stop: {0} {1}: {2} ({3})", measurement.OperationNumber, measurement.OperationName, outcome, DateTime.Now));
         }
 
         #endregion
