@@ -182,30 +182,30 @@ namespace Agilent.Tests
 
         /// <summary>
         /// The limit table is one for the process and a load only adds to it, so each load here
-        /// uses its own test numbers.
+        /// uses its own test numbers, none of them a test of the shipped limits file.
         /// </summary>
         [Fact]
         public void LimitFiltersFollowFirmwareModelBoardAndOption()
         {
-            Func<int, int, double[]> limits = LoadLimits(string.Format(FilteredLimits, 700, 701), "fwrev = A.01.20", "options = AT1",
+            Func<int, int, double[]> limits = LoadLimits(string.Format(FilteredLimits, 9700, 9701), "fwrev = A.01.20", "options = AT1",
                                                           "board M20X = 2,P0000-60018,US000M20X1,1,B,20 GHz Multiplier");
-            Assert.Equal(new[] { 0.0, 1.0 }, limits(701, 0));                 // one entry, two tests
-            Assert.Equal(new[] { 1.0, 2.0 }, limits(700, 1));
-            Assert.Equal(new[] { 2.0, 3.0 }, limits(700, 2));
-            Assert.Equal(new[] { 3.0, 4.0 }, limits(700, 3));
-            Assert.Equal(new[] { 4.0, 5.0 }, limits(700, 4));                 // no M40X board fitted
+            Assert.Equal(new[] { 0.0, 1.0 }, limits(9701, 0));                 // one entry, two tests
+            Assert.Equal(new[] { 1.0, 2.0 }, limits(9700, 1));
+            Assert.Equal(new[] { 2.0, 3.0 }, limits(9700, 2));
+            Assert.Equal(new[] { 3.0, 4.0 }, limits(9700, 3));
+            Assert.Equal(new[] { 4.0, 5.0 }, limits(9700, 4));                 // no M40X board fitted
 
-            limits = LoadLimits(string.Format(FilteredLimits, 702, 702), "fwrev = A.01.19", "model = SG-OTHER", "options = 1EA",
+            limits = LoadLimits(string.Format(FilteredLimits, 9702, 9702), "fwrev = A.01.19", "model = SG-OTHER", "options = 1EA",
                                 "board M20X = 2,P0000-60018,US000M20X1,1,A,20 GHz Multiplier");
-            Assert.Equal(new[] { 0.0, 1.0 }, limits(702, 0));
+            Assert.Equal(new[] { 0.0, 1.0 }, limits(9702, 0));
             for (int cond = 1; cond <= 4; cond++)
-                Assert.True(double.IsNaN(limits(702, cond)[0]), "condition " + cond);
+                Assert.True(double.IsNaN(limits(9702, cond)[0]), "condition " + cond);
 
             // a board below the hardware id, and a file that does not parse, give no limits
-            limits = LoadLimits(string.Format(FilteredLimits, 703, 703), "board M20X = 1,P0000-60018,US000M20X1,1,C,20 GHz Multiplier");
-            Assert.True(double.IsNaN(limits(703, 3)[0]));
-            limits = LoadLimits("<limits><test num='700'/></limits>");
-            Assert.True(double.IsNaN(limits(703, 0)[0]));
+            limits = LoadLimits(string.Format(FilteredLimits, 9703, 9703), "board M20X = 1,P0000-60018,US000M20X1,1,C,20 GHz Multiplier");
+            Assert.True(double.IsNaN(limits(9703, 3)[0]));
+            limits = LoadLimits("<limits><test num='9700'/></limits>");
+            Assert.True(double.IsNaN(limits(9703, 0)[0]));
         }
     }
 }
