@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.TMFramework.ComponentModel;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Text.RegularExpressions;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.CalTest.Common.BaseTypes;
 using Agilent.CalTest.Common.Graphics;
@@ -48,7 +47,7 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
             List<double> values;
             if (!fromCache || !mArraysForReadOnly.TryGetValue(arrayName, out values))
             {
-                values = Dut.CalArrayRead(arrayName);
+                values = new List<double>(Dut.CalArrayRead(arrayName));
                 mArraysForReadOnly[arrayName] = values;
             }
             return values;
@@ -111,20 +110,10 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, string.Format("{0} {1}", pass ? "Committed" : "Restored", arrayName));
         }
 
-        /// <summary>The vendor hook: the array as the DUT holds it now.</summary>
+        /// <summary>The vendor hook: a copy of the array as the DUT holds it now.</summary>
         protected override List<double> GetCalArray(string calArrayName)
         {
-            return Dut.CalArrayRead(calArrayName);
-        }
-
-        protected override void WriteCalArray(string calArrayName, List<double> calArray)
-        {
-            WriteArrayToDut(calArrayName, calArray);
-        }
-
-        protected override void ApplyCalArrays()
-        {
-            Dut.CalRefresh();
+            return new List<double>(Dut.CalArrayRead(calArrayName));
         }
         #endregion
 
