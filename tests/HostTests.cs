@@ -17,6 +17,9 @@ namespace Agilent.Tests
   public class HostSession : IDisposable
   {
     static readonly string Bin = Path.GetDirectoryName(typeof(HostSession).Assembly.Location);
+    // The sessions' output arrives on thread-pool threads, which Mono adds slowly: with several sessions
+    // and waits in parallel they starve (a session sees nothing for 20 s), so keep enough ready.
+    static HostSession() { ThreadPool.SetMinThreads(64, 64); }
     readonly Process m_instrument, m_host;
     readonly StringBuilder m_output = new StringBuilder();
     readonly string m_state = Path.GetTempFileName();
