@@ -212,8 +212,7 @@ namespace Agilent.Tests
 {
   /// <summary>
   /// The TBird2 self tests through the program: the instrument stand-in lists a group's operations of
-  /// the host on the 002 module and performs each. One class per group, all in one collection: the
-  /// sessions run one at a time.
+  /// the host on the 002 module and performs each. One class per group, so that groups run in parallel.
   /// </summary>
   public static class TBird2Groups
   {
@@ -243,7 +242,6 @@ namespace Agilent.Tests
     }
   }
 
-  [Collection("TBird2 groups")]
   public class TBird2PsiGroup
   {
     [Fact]
@@ -254,26 +252,15 @@ namespace Agilent.Tests
     }
   }
 
-  [Collection("TBird2 groups")]
   public class TBird2BbgGroup { [Fact] public void BbgPerforms() => Assert.Equal(14, TBird2Groups.PerformGroup("ARB").Count); }
-  [Collection("TBird2 groups")]
   public class TBird2MbGroup { [Fact] public void MbPerforms() => Assert.Equal(5, TBird2Groups.PerformGroup("MB").Count); }
-  [Collection("TBird2 groups")]
   public class TBird2LogGroup { [Fact] public void LogPerforms() => Assert.Equal(5, TBird2Groups.PerformGroup("LOG").Count); }
-  [Collection("TBird2 groups")]
   public class TBird2Alum1Group { [Fact] public void Alum1Performs() => Assert.Equal(10, TBird2Groups.PerformGroup("ALUM1").Count); }
-  [Collection("TBird2 groups")]
   public class TBird2Alum2Group { [Fact] public void Alum2Performs() => Assert.Equal(7, TBird2Groups.PerformGroup("ALUM2").Count); }
-  [Collection("TBird2 groups")]
   public class TBird2HbdGroup { [Fact] public void HbdPerforms() => Assert.Equal(3, TBird2Groups.PerformGroup("HBD").Count); }
-  [Collection("TBird2 groups")]
   public class TBird2UpcGroup { [Fact] public void UpcPerforms() => Assert.Equal(8, TBird2Groups.PerformGroup("UPC").Count); }
-  [Collection("TBird2 groups")]
   public class TBird2AmfGroup { [Fact] public void AmfPerforms() => Assert.Equal(11, TBird2Groups.PerformGroup("AMF").Count); }
-  [Collection("TBird2 groups")]
   public class TBird2LbmGroup { [Fact] public void LbmPerforms() => Assert.Equal(8, TBird2Groups.PerformGroup("LBM").Count); }
-  [Collection("TBird2 groups")]
   public class TBird2EatGroup { [Fact] public void EatPerforms() => Assert.Equal(1, TBird2Groups.PerformGroup("EAT").Count); }
-  [Collection("TBird2 groups")]
   public class TBird2RplGroup { [Fact] public void RplPerforms() => Assert.Equal(4, TBird2Groups.PerformGroup("RPL").Count); }
 }
