@@ -132,9 +132,8 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             do
             {
                 Dut.CheckInstErrors();
-                // The outcome starts as Aborted and is never set to a passing value in this
-                // method. Only the Fail and Cancelled branches below replace it.
-                overallTestResult = PrimaryOutcome.Aborted;
+                // The outcome starts as Pass; only the Fail and Cancelled branches below replace it.
+                overallTestResult = PrimaryOutcome.Pass;
                 //Clear the flag for checking YesNoCancel callback
                 triggered = false;
 

@@ -18,6 +18,7 @@ using Agilent.CalTest.Modules.TBirdSelfTest.Utilities;
 namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 {
     // This isn't an automatically run measurement -- it is incorporated into other measurements
+    [CalTestAlgorithm(391, "Ref Main and Mezz Lock Check Test", OperationTypeEnum.Unknown, OperationRecoverTypeEnum.Unknown)]
     internal class RefMainAndMezzLockCheck : TBirdSelfTestBase
     {
         public RefMainAndMezzLockCheck(IContainer container)

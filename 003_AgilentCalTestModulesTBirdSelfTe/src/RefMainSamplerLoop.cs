@@ -13,6 +13,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
     /// <summary>
     /// Checks the MUAT tune voltage in sampler mode, using a long averaged abus read.
     /// </summary>
+    [CalTestAlgorithm(390, "Ref Main Sampler Loop Test", OperationTypeEnum.Unknown, OperationRecoverTypeEnum.Unknown)]
     class RefMainSamplerLoop : TBirdSelfTestBase
     {
         #region Fields

@@ -13,6 +13,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
     /// Reads DRO tune and mixer phase detector voltages, first under the switch and PLL settings
     /// from initTestSetup and then under a second set of settings.
     /// </summary>
+    [CalTestAlgorithm(408, "Ref Mezz 2400MHz PLL OOL Det Test", OperationTypeEnum.None, OperationRecoverTypeEnum.None)]
     internal class RefMezz2400MPllOolDetector : TBirdSelfTestBase
     {
         public RefMezz2400MPllOolDetector(IContainer container) : base(container) { }

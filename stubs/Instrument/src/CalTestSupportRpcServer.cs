@@ -46,7 +46,7 @@ namespace Instrument
             ret = getString(out name) && get(inValue, 1);
             if (ret)
             {
-                m_state.Latches[name] = inValue[0];
+                m_state.WriteLatch(name, inValue[0]);
             }
             beginResponse(0, 0);
             endResponse();
@@ -58,10 +58,12 @@ namespace Instrument
             string name;
             int[] outValue = new int[1];
             ret = getString(out name);
-            if (ret && !m_state.Latches.TryGetValue(name, out outValue[0]))
+            long value = 0;
+            if (ret && !m_state.ReadLatch(name, out value))
             {
                 Console.WriteLine("ReadLatch: no latch \"{0}\", 0 returned", name);
             }
+            outValue[0] = (int)value;
             beginResponse(0, 0);
             ret = ret && put(outValue, 1);
             endResponse();

@@ -9,7 +9,9 @@
 //   options = 1EA,UNT,540              options (*OPT?, IsOptionPresent)
 //   board REF = 3,P0000-60001,US0001,1,A,Reference    a fitted board and its card data:
 //                                      hwid,partno,serial,vuf,ofrev,name
-//   latch REF: REV_NUMBER = 5          a latch value (an integer)
+//   latch REF: REV_NUMBER = 5          a latch value (an integer; 32-bit registers hold up to 0xFFFFFFFF);
+//   latch PSI: DEBUG_COUNTER = 1, 2    or values that successive reads step through (the last repeats)
+//                                      until a write sets one value
 //   abus AMF: TEMP_SENSE = 1.2, 1.3    ABUS reading(s) of a node: successive reads step through the
 //                                      list and the last one repeats
 //   abus default = 0.5                 the reading of every node not listed
@@ -33,12 +35,16 @@ namespace Instrument
     public List<string> Options = new List<string>();
     // card data fields by board name: hwid, partno, serial, vuf, ofrev, name
     public Dictionary<string, string[]> Boards = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-    public Dictionary<string, int> Latches = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, long> Latches = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+    // the values later reads of a latch step through, after the one in Latches
+    public Dictionary<string, Queue<long>> LatchSteps = new Dictionary<string, Queue<long>>(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, List<double>> Abus = new Dictionary<string, List<double>>(StringComparer.OrdinalIgnoreCase);
     public double AbusDefault;
     // cal arrays in file order, which SERV:PROD:CAL:LIST? walks
     public List<string> CalNames = new List<string>();
     public Dictionary<string, List<double>> Cals = new Dictionary<string, List<double>>(StringComparer.OrdinalIgnoreCase);
+    // the words written to each CPU register (DIAG:CPU:REG), not yet read back
+    public Dictionary<string, Queue<long>> Registers = new Dictionary<string, Queue<long>>(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, double[]> Limits = new Dictionary<string, double[]>();
     // SCPI settings by normalized header (see ScpiSession.Normalize)
     public Dictionary<string, string> Settings = new Dictionary<string, string>();
@@ -76,7 +82,13 @@ namespace Instrument
               card[i] = card[i].Trim();
             s.Boards[name] = card;
             break;
-          case "latch": s.Latches[name] = int.Parse(value, CultureInfo.InvariantCulture); break;
+          case "latch":
+            Queue<long> steps = new Queue<long>();
+            foreach (double step in ParseDoubles(value))
+              steps.Enqueue((long)step);
+            s.Latches[name] = steps.Dequeue();
+            s.LatchSteps[name] = steps;
+            break;
           case "abus":
             if (name.Equals("default", StringComparison.OrdinalIgnoreCase))
               s.AbusDefault = double.Parse(value, CultureInfo.InvariantCulture);
@@ -135,6 +147,24 @@ namespace Instrument
       if (readings.Count > 1)
         readings.RemoveAt(0);
       return value;
+    }
+
+    /// <summary>A latch read: its value, after which the latch steps to the next value listed.</summary>
+    public bool ReadLatch(string name, out long value)
+    {
+      Queue<long> steps;
+      if (!Latches.TryGetValue(name, out value))
+        return false;
+      if (LatchSteps.TryGetValue(name, out steps) && steps.Count > 0)
+        Latches[name] = steps.Dequeue();
+      return true;
+    }
+
+    /// <summary>A latch write: the value stays until the next write.</summary>
+    public void WriteLatch(string name, long value)
+    {
+      Latches[name] = value;
+      LatchSteps.Remove(name);
     }
 
     public void AddError(int number, string text)
