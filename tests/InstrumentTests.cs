@@ -120,7 +120,7 @@ namespace Agilent.Tests
                                       d1, out n1, d2, out n2, d3, out n3, d4, out n4, d5, out n5));
           string info = string.Join("|", Encoding.UTF8.GetString(d1, 0, n1), Encoding.UTF8.GetString(d2, 0, n2),
                                     Encoding.UTF8.GetString(d3, 0, n3), Encoding.UTF8.GetString(d4, 0, n4), Encoding.UTF8.GetString(d5, 0, n5));
-          Assert.Equal(board == "AMF" ? "P0000-60019|US0000AMF1|1|B|4" : "||||", info);
+          Assert.Equal(board == "AMF" ? "P0000-60019|US0000AMF1|1|B|4" : "NOT PRESENT||||", info);
         }
       });
     }

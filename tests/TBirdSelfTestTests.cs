@@ -34,13 +34,14 @@ namespace Agilent.Tests
         {
             var module = new TBirdSelfTestModule();
             var status = new Status();
-            module.Add(new Equipment { Dut = DriverTests.Connect().DirectIO });
+            module.Add(new Equipment { Dut = DriverTests.Connect("abus INF: +12VD = 0.5").DirectIO });
             module.Add(status);
 
-            // internal measurement classes are found; 303 always, 610 and 603-613 (ACL HWID 5),
-            // 1201 (HBD HWID 2), 1501-1506 (no CC3) and 1101-1102 (no 40 GHz option) are dropped
+            // internal measurement classes are found (with 390, 391 and 408); 303 always, 610 and
+            // 603-613 (ACL HWID 5), 1201 (HBD HWID 2), 1501-1506 (no CC3) and 1101-1102 (no 40 GHz
+            // option) are dropped
             int[] ids = module.GetOperationIds(OperationTypeEnum.None);
-            Assert.Equal(103 - 20, ids.Length);
+            Assert.Equal(106 - 20, ids.Length);
             Assert.Contains(602, ids);
             Assert.Contains(1202, ids);
             Assert.Contains(1401, ids);
@@ -53,7 +54,7 @@ namespace Agilent.Tests
             Assert.All(module.GetOperationIds(OperationTypeEnum.Adjustment), id => Assert.NotEqual(OperationTypeEnum.Measurement, module.GetOperationType(id)));
 
             Assert.Equal(CalTestStatusEnum.Pass, module.Perform(102));       // FPGA test register patterns
-            Assert.Equal(CalTestStatusEnum.Fail, module.Perform(201));       // every voltage reads 0.5 V
+            Assert.Equal(CalTestStatusEnum.Fail, module.Perform(201));       // +12VD reads 0.5 V
             Assert.Equal("Power Supply Interface FPGA=1:Pass", status.Results[0]);
             status.AbortRequested = true;
             Assert.Equal(CalTestStatusEnum.Aborted, module.Perform(102));    // Canceled

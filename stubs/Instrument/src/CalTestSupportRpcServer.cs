@@ -490,6 +490,7 @@ namespace Instrument
         }
 
         case 40:		 // GetDeviceInfo: card data part number, serial, vuf, ofrev and hwid of a board
+                   // (part number "NOT PRESENT" for a board not fitted)
         {
             string name;
             int[] inSizes = new int[5];
@@ -502,7 +503,7 @@ namespace Instrument
             }
             string[] card = null;
             bool fitted = ret && m_state.Boards.TryGetValue(name, out card);
-            string[] fields = fitted ? new[] { card[1], card[2], card[3], card[4], card[0] } : new[] { "", "", "", "", "" };
+            string[] fields = fitted ? new[] { card[1], card[2], card[3], card[4], card[0] } : new[] { "NOT PRESENT", "", "", "", "" };
             beginResponse(0, 0);
             for (int i = 0; i < fields.Length; i++)
             {

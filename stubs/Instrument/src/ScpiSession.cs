@@ -7,8 +7,9 @@
 // root). Headers are matched ignoring case, with every node cut to its short form (SOURce -> SOUR,
 // FREQuency -> FREQ), so long and short forms meet. Commands not known here are settings: the value
 // is kept and the query of the same header returns it. A query with no answer adds -113 to the error
-// queue. Replies of one message are joined with ';' and end with '\n'; a new message drops any reply
-// not yet read.
+// queue. A CPU register (DIAG:CPU:REG:SEL) passes on the words written to it (DIAG:REG:VAL n,word):
+// each DIAG:REG:VAL? gives the oldest word not yet read, 0 when none is left. Replies of one
+// message are joined with ';' and end with '\n'; a new message drops any reply not yet read.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -23,6 +24,7 @@ namespace Instrument
     List<byte> m_output = new List<byte>();
     string m_latch = "";
     string m_abusNode = "";
+    string m_register = "";
     int m_calListIndex;
 
     public ScpiSession(InstrumentState state)
@@ -190,11 +192,14 @@ namespace Instrument
           case "SYST:ERR:COUN": return Text(s.Errors.Count.ToString(CultureInfo.InvariantCulture));
           case "DIAG:LATC:SEL": return Text(m_latch);
           case "DIAG:LATC:VAL":
-            int latch;
-            if (!s.Latches.TryGetValue(m_latch, out latch))
+            long latch;
+            if (!s.ReadLatch(m_latch, out latch))
               s.AddError(-224, "Illegal parameter value; no latch " + m_latch);
             return Text(latch.ToString(CultureInfo.InvariantCulture));
           case "DIAG:BLOC:ABUS": return Text(m_abusNode);
+          case "DIAG:REG:VAL":
+            Queue<long> words;
+            return Text((s.Registers.TryGetValue(m_register, out words) && words.Count > 0 ? words.Dequeue() : 0).ToString(CultureInfo.InvariantCulture));
           case "DIAG:BLOC:ABUS:AVER": return Number(s.ReadAbus(m_abusNode));
           case "SERV:PROD:CARD:DAT": return Text("\"" + CardData(p0) + "\"");
           case "SERV:CARD:DAT": return Text(CardData(p0));
@@ -236,8 +241,14 @@ namespace Instrument
       {
         case "*CLS": s.Errors.Clear(); break;
         case "DIAG:LATC:SEL": m_latch = p0; break;
-        case "DIAG:LATC:VAL": s.Latches[m_latch] = (int)ParseDouble(p0); break;
+        case "DIAG:LATC:VAL": s.WriteLatch(m_latch, (long)ParseDouble(p0)); break;
         case "DIAG:BLOC:ABUS": m_abusNode = p0; break;
+        case "DIAG:CPU:REG:SEL": m_register = p0; break;
+        case "DIAG:REG:VAL":
+          if (!s.Registers.ContainsKey(m_register))
+            s.Registers[m_register] = new Queue<long>();
+          s.Registers[m_register].Enqueue((long)ParseDouble(p.Count > 1 ? p[1] : p0));
+          break;
         case "SERV:PROD:CAL:LIST": m_calListIndex = 0; break;
         case "SERV:PROD:CAL:SIZ":
         {
