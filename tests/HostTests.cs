@@ -17,6 +17,12 @@ namespace Agilent.Tests
   public class HostSession : IDisposable
   {
     static readonly string Bin = Path.GetDirectoryName(typeof(HostSession).Assembly.Location);
+
+    // Each session reads both programs' output on pool threads while tests run in parallel and wait.
+    static HostSession()
+    {
+      ThreadPool.SetMinThreads(64, 64);
+    }
     readonly Process m_instrument, m_host;
     readonly StringBuilder m_output = new StringBuilder();
     readonly string m_state = Path.GetTempFileName();
