@@ -57,7 +57,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 			{
 			 Dut.CheckInstErrors();
 			 // Set overall test status status
-			 stepOutcome = Agilent.TMFramework.ComponentModel.PrimaryOutcome.NotSet;
+			 stepOutcome = Agilent.TMFramework.ComponentModel.PrimaryOutcome.Pass;
 			  
 			 //
 			 // loop: Repeat all test cases for a single measurement
