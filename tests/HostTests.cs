@@ -36,9 +36,17 @@ namespace Agilent.Tests
       File.WriteAllText(m_state, File.ReadAllText(Path.Combine(Bin, "states", stateFile)) + "\n" + stateLines + "\n");
       string link = sharedMemoryId != 0 ? "-shm " + sharedMemoryId : FreePort() + " " + FreePort();
       m_instrument = Start("Instrument.exe", string.Format("\"{0}\" {1}", m_state, link));
-      WaitFor("CalTestSupport on", 20000);
-      m_host = Start("Agilent.SS.Host.Compact.exe", string.Format("\"{0}\" {1}", Path.Combine(Bin, module), link));
-      WaitFor("Log: .*Core on", 20000);
+      try
+      {
+        WaitFor("CalTestSupport on", 20000);
+        m_host = Start("Agilent.SS.Host.Compact.exe", string.Format("\"{0}\" {1}", Path.Combine(Bin, module), link));
+        WaitFor("Log: .*Core on", 20000);
+      }
+      catch (TimeoutException)
+      {
+        Dispose();
+        throw;
+      }
     }
 
     Process Start(string exe, string args)
@@ -104,6 +112,8 @@ namespace Agilent.Tests
       try { m_instrument.StandardInput.WriteLine("quit"); m_instrument.StandardInput.Flush(); } catch (IOException) { }
       foreach (var process in new[] { m_instrument, m_host })
       {
+        if (process == null)
+          continue;
         if (!process.WaitForExit(5000))
           process.Kill();
       }
