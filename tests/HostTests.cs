@@ -17,9 +17,12 @@ namespace Agilent.Tests
   public class HostSession : IDisposable
   {
     static readonly string Bin = Path.GetDirectoryName(typeof(HostSession).Assembly.Location);
-    // The sessions' output arrives on thread-pool threads, which Mono adds slowly: with several sessions
-    // and waits in parallel they starve (a session sees nothing for 20 s), so keep enough ready.
-    static HostSession() { ThreadPool.SetMinThreads(64, 64); }
+
+    // Each session reads both programs' output on pool threads while tests run in parallel and wait.
+    static HostSession()
+    {
+      ThreadPool.SetMinThreads(64, 64);
+    }
     readonly Process m_instrument, m_host;
     readonly StringBuilder m_output = new StringBuilder();
     readonly string m_state = Path.GetTempFileName();
@@ -33,9 +36,17 @@ namespace Agilent.Tests
       File.WriteAllText(m_state, File.ReadAllText(Path.Combine(Bin, "states", stateFile)) + "\n" + stateLines + "\n");
       string link = sharedMemoryId != 0 ? "-shm " + sharedMemoryId : FreePort() + " " + FreePort();
       m_instrument = Start("Instrument.exe", string.Format("\"{0}\" {1}", m_state, link));
-      WaitFor("CalTestSupport on", 20000);
-      m_host = Start("Agilent.SS.Host.Compact.exe", string.Format("\"{0}\" {1}", Path.Combine(Bin, module), link));
-      WaitFor("Log: .*Core on", 20000);
+      try
+      {
+        WaitFor("CalTestSupport on", 20000);
+        m_host = Start("Agilent.SS.Host.Compact.exe", string.Format("\"{0}\" {1}", Path.Combine(Bin, module), link));
+        WaitFor("Log: .*Core on", 20000);
+      }
+      catch (TimeoutException)
+      {
+        Dispose();
+        throw;
+      }
     }
 
     Process Start(string exe, string args)
@@ -101,6 +112,8 @@ namespace Agilent.Tests
       try { m_instrument.StandardInput.WriteLine("quit"); m_instrument.StandardInput.Flush(); } catch (IOException) { }
       foreach (var process in new[] { m_instrument, m_host })
       {
+        if (process == null)
+          continue;
         if (!process.WaitForExit(5000))
           process.Kill();
       }

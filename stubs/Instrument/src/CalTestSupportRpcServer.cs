@@ -46,7 +46,7 @@ namespace Instrument
             ret = getString(out name) && get(inValue, 1);
             if (ret)
             {
-                m_state.Latches[name] = inValue[0];
+                m_state.WriteLatch(name, inValue[0]);
             }
             beginResponse(0, 0);
             endResponse();
@@ -58,10 +58,12 @@ namespace Instrument
             string name;
             int[] outValue = new int[1];
             ret = getString(out name);
-            if (ret && !m_state.Latches.TryGetValue(name, out outValue[0]))
+            long value = 0;
+            if (ret && !m_state.ReadLatch(name, out value))
             {
                 Console.WriteLine("ReadLatch: no latch \"{0}\", 0 returned", name);
             }
+            outValue[0] = (int)value;
             beginResponse(0, 0);
             ret = ret && put(outValue, 1);
             endResponse();
@@ -488,6 +490,7 @@ namespace Instrument
         }
 
         case 40:		 // GetDeviceInfo: card data part number, serial, vuf, ofrev and hwid of a board
+                   // (part number "NOT PRESENT" for a board not fitted)
         {
             string name;
             int[] inSizes = new int[5];
@@ -500,7 +503,7 @@ namespace Instrument
             }
             string[] card = null;
             bool fitted = ret && m_state.Boards.TryGetValue(name, out card);
-            string[] fields = fitted ? new[] { card[1], card[2], card[3], card[4], card[0] } : new[] { "", "", "", "", "" };
+            string[] fields = fitted ? new[] { card[1], card[2], card[3], card[4], card[0] } : new[] { "NOT PRESENT", "", "", "", "" };
             beginResponse(0, 0);
             for (int i = 0; i < fields.Length; i++)
             {
