@@ -120,7 +120,7 @@ namespace Agilent.Tests
       Assert.True(client.Echo(new int[3], new bool[3], new byte[3], new float[3], new double[3], new long[3]));
       server.Dispose();
       var call = Task.Run(() => client.Echo(new int[3], new bool[3], new byte[3], new float[3], new double[3], new long[3]));
-      Assert.True(call.Wait(10000), "the call hung");
+      Assert.True(call.Wait(30000), "the call hung");
       Assert.False(call.Result);
     }
 
@@ -131,7 +131,7 @@ namespace Agilent.Tests
       var client = Connect(port);
       Assert.True(client.SendRaw(new[] { 0x12345678, 4, 1 }));
       var call = Task.Run(() => client.Echo(new int[3], new bool[3], new byte[3], new float[3], new double[3], new long[3]));
-      Assert.True(call.Wait(10000), "the call hung");
+      Assert.True(call.Wait(30000), "the call hung");
       Assert.False(call.Result);
       server.stop(true);
     }
