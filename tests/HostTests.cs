@@ -33,7 +33,7 @@ namespace Agilent.Tests
     /// </summary>
     public HostSession(string module, string stateFile, string stateLines, int sharedMemoryId = 0)
     {
-      File.WriteAllText(m_state, File.ReadAllText(Path.Combine(Bin, "states", stateFile)) + "\n" + stateLines + "\n");
+      File.WriteAllText(m_state, "include = " + Path.Combine(Bin, "states", stateFile) + "\n" + stateLines + "\n");
       string link = sharedMemoryId != 0 ? "-shm " + sharedMemoryId : FreePort() + " " + FreePort();
       m_instrument = Start("Instrument.exe", string.Format("\"{0}\" {1}", m_state, link));
       try

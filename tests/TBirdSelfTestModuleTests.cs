@@ -226,7 +226,8 @@ namespace Agilent.Tests
       try
       {
         string bin = Path.GetDirectoryName(typeof(TBirdSelfTestModuleTests).Assembly.Location);
-        File.WriteAllLines(state, File.ReadAllLines(Path.Combine(bin, "states", "TBird-Options.txt")).Where(l => !l.StartsWith("board RPL ")));
+        File.WriteAllLines(state, File.ReadAllLines(Path.Combine(bin, "states", "TBird.txt")).Where(l => !l.StartsWith("board RPL "))
+                                  .Concat(File.ReadAllLines(Path.Combine(bin, "states", "TBird-Options.txt")).Where(l => !l.StartsWith("include "))));
         using (var session = new HostSession(Module003, state, ""))
         {
           ids = List(session);

@@ -3,6 +3,8 @@
 //
 // State file format: one entry a line, "<kind> <name> = <value>"; blank lines and lines starting
 // with '#' are skipped. Names may hold spaces and ':' (never '='); they are matched ignoring case.
+//   include = TBird.txt                the entries of another state file (beside this one), which the
+//                                      entries after this line add to or override
 //   model = SG-TBIRD                   model number (*IDN? field 1, GetModelNumber)
 //   fwrev = A.01.20                    firmware revision (*IDN? field 3, GetFwRevision)
 //   serial = US00000001                serial number (*IDN? field 2)
@@ -60,6 +62,13 @@ namespace Instrument
     public static InstrumentState Load(string path)
     {
       InstrumentState s = new InstrumentState();
+      s.Read(path);
+      return s;
+    }
+
+    private void Read(string path)
+    {
+      InstrumentState s = this;
       int lineNo = 0;
       foreach (string raw in File.ReadAllLines(path))
       {
@@ -77,6 +86,7 @@ namespace Instrument
         string name = sp < 0 ? "" : left.Substring(sp + 1).Trim();
         switch (kind)
         {
+          case "include": s.Read(Path.Combine(Path.GetDirectoryName(path), value)); break;
           case "model": s.Model = value; break;
           case "fwrev": s.FwRevision = value; break;
           case "serial": s.Serial = value; break;
@@ -119,7 +129,6 @@ namespace Instrument
             throw new FormatException(string.Format("{0}({1}): unknown entry '{2}'", path, lineNo, kind));
         }
       }
-      return s;
     }
 
     public static string LimitKey(string testAndCondition)
