@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
 using Agilent.Etms.DutDrivers.SS;
 using Agilent.SS.Host.Compact.Rpc;
 using Agilent.SS.Host.Compact.RpcServices;
@@ -16,23 +15,29 @@ namespace Agilent.Tests
   /// <summary>The TBird DUT driver (004) over RpcDirectIO to the instrument stand-in.</summary>
   public class DriverTests
   {
-    static string StateFile([CallerFilePath] string self = "")
-      => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(self)), "stubs", "Instrument", "states", "TBird.txt");
-
-    /// <summary>
-    /// Starts the instrument stand-in from the TBird state file (plus extra lines, which override
-    /// earlier ones) and returns the driver the self-test module builds on the "DUT" RpcDirectIO.
-    /// </summary>
-    internal static RpcTBirdDutDriver Connect(params string[] extraLines)
+    /// <summary>A shipped state file (stubs/Instrument/states) with extra lines, which override its entries.</summary>
+    internal static InstrumentState State(string stateFile, params string[] extraLines)
     {
       string path = Path.GetTempFileName();
-      File.WriteAllLines(path, new List<string>(File.ReadAllLines(StateFile())) { "" }.Concat(extraLines));
+      File.WriteAllLines(path, new[] { "include = " + Path.Combine(Path.GetDirectoryName(typeof(DriverTests).Assembly.Location), "states", stateFile) }.Concat(extraLines));
       InstrumentState state = InstrumentState.Load(path);
       File.Delete(path);
+      return state;
+    }
+
+    /// <summary>Starts the instrument stand-in on the state and gives the "DUT" RpcDirectIO the host makes to it.</summary>
+    internal static RpcDirectIO Open(InstrumentState state)
+    {
       Program.StartServer(state, 0, out int port);
       var transport = new SocketRpcTransport(Dns.GetHostName(), port);
       Assert.True(transport.ClientOpen());
-      return new RpcTBirdDutDriver(new RpcDirectIO(new CalTestSupportRpcClient(transport)) { TimeOut_ms = 5000 });
+      return new RpcDirectIO(new CalTestSupportRpcClient(transport)) { TimeOut_ms = 5000 };
+    }
+
+    /// <summary>The driver the self-test module builds on the "DUT" RpcDirectIO, to a TBird with the extra lines.</summary>
+    internal static RpcTBirdDutDriver Connect(params string[] extraLines)
+    {
+      return new RpcTBirdDutDriver(Open(State("TBird.txt", extraLines)));
     }
 
     [Fact]

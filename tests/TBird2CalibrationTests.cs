@@ -3,16 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Agilent.CalTest.Common.BaseTypes;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.CalTest.Modules.TBird2CalibrationModule;
 using Agilent.CalTest.TBird2Calibration.Measurements;
-using Agilent.Etms.Drivers.Interfaces;
-using Agilent.SS.Host.Compact.Rpc;
-using Agilent.SS.Host.Compact.RpcServices;
+using Agilent.SS.Host.Compact;
 using Agilent.TMFramework.ComponentModel;
 using Instrument;
 using RpcDrivers;
@@ -28,9 +24,6 @@ namespace Agilent.Tests
   public class TBird2CalibrationTests
   {
     const string Module001 = "Agilent.CalTest.TBird2Calibration.dll";
-
-    static string StateFile([CallerFilePath] string self = "")
-      => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(self)), "stubs", "Instrument", "states", "TBird2Cal.txt");
 
     /// <summary>The ALC detector latch that reads dB (the detector's mean square: 2^21 / 20 is 0 dB).</summary>
     static string Detector(double dB)
@@ -71,13 +64,6 @@ namespace Agilent.Tests
     #region In-process
 
     /// <summary>The test system's equipment: the instrument's RpcDirectIO as the "DUT".</summary>
-    class Equipment : Component, IEquipmentService
-    {
-      readonly IDirectIO mDut;
-      public Equipment(IDirectIO dut) { mDut = dut; }
-      public object GetDevice(string name, Type type) => name == "DUT" && type.IsInstanceOfType(mDut) ? mDut : null;
-    }
-
     /// <summary>The module with its DUT, and the simulated instrument behind it.</summary>
     class Bench
     {
@@ -94,14 +80,9 @@ namespace Agilent.Tests
     /// <summary>Starts the instrument from the state file plus extra lines (which override earlier ones).</summary>
     static Bench Connect(params string[] extraLines)
     {
-      string path = Path.GetTempFileName();
-      File.WriteAllLines(path, File.ReadAllLines(StateFile()).Concat(extraLines));
-      Bench bench = new Bench { State = InstrumentState.Load(path) };
-      File.Delete(path);
-      Program.StartServer(bench.State, 0, out int port);
-      var transport = new SocketRpcTransport(Dns.GetHostName(), port);
-      Assert.True(transport.ClientOpen());
-      bench.Module.Add(new Equipment(new RpcDirectIO(new CalTestSupportRpcClient(transport)) { TimeOut_ms = 5000 }));
+      Bench bench = new Bench { State = DriverTests.State("TBird2Cal.txt", extraLines) };
+      RpcDirectIO dut = DriverTests.Open(bench.State);
+      bench.Module.Add(new HostServices(dut.TestSupportRpc, dut));
       return bench;
     }
 
@@ -116,7 +97,7 @@ namespace Agilent.Tests
       Assert.Equal(CalTestStatusEnum.Pass, bench.Perform(100));
 
       // The state file holds a defaulted instrument: every array is back to it.
-      InstrumentState defaulted = InstrumentState.Load(StateFile());
+      InstrumentState defaulted = DriverTests.State("TBird2Cal.txt");
       foreach (string name in defaulted.CalNames)
         Assert.True(defaulted.Cals[name].SequenceEqual(bench.Cal(name)), name);
       Assert.Equal(new double[] { 10e6, 250e6, 437.5e6, 625e6, 812.5e6, 1000e6, 1187.5e6, 1375e6 }, bench.Cal("MB: FREQ_BAND_CW_SWITCH"));

@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Runtime.CompilerServices;
 using Agilent.Etms.DutDrivers.SS;
-using Agilent.SS.Host.Compact.Rpc;
-using Agilent.SS.Host.Compact.RpcServices;
-using Instrument;
 using RpcDrivers;
 using Xunit;
 
@@ -16,23 +10,13 @@ namespace Agilent.Tests
   /// <summary>The TBird2 DUT driver (004) over RpcDirectIO to the instrument stand-in.</summary>
   public class TBird2DriverTests
   {
-    static string StateFile([CallerFilePath] string self = "")
-      => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(self)), "stubs", "Instrument", "states", "TBird2.txt");
-
     /// <summary>
     /// Starts the instrument stand-in from the TBird2 state file (plus extra lines, which override
     /// earlier ones) and returns the driver the TBird2 modules build on the "DUT" RpcDirectIO.
     /// </summary>
     static RpcTBird2DutDriver Connect(params string[] extraLines)
     {
-      string path = Path.GetTempFileName();
-      File.WriteAllLines(path, File.ReadAllLines(StateFile()).Concat(extraLines));
-      InstrumentState state = InstrumentState.Load(path);
-      File.Delete(path);
-      Program.StartServer(state, 0, out int port);
-      var transport = new SocketRpcTransport(Dns.GetHostName(), port);
-      Assert.True(transport.ClientOpen());
-      return new RpcTBird2DutDriver(new RpcDirectIO(new CalTestSupportRpcClient(transport)) { TimeOut_ms = 5000 });
+      return new RpcTBird2DutDriver(DriverTests.Open(DriverTests.State("TBird2.txt", extraLines)));
     }
 
     /// <summary>The frequency-plan cal arrays, read from the instrument as the calibrations read them.</summary>

@@ -1,19 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.CalTest.Modules.TBird2SelfTest;
 using Agilent.CalTest.Modules.TBird2SelfTest.Measurements;
 using Agilent.CalTest.Modules.TBird2SelfTest.Utilities;
 using Agilent.CalTest.Modules.TBird2SelfTest.WrapperServices;
-using Agilent.SS.Host.Compact.Rpc;
-using Agilent.SS.Host.Compact.RpcServices;
-using Instrument;
+using Agilent.SS.Host.Compact;
 using RpcDrivers;
 using Xunit;
 
@@ -25,35 +19,17 @@ namespace Agilent.Tests
   /// </summary>
   public class TBird2SelfTestTests
   {
-    static string StateFile([CallerFilePath] string self = "")
-      => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(self)), "stubs", "Instrument", "states", "TBird2.txt");
-
     /// <summary>The "DUT" RpcDirectIO to a stand-in started from the TBird2 state plus extra (overriding) lines.</summary>
     static RpcDirectIO Connect(params string[] extraLines)
     {
-      string path = Path.GetTempFileName();
-      File.WriteAllLines(path, File.ReadAllLines(StateFile()).Concat(extraLines));
-      InstrumentState state = InstrumentState.Load(path);
-      File.Delete(path);
-      Program.StartServer(state, 0, out int port);
-      var transport = new SocketRpcTransport(Dns.GetHostName(), port);
-      Assert.True(transport.ClientOpen());
-      return new RpcDirectIO(new CalTestSupportRpcClient(transport)) { TimeOut_ms = 5000 };
-    }
-
-    /// <summary>The host's equipment service as far as the module needs it: the "DUT" device.</summary>
-    [DesignerCategory("Code")]
-    class Equipment : Component, IEquipmentService
-    {
-      readonly object mDut;
-      public Equipment(object dut) { mDut = dut; }
-      public object GetDevice(string name, Type type) => name == "DUT" && type.IsInstanceOfType(mDut) ? mDut : null;
+      return DriverTests.Open(DriverTests.State("TBird2.txt", extraLines));
     }
 
     static TBird2SelfTestModule Module(params string[] extraLines)
     {
       var module = new TBird2SelfTestModule();
-      module.Add(new Equipment(Connect(extraLines)));
+      RpcDirectIO dut = Connect(extraLines);
+      module.Add(new HostServices(dut.TestSupportRpc, dut));
       return module;
     }
 

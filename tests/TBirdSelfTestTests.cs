@@ -4,6 +4,8 @@ using System.ComponentModel;
 using System.Linq;
 using Agilent.CalTest.Modules.TBirdSelfTest;
 using Agilent.CalTest.ModuleCommon;
+using Agilent.SS.Host.Compact;
+using RpcDrivers;
 using Xunit;
 
 namespace Agilent.Tests
@@ -15,12 +17,6 @@ namespace Agilent.Tests
     [Collection("TBird self-test statics")]
     public class TBirdSelfTestTests
     {
-        class Equipment : Component, IEquipmentService
-        {
-            public object Dut;
-            public object GetDevice(string name, Type type) => name == "DUT" && type.IsInstanceOfType(Dut) ? Dut : null;
-        }
-
         class Status : Component, IStatusService, IAbortService
         {
             public List<string> Results = new List<string>();
@@ -34,8 +30,9 @@ namespace Agilent.Tests
         {
             var module = new TBirdSelfTestModule();
             var status = new Status();
-            module.Add(new Equipment { Dut = DriverTests.Connect("abus INF: +12VD = 0.5").DirectIO });
+            var dut = (RpcDirectIO)DriverTests.Connect("abus INF: +12VD = 0.5").DirectIO;
             module.Add(status);
+            module.Add(new HostServices(dut.TestSupportRpc, dut));
 
             // internal measurement classes are found (with 390, 391 and 408); 303 always, 610 and
             // 603-613 (ACL HWID 5), 1201 (HBD HWID 2), 1501-1506 (no CC3) and 1101-1102 (no 40 GHz
