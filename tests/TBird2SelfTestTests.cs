@@ -125,8 +125,8 @@ namespace Agilent.Tests
       Assert.Equal((4.75, 5.25), (lower, upper));
       datapoints.GetLimits(new PowerSupplySyncClock(), new Dictionary<string, object> { { "+5V", 3 } }, out lower, out upper);
       Assert.Equal((-1.0, 1.0), (lower, upper));
-      datapoints.GetLimits(new PowerSupplyVoltages(), new Dictionary<string, object> { { "+3.3V", 1 } }, out lower, out upper);
-      Assert.Equal((-0.5, 0.5), (lower, upper));
+      datapoints.GetLimits(new PowerSupplyVoltages(), new Dictionary<string, object> { { "+15V", 1 } }, out lower, out upper);
+      Assert.Equal((14.25, 15.75), (lower, upper));
 
       // No temperature compensation is served: false, the caller's values left alone.
       double target = 25, tc = 0.5;
@@ -219,13 +219,14 @@ namespace Agilent.Tests
     const string Module002 = "Agilent.CalTest.Modules.TBird2SelfTest.dll";
 
     /// <summary>
-    /// Performs every listed operation of the group on the state file; each records its conditions
-    /// and ends Pass (0) or Fail (1), not Error (3, an exception). Returns the statuses by id.
+    /// On the healthy TBird2 every listed operation of the group records its conditions and passes;
+    /// then one operation performed again, whose node's next reading (the last of the list in
+    /// failReading) is out of its limits, fails. Returns the number of operations the group lists.
     /// </summary>
-    public static Dictionary<int, int> PerformGroup(string group, string stateFile = "TBird2.txt")
+    public static int PassesThenFailsOutOfLimits(string group, int failId, string failReading, string stateFile = "TBird2.txt")
     {
-      var statuses = new Dictionary<int, int>();
-      using (var session = new HostSession(Module002, stateFile, ""))
+      int count = 0;
+      using (var session = new HostSession(Module002, stateFile, failReading))
       {
         string list = session.Type("list", "^\\d+ operations");
         foreach (Match m in Regex.Matches(list, "^ *(\\d+) +" + group + ": ", RegexOptions.Multiline))
@@ -233,12 +234,13 @@ namespace Agilent.Tests
           int id = int.Parse(m.Groups[1].Value);
           string output = session.Type("perform " + id, "^perform " + id + ": ", 180000);
           Assert.True(output.Contains("Record " + id + ": "), output);
-          statuses[id] = int.Parse(Regex.Match(output, "CloseRecord " + id + " status (\\d+)").Groups[1].Value);
-          Assert.True(statuses[id] <= 1, output);
+          Assert.True(output.Contains("CloseRecord " + id + " status 0"), output);
+          count++;
         }
+        string failed;
+        Assert.Equal(1, session.Perform(failId, out failed));
       }
-      Assert.NotEmpty(statuses);
-      return statuses;
+      return count;
     }
   }
 
@@ -247,20 +249,26 @@ namespace Agilent.Tests
     [Fact]
     public void PsiPassesInItsLimitsAndFailsOutOfThem()
     {
-      Assert.Equal(new[] { 0, 0 }, TBird2Groups.PerformGroup("PSI", "TBird2-PSI-pass.txt").Values);
-      Assert.Equal(new[] { 1, 1 }, TBird2Groups.PerformGroup("PSI", "TBird2-PSI-fail.txt").Values);
+      Assert.Equal(2, TBird2Groups.PassesThenFailsOutOfLimits("PSI", 101, "abus PSI: +3.3V = 3.3, 2.5"));
+      // The shipped variant: the -7 V supply at -5 V fails both.
+      using (var session = new HostSession("Agilent.CalTest.Modules.TBird2SelfTest.dll", "TBird2-PSI-fail.txt", ""))
+      {
+        string output;
+        Assert.Equal(1, session.Perform(101, out output));
+        Assert.Equal(1, session.Perform(102, out output));
+      }
     }
   }
 
-  public class TBird2BbgGroup { [Fact] public void BbgPerforms() => Assert.Equal(14, TBird2Groups.PerformGroup("ARB").Count); }
-  public class TBird2MbGroup { [Fact] public void MbPerforms() => Assert.Equal(5, TBird2Groups.PerformGroup("MB").Count); }
-  public class TBird2LogGroup { [Fact] public void LogPerforms() => Assert.Equal(5, TBird2Groups.PerformGroup("LOG").Count); }
-  public class TBird2Alum1Group { [Fact] public void Alum1Performs() => Assert.Equal(10, TBird2Groups.PerformGroup("ALUM1").Count); }
-  public class TBird2Alum2Group { [Fact] public void Alum2Performs() => Assert.Equal(7, TBird2Groups.PerformGroup("ALUM2").Count); }
-  public class TBird2HbdGroup { [Fact] public void HbdPerforms() => Assert.Equal(3, TBird2Groups.PerformGroup("HBD").Count); }
-  public class TBird2UpcGroup { [Fact] public void UpcPerforms() => Assert.Equal(8, TBird2Groups.PerformGroup("UPC").Count); }
-  public class TBird2AmfGroup { [Fact] public void AmfPerforms() => Assert.Equal(11, TBird2Groups.PerformGroup("AMF").Count); }
-  public class TBird2LbmGroup { [Fact] public void LbmPerforms() => Assert.Equal(8, TBird2Groups.PerformGroup("LBM").Count); }
-  public class TBird2EatGroup { [Fact] public void EatPerforms() => Assert.Equal(1, TBird2Groups.PerformGroup("EAT").Count); }
-  public class TBird2RplGroup { [Fact] public void RplPerforms() => Assert.Equal(4, TBird2Groups.PerformGroup("RPL").Count); }
+  public class TBird2BbgGroup { [Fact] public void BbgPassesAndFails() => Assert.Equal(14, TBird2Groups.PassesThenFailsOutOfLimits("ARB", 205, "abus DAC: REF_CLK_DET = 0.5, 0.9")); }
+  public class TBird2MbGroup { [Fact] public void MbPassesAndFails() => Assert.Equal(5, TBird2Groups.PassesThenFailsOutOfLimits("MB", 301, "abus MB: -18V = -18, -12")); }
+  public class TBird2LogGroup { [Fact] public void LogPassesAndFails() => Assert.Equal(5, TBird2Groups.PassesThenFailsOutOfLimits("LOG", 401, "abus LOG: -5V = -5, -4")); }
+  public class TBird2Alum1Group { [Fact] public void Alum1PassesAndFails() => Assert.Equal(10, TBird2Groups.PassesThenFailsOutOfLimits("ALUM1", 501, "abus ALUM1: +12Vsw = 12, 10")); }
+  public class TBird2Alum2Group { [Fact] public void Alum2PassesAndFails() => Assert.Equal(7, TBird2Groups.PassesThenFailsOutOfLimits("ALUM2", 601, "abus ALUM2: -13V_TC964 = -13, -10")); }
+  public class TBird2HbdGroup { [Fact] public void HbdPassesAndFails() => Assert.Equal(3, TBird2Groups.PassesThenFailsOutOfLimits("HBD", 701, "abus HBD: -5VAF = -5, -4")); }
+  public class TBird2UpcGroup { [Fact] public void UpcPassesAndFails() => Assert.Equal(8, TBird2Groups.PassesThenFailsOutOfLimits("UPC", 801, "abus UPC: +12Vsw = 6.5, 5")); }
+  public class TBird2AmfGroup { [Fact] public void AmfPassesAndFails() => Assert.Equal(11, TBird2Groups.PassesThenFailsOutOfLimits("AMF", 901, "abus AMF: +11V_TWA5_VDD = 11, 9")); }
+  public class TBird2LbmGroup { [Fact] public void LbmPassesAndFails() => Assert.Equal(8, TBird2Groups.PassesThenFailsOutOfLimits("LBM", 1001, "abus LBM: -15VF_F = -15, -12")); }
+  public class TBird2EatGroup { [Fact] public void EatPassesAndFails() => Assert.Equal(1, TBird2Groups.PassesThenFailsOutOfLimits("EAT", 1101, "abus EAT: -12VF = -12, -10")); }
+  public class TBird2RplGroup { [Fact] public void RplPassesAndFails() => Assert.Equal(4, TBird2Groups.PassesThenFailsOutOfLimits("RPL", 1201, "abus RPL: +10V_ZENER = 10, 8")); }
 }
