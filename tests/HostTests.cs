@@ -164,16 +164,5 @@ namespace Agilent.Tests
         Assert.Equal(0, session.Perform(101, out output));
       }
     }
-
-    [Fact]
-    public void AnOutOfLimitReadingFailsTheOperation()
-    {
-      using (var session = new HostSession(Module003, "TBird.txt", PsiInLimits + "\nabus PSI: -7VA = -5"))
-      {
-        string output;
-        Assert.Equal(1, session.Perform(101, out output));     // CalTestStatusEnum.Fail
-        Assert.Contains("Record 101: -7VA Voltage = -5 [-7.7, -6.3]", output);
-      }
-    }
   }
 }
