@@ -43,7 +43,7 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
             // detector switch, diplexer switch, or a IF Atten cal
             CallIFAttenSelectionCal();
             // put instrument into posistion for cal
-            if (mInternalRun && !mAlighmentRFState)
+            if (!mInternalRun || mAlighmentRFState)
                 mDut.LatchWrite("MB: OR_ELEC_ATTN_CONTROL", 255);
             else
                 mDut.LatchWrite("MB: OR_ELEC_ATTN_CONTROL", 63);
@@ -147,7 +147,7 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
             mAttenTripArray = GetCalArrayForRead("MB: ATTEN_TRIP");
             // Values below -100 are taken to be in milli-units and scaled to whole units.
             if (mAttenTripArray[0] < -100)
-                ArrayMath.Scale(mAttenTripArray, 0.001);
+                mAttenTripArray = ArrayMath.Scale(mAttenTripArray, 0.001);
 
             resultsByHwcAndAttenLatchValue = new Dictionary<int, Dictionary<int, List<double>>>();
             mApproximatePowerLevel = new Dictionary<int, List<double>>();
@@ -392,7 +392,7 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
                 List<double> computedResult_previous_temp = new List<double>();
                 // Starts each point at -100 so the first Math.Max with a real measurement always
                 // replaces it.
-                ArrayMath.DefaultArray(ref computedResult_previous_temp, -100, 0, sizeForRFCalset-1);
+                ArrayMath.DefaultArray(ref computedResult_previous_temp, -100, 0, mCalFreqsByRfCalset[rfCalset].Count - 1);
 
                 Dictionary<int, int> firstLatchPointByHWC = new Dictionary<int,int>();
 
@@ -515,14 +515,13 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
                             // exclude upconvert hwc's & maintain the list bounds
                             int startIdx2 = startIdx;
                             // startIdx2 moves through maxAlcPowerArray one hwc at a time; endIdx2
-                            // is this hwc's cal-frequency count, so stored and cal frequency
-                            // counts must agree.
+                            // is this hwc's result-frequency count, matching the stored layout.
                             int endIdx2 = 0;
                             foreach (int curr_hwc in mCalFreqsByRfCalsetAndHwc[rfCalset].Keys)
                             {
                                 if (!UPCHWC(curr_hwc) || mOpt540)
                                 {
-                                    endIdx2 = mCalFreqsByRfCalsetAndHwc[rfCalset][curr_hwc].Count;
+                                    endIdx2 = mResultFreqsByRfCalsetAndHwc[rfCalset][curr_hwc].Count;
                                     List<double> deltas = ArrayMath.ResampleArray(mResultFreqsByRfCalsetAndHwc[rfCalset][curr_hwc], maxAlcPowerArray.GetRange(startIdx2, endIdx2), mCalFreqsByRfCalsetAndHwc[rfCalset][curr_hwc]);
 
                                     // rawData is keyed by step, so attenStates.Count - 1 is the
