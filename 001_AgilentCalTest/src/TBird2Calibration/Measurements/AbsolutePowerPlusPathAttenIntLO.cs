@@ -353,7 +353,7 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
                  * the point is marked as bad*/
                 List<double> badmask;
                 badmask = new List<double>();
-                ArrayMath.DefaultArray<double>(ref badmask, -100, 0, numFreqsinCalSet - 1);
+                ArrayMath.DefaultArray<double>(ref badmask, -100, 0, mCalFreqsByRfCalset[rfcalsetindex].Count - 1);
 
                 /*KEY is HWC, VALUE is the attenstate*/
                 Dictionary<int, int> lastPassedArenState = new Dictionary<int, int>();
@@ -448,7 +448,7 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
 
                         foreach( int hwcs in mCalFreqsByRfCalsetAndHwc[rfcalsetindex].Keys)
                         {
-                            counter = mCalFreqsByRfCalsetAndHwc[rfcalsetindex][hwcs].Count;
+                            counter = mResultFreqsByRfCalsetAndHwc[rfcalsetindex][hwcs].Count;
                             freqList = ArrayMath.ResampleArray(mResultFreqsByRfCalsetAndHwc[rfcalsetindex][hwcs], tempTrips.GetRange(i1, counter), mCalFreqsByRfCalsetAndHwc[rfcalsetindex][hwcs]);
                             // This expresses each state's reading relative to the reference state
                             // after removing the trip curve. The gain entries are therefore
