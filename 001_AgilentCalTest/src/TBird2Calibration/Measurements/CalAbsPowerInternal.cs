@@ -238,7 +238,7 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
             mDut.FinePathAttenValueSet(0);
             ((ITBirdBaseAdjustment)mDut).ElectronicAttenValueSet(0);
 
-            if (mInternalRun && !mAlighmentRFState)
+            if (!mInternalRun || mAlighmentRFState)
                 ((ITBirdBaseAdjustment)mDut).LatchWrite("MB: OR_ELEC_ATTN_CONTROL", 255);   //Setup all PCAs for RF power out (atten states by size, tracking filter switch to PSensor input, RF switch closed (removed prior to run) )
             else
                 ((ITBirdBaseAdjustment)mDut).LatchWrite("MB: OR_ELEC_ATTN_CONTROL", 63);   //Setup all PCAs for RF power out (atten states by size, tracking filter switch to PSensor input, RF switch open (removed prior to run) )
@@ -301,10 +301,10 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
                         mDut.Frequency_MHz = freqGHz;
                         dacCompression[Convert.ToInt16(mModLinCtl[hwc])] = findCompressionpoint(freqGHz, offSet, mModLinDac[Convert.ToInt16(mModLinCtl[hwc]) - 8], hwc);
 
-                        if ((mModLinCtl[hwc] <= 0) || (mModLinCtl[hwc] >= 255))
+                        if ((dacCompression[Convert.ToInt16(mModLinCtl[hwc])] <= 0) || (dacCompression[Convert.ToInt16(mModLinCtl[hwc])] >= 255))
                         {
                             status = false;
-                            LoggingUtils.WriteTextBasedOnVerbosity((LogVerbosityEnum)(-2), $"Error:  ModLin Dac for HWC {hwc} is Railed at a value of {mModLinCtl[hwc]}  ...FAIL");
+                            LoggingUtils.WriteTextBasedOnVerbosity((LogVerbosityEnum)(-2), $"Error:  ModLin Dac for HWC {hwc} is Railed at a value of {dacCompression[Convert.ToInt16(mModLinCtl[hwc])]}  ...FAIL");
                         }
                     }
                 }
@@ -604,9 +604,9 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
                                     double interpMeasuredPower = ArrayMath.InterpolateArray(dutFrequency, mCalFreqsByHwcAndLoc[hwc][loc], measPowersToInterpolate, mCalFreqsByHwcAndLoc[hwc][loc].Count);
                                     // Path gain is interpolated over the RF calset's own frequency
                                     // grid. The calset's slice starts at its PATH_INDICES entry
-                                    // and is as long as that calset's frequency count.
+                                    // and is as long as that calset's result frequency count.
                                     double interpPathGain = ArrayMath.InterpolateArray(dutFrequency, mResultFreqsByRfCalset[rfCalset],
-                                        pathGain_mdB[rfCalset][attenState].GetRange(freqIdx, mCalFreqsByRfCalset[rfCalset].Count), mCalFreqsByRfCalset[rfCalset].Count);
+                                        pathGain_mdB[rfCalset][attenState].GetRange(freqIdx, mResultFreqsByRfCalset[rfCalset].Count), mResultFreqsByRfCalset[rfCalset].Count);
                                     // The measurement is scaled to mdB to match the path-gain
                                     // tables and the stored correction. The mod scale used at
                                     // measurement is removed so every point is referred to the
@@ -674,6 +674,7 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
             int ck = 0;
             foreach (int hwcIdx in mCalFreqsByHwcAndLoc.Keys)
             {
+                if (UPCHWC(hwcIdx) && !mOpt540) continue; //skipped in measurement as well
                 foreach (int locIdx in mCalFreqsByHwcAndLoc[hwcIdx].Keys)
                 {
                     if ((mLocToCal < 0) || (locIdx == mLocToCal))
