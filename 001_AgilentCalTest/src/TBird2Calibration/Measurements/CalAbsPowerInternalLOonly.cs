@@ -165,15 +165,15 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
                         double pathGain1 = ArrayMath.InterpolateArray(
                                                     freq,
                                                     mResultFreqsByRfCalset[rfCalset],
-                                                    measPathGlut[rfCalset][GLUTIndex].GetRange(path, mCalFreqsByRfCalset[rfCalset].Count),
-                                                    mCalFreqsByRfCalset[rfCalset].Count);
+                                                    measPathGlut[rfCalset][GLUTIndex].GetRange(path, mResultFreqsByRfCalset[rfCalset].Count),
+                                                    mResultFreqsByRfCalset[rfCalset].Count);
 
                         // Power and modulation scale are converted to thousandths so they share
                         // units with the path gain, which is logged divided by 1000. For example,
                         // -10.5 dBm measured with a 0.2 scale and a 3000 gain gives -10500 - 3000
                         // - 200 = -13700.
                         double absValue = measPower1 * 1000 - pathGain1 - med_modscale * 1000;
-                        MiscUtils.clip(absValue, -65000, -1000);
+                        absValue = MiscUtils.clip(absValue, -65000, -1000);
                         // Results for each loc are stored one after another, starting at
                         // mAbsIndices[loc], in the same order as the calibration frequencies.
                         this.mAmplAbs[index + i] = absValue;
