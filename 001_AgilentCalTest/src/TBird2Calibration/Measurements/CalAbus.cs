@@ -251,10 +251,10 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
 
                     double limit = refNominalError;
                     if ( mMuxGainValue[i] != 1 ) {
-                        // This branch has only an upper bound, and the nominal offset is not part
-                        // of the test. A correction of -0.5 passes here, while +0.11 fails against
-                        // the 0.1 V limit.
-                        if ( newOffsetArray[mCalArrayElements[i][0]] > limit ) {
+                        // The nominal offset was already removed from the correction above, so the
+                        // correction itself is held within +/- the limit. A correction of -0.5 or
+                        // +0.11 fails against the 0.1 V limit.
+                        if ( Math.Abs(newOffsetArray[mCalArrayElements[i][0]]) > limit ) {
                             isItemCalGood = false;
                             LoggingUtils.logErrorMessage("Abus Calibration", string.Format("The {0} offset correction value {1} is > the nominal correction {2} +/- {3} V. ***** FAIL", mGroundAbus[i], newOffsetArray[mCalArrayElements[i][0]], mNominalOffset[i], limit));
                         }
