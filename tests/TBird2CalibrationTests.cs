@@ -174,8 +174,8 @@ namespace Agilent.Tests
     [InlineData("0.01, 0.01, 0.01, 0.01, 0.01, -0.003", CalTestStatusEnum.Fail, 3)]
     [InlineData("-0.01, -0.01, -0.01, -0.01, -0.01, -0.002", CalTestStatusEnum.Pass, 12)]
     [InlineData("-0.01, -0.01, -0.01, -0.01, -0.01, -0.01, -0.002", CalTestStatusEnum.Fail, 13)]
-    [InlineData("-0.01", CalTestStatusEnum.Fail, 28)]                       // never nulls: railed
-    [InlineData("0.01", CalTestStatusEnum.Fail, 0)]
+    [InlineData("-0.01", CalTestStatusEnum.Fail, 8)]                        // never nulls: railed, not written
+    [InlineData("0.01", CalTestStatusEnum.Fail, 8)]                         // below 3, not written
     public void IfAttenSelectionPassesBetween4And12(string detector, CalTestStatusEnum status, int selected)
     {
       Bench bench = Connect("abus ALUM2: MIXER3_IF_DRIVE_DET = " + detector);

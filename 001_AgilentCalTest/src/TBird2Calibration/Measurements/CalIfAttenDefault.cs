@@ -182,7 +182,7 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
                     dut.LatchWrite("MB: OR_ALUM2_ATTN_HW_CONTROL", 14);
 
                     // Find Optimal IF-Gain State.
-                    success = findDefaultAttens(CSkey, dut, IF_Indices.Count, numAttenStates, NomIF, IfAttenStateLatch);
+                    success = findDefaultAttens(CSkey, dut, IF_Indices.Count, numAttenStates, NomIF, IfAttenStateLatch) && success;
                 }
             }
             dut.Amplitude_dBm = -60;
@@ -197,8 +197,11 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
             bool UpdateSimPass = false;
             // The full list, including entry 0, is written to calibration memory before entry 0 is
             // dropped locally.
-            dut.CalArrayWrite("MB: NOM_IF_ATTEN_SETTING", NomIF);
-            dut.CalRefresh();
+            if (success)
+            {
+                dut.CalArrayWrite("MB: NOM_IF_ATTEN_SETTING", NomIF);
+                dut.CalRefresh();
+            }
 
             dut.UnSetModScale();
 
@@ -209,6 +212,7 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
             dut.LatchWrite("MB: FW_OVERRIDE_MUX_SEL_6", 0);
 
             // Returning Min Value Relative Both The Input And IF Cal Sets
+            if (!success) return -1;
             return Convert.ToInt32(ArrayMath.MinValue(NomIF));
         }
         /// <summary>
@@ -292,9 +296,9 @@ namespace Agilent.CalTest.TBird2Calibration.Measurements
             }
 
             //If the optimization level exceeds allowable limits then log the issue and ensure that it fails.
-            if (i < 3 || i == numAttenStates)
+            if (i < 3 || i >= 28)
             {
-                if (i == numAttenStates)
+                if (i >= 28)
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllDebug, String.Format("Cal has railed the IF Atten State \t FAIL"));
                 else LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllDebug, String.Format("Cal wants IF Atten State to be less than 3 dB.  Bad Hardware! \t FAIL"));
                 success = false;
