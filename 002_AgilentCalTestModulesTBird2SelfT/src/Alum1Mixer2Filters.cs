@@ -157,7 +157,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                         do
                         {
                             // Only the isolation case switches the ALUM1 filter path. The switch
-                            // is never undone, so it must stay the last entry or the conditions
+                            // is undone only before a redo, so it must stay the last entry or the conditions
                             // after it would run on the changed path.
                             if (testCase[i].testConditionName.Contains("Isolation"))
                                 SetAlum1FltrBand6and2();
@@ -192,6 +192,8 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
 
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.FULL, Environment.NewLine);
                 ((TBirdDutBase)Dut).CheckInstErrors();
+                if (redoTest)
+                    SelfTestUtils.SetAlum1FilterBand(6, SelfTestUtils.Alum1OutPath.ALUM2);
             } while (redoTest);
             #endregion Execution Complete
             // Recall runs on every exit from the loop, including abort.
