@@ -211,6 +211,10 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                     m_failureType = PrimaryOutcome.Skipped;    // User aborted
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.DetailedDebugLogging,Environment.NewLine);
                 Dut.CheckInstErrors();
+
+                // Restore the test setup before repeating all conditions.
+                if (m_repeatSelfTest)
+                    initTestSetup();
             }
             while (m_repeatSelfTest);
 
