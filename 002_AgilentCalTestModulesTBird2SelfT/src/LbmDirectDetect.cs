@@ -137,8 +137,10 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
 
 				retest = false;
 
-				// Frequency and level are set again at the start of every pass, so a retest
-				// calibrates again from 0 dBm.
+				// Frequency, level, fine attenuator and detector control are set again at the start
+				// of every pass, so a retest calibrates again from 0 dBm.
+				((EsgCompatibleDutBase)Dut).LatchWrite("MB: OR_AMF_ATTN_FINE_CONTROL", 0);
+				((EsgCompatibleDutBase)Dut).LatchWrite("MB: OR_LBM_DET_CONTROL", 1);
 				SelfTestUtils.SetGriffinFrequency(griffinFreq);
 
                 SelfTestUtils.SetGriffinLevel(0);     // reset griffin output to 0 dBm
