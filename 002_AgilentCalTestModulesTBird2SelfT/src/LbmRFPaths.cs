@@ -338,15 +338,15 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                                 // This path control value differs from the one written in
                                 // initTestSetup. It selects the AMF path for the Alum2 source, and
                                 // it remains in effect for any later low-frequency condition
-                                // because nothing rewrites it.
+                                // until initTestSetup writes it again before a retest.
                                 Dut.LatchWrite("MB: OR_AMF_PATH_CONTROL", 33682);
 
                                 SelfTestUtils.setAmfAT1Atten(testConditions[iCond].AT1atten);
                                 SelfTestUtils.setAmfAT3Atten(testConditions[iCond].AT3atten);
                                 // AT0 and the Alum2 AT2 level are set only on the first above-2.6
                                 // GHz condition. Later conditions keep AT0 from the previous
-                                // condition's adjustment, and this also holds across retests
-                                // because firstTime is never reset.
+                                // condition's adjustment; firstTime is set again before a
+                                // retest.
                                 if (firstTime)
                                 {
                                     firstTime = false;
@@ -471,6 +471,14 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, Environment.NewLine);
                 Dut.CheckInstErrors();
 
+                // A retest starts again from the initial routing, undoing the above-2.6 GHz setup.
+                if (retestFlag)
+                {
+                    firstTime = true;
+                    AT0atten = 14;
+                    AT2atten = 1;
+                    initTestSetup(AT0atten, AT2atten);
+                }
             } while (retestFlag);
 
             // Restores the latches saved at the start. UserCleanup separately turns the Griffin
