@@ -264,11 +264,9 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, string.Format("  *** Unable to reach target voltage!  Griffin output set at maximum!\n"));
                             }
                             else {
-                                // The stored raw value is the servoed LBM detector reading plus a
-                                // fresh AMF detector reading, not the LBM reading alone; this sum
-                                // is what gets checked against limits.
-                                rfLvlRaw[currentTestCondition] = detectorLevel +
-                                ((EsgCompatibleDutBase)Dut).AbusRead("AMF: RF_DET", 1024, 20, 0);
+                                // The stored raw value is the servoed LBM detector reading alone;
+                                // this value is what gets checked against limits.
+                                rfLvlRaw[currentTestCondition] = detectorLevel;
 
                                 logMessage = string.Format("  ** Raw Abus Data: {0} Volts", string.Format("{0:0.0000}", rfLvlRaw[currentTestCondition]));
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Low, logMessage);
