@@ -152,6 +152,8 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                             if (confList[i].testConditionName.Equals("0 dB Absolute")) //first measurement is reference
                             {
 
+                                SelfTestUtils.setAmfAT0Atten(confList[i].attenSetting);
+                                MiscUtils.sleep(10);
                                 data[i] = SelfTestUtils.readAmfRfDetector();
 
                                 msg = string.Format("  ** Raw Abus Data: {0} Volts", string.Format("{0:0.0000}", data[i]));
