@@ -135,6 +135,13 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                 Dut.CheckInstErrors();
 
                 result = PrimaryOutcome.Passed;
+                if (fatalError)
+                {
+                    testGriffLvl = -1.5;
+                    testAT3Atten = 2.0;
+                    testAT0Atten = 0.0;
+                    initTestSetup(testAT3Atten, testGriffLvl);
+                }
                 fatalError = false;
 
                 for (int aa = 0; aa < modFilterParams.Length;  aa++)
