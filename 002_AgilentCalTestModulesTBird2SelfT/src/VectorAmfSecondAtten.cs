@@ -179,6 +179,9 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                             // no reference and every result would become -999.
                             if (testParamsArray[i].testConditionName.Equals("0 dB Absolute"))
                             {
+                                // Return AT2 to its reference setting before taking the reference:
+                                Dut.LatchWrite("MB: OR_AMF_ATTN_FINE_CONTROL", testParamsArray[i].attenSetting);
+
                                 // Adjust the Agile Mod Filter AT1 attenuator:
                                 SelfTestUtils.adjustAmfAT1Atten(AT1, SelfTestUtils.RfDet.AMFDet);
 
