@@ -53,7 +53,9 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                                               "ACL: ALC_REF_DAC",
                                               "ACL: ALC_GAIN_DAC",
                                               "ACL: VCO_FILTERING",
-                                              "ACL: POWER_CONTROL"
+                                              "ACL: POWER_CONTROL",
+                                              "ACL: ALC_LOOP_BW",
+                                              "ACL: PFD_LOOP_POLARITY"
                                              };
         /// <summary>
         /// Sized from latchList at type load and shared by all instances, so it holds the values of
@@ -263,8 +265,8 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             Dut.LatchWrite("ACL: VCO_PRETUNE_DAC", 11000);
             Dut.LatchWrite("ACL: OFFSET_FREQ_DIV_CNTL", 2);
             Dut.LatchWrite("ACL: ALC_PRETUNE", 3);
-            // ALC_LOOP_BW and PFD_LOOP_POLARITY are written here but are not in latchList, so they
-            // are not restored afterwards.
+            // ALC_LOOP_BW and PFD_LOOP_POLARITY are written here and are in latchList, so they
+            // are restored afterwards.
             Dut.LatchWrite("ACL: ALC_LOOP_BW", 3);
             Dut.LatchWrite("ACL: ALC_PRETUNE_DAC", 255);
             Dut.LatchWrite("ACL: PFD_LOOP_POLARITY", 1);
