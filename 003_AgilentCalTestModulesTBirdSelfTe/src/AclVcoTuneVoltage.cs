@@ -56,6 +56,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                                               "ACL: ALC_PRETUNE_DAC",
                                               "ACL: ALC_REF_DAC",
                                               "ACL: ALC_GAIN_DAC",
+                                              "ACL: CLEANUP_BYPASS",
                                               "ACL: VCO_FILTERING",
                                               "ACL: POWER_CONTROL"
                                              };
@@ -245,7 +246,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             Dut.LatchWrite("DAC: V604_FW_TRIGGER", 1);
             Dut.LatchWrite("DAC: V6_FW_MOD_RF_OFF_H", 0);
             // On older hardware the cleanup bypass is a DAC latch. Newer hardware uses the ACL
-            // latch, which is not in latchList, so it is not restored afterwards.
+            // latch, which is in latchList, so it is restored afterwards.
             if (mIsProto2)
             {
                 Dut.LatchWrite("DAC: V6_CLEANUP_BYPASS", 1);
