@@ -1052,6 +1052,8 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Utilities
                 if (refStatus == 0x78)
                 {
                     bLocked = true;
+                    errorCode = 0;
+                    errorMsg = "";
                     elapsedTime = DateTime.Now - startTime;
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, Environment.NewLine);
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, String.Format("Reference LOCKED.  Status: {0}", refStatus));
@@ -1074,9 +1076,9 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Utilities
                     {
                         errorMsg = errorMsg + "DRO Unlocked. ";
                     }
-                    // errorMsg is appended to on every unlocked pass and never cleared, so a slow
-                    // lock leaves the text of each failed poll in it, while errorCode holds only
-                    // the last one.
+                    // errorMsg is appended to on every unlocked pass and cleared only when the
+                    // reference locks, so a timeout leaves the text of each failed poll in it,
+                    // while errorCode holds only the last one.
                     switch (muatLockStatus)
                     {
                         case 1:
