@@ -35,7 +35,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.WrapperServices
         {
             // Base lookup with exceptions suppressed. The fallback below runs only when the base
             // finds nothing.
-            object submodule = base.GetSubmodule(requestor, moduleName, false);
+            object submodule = base.GetSubmodule(requestor, moduleName, type, false);
             // Prepared up front so that the thrown error names the module and type when no driver
             // is found and no exception was caught.
             Exception innerException = new Exception(string.Format("SubModuleService could not find a match for {0} of type {1}", moduleName, type.Name));
