@@ -247,7 +247,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.WrapperServices
                     foreach (XmlNode test in (readXml.DocumentElement.SelectNodes("test")))
                     {
                         testNumber = test.Attributes["num"].Value;
-                        target = Convert.ToDouble(test.Attributes["target"].Value);
+                        target = Convert.ToDouble(test.Attributes["target"].Value, System.Globalization.CultureInfo.InvariantCulture);
                         getConditions(test, testNumber, target);
                     }
                 }
@@ -281,7 +281,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.WrapperServices
                 {
                     // The target is stored for every listed test, even when no condition applies
                     // to this instrument.
-                    m_targetValue[testNumber.Split('|')[0]] = target.ToString();
+                    m_targetValue[testNumber.Split('|')[0]] = target.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
 
                     foreach (XmlNode childNode in node.ChildNodes)
                     {
