@@ -118,13 +118,17 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 						LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.TimeSyncDetailed, output);
 						do
 						{
-							// Only the Disabled condition clears S2. initTestSetup sets S2 to 1,
-							// so the Enabled subtest must run first, and a rerun does not set S2
-							// back to 1.
+							// The Disabled condition clears S2 and every other condition sets it
+							// to 1, so a rerun measures each subtest in its intended state.
 							if (tp[i].testConditionName.Contains("Disabled"))
 							{
 								Dut.LatchWrite("AMF: S2_SEL", 0.0);
 								// Gives the switch time to settle before the detector is read.
+								MiscUtils.sleep(10);
+							}
+							else
+							{
+								Dut.LatchWrite("AMF: S2_SEL", 1.0);
 								MiscUtils.sleep(10);
 							}
 
