@@ -113,6 +113,9 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 
                 // Local reset for each loop through the sequence
                 Pause = false;
+                // Each pass starts with both switches at 0, as the Enabled steps expect.
+                Dut.LatchWrite("AMF: S1_SEL", 0.0);
+                Dut.LatchWrite("AMF: S2_SEL", 0.0);
 
                 // Loop through the measurements
                 for (int conditionInd = 0; conditionInd < testCondition.Length; conditionInd++)
@@ -175,7 +178,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                                 else
                                 {
                                     // This stays set for any steps that come after, and through
-                                    // repeats, until the latches are recalled.
+                                    // repeats, until the next pass or until the latches are recalled.
                                     Dut.LatchWrite("AMF: S2_SEL", 1.0);
                                     MiscUtils.sleep(10);
                                 }
