@@ -134,7 +134,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                         #region Perform measurement here
 
                         // Defaults to 1.0, meaning no fault; it is only cleared to 0.0 when this
-                        // fan's own bit is the one reported.
+                        // fan's own bit is reported.
                         measData[curConditionNum] = (double)1.0;
                         fanFaults = Convert.ToInt32(Dut.LatchRead("INF: INT_CONDITION"));
                         // Keeps bits 3 to 6 and shifts them down to bits 0 to 3, so Fan0 to Fan3
@@ -146,11 +146,10 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 
                         if (fanFaults != 0)
                         {
-                            // The value must equal this fan's bit exactly. When two or more fans
-                            // report at once the value matches none of the single bits, so no
-                            // condition is marked failed and the default message below is not
-                            // reached.
-                            if (fanFaults == Test[i].fanFaultBit)
+                            // The value must contain this fan's bit. When two or more fans
+                            // report at once each of them is marked failed and the default
+                            // message below is logged.
+                            if ((fanFaults & Test[i].fanFaultBit) != 0)
                             {
                                 switch (fanFaults)
                                 {
