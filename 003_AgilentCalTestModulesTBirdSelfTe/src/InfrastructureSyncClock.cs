@@ -148,13 +148,12 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                             logStr = string.Format("  ** Sync Clock High (MHz): {0}", (maxLimit / 1000000.0));
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detail, logStr);
 
-                            // The latch reading is divided by 1000, so curValue is not in the same
-                            // units as the Hz limits above.
-                            curValue = (double)Dut.LatchRead("INF: FPGA_CLK_FREQ_HZ") / 1000.0;
-                            logStr = string.Format("  ** Raw Frequency Latch (MHz): {0}", curValue);
+                            // The latch reading is in Hz, the same units as the limits above.
+                            curValue = (double)Dut.LatchRead("INF: FPGA_CLK_FREQ_HZ");
+                            logStr = string.Format("  ** Raw Frequency Latch (MHz): {0}", (curValue / 1000000.0));
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detail, logStr);
 
-                            if ((curValue < maxLimit) || (curValue > minLimit))
+                            if ((curValue < maxLimit) && (curValue > minLimit))
                             {
                                 measData[curConditionNum] = 1.0;
                             }
