@@ -173,6 +173,10 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             // from an earlier pass does not carry over.
             returnOutcome = PrimaryOutcome.Pass;
 
+            // A repeated pass starts again from the common setup.
+            if (repeatTest)
+               initTestSetup();
+
             repeatTest = false;
 
             // Each band runs high, then low, then reject, and only the high step calls
@@ -437,12 +441,12 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
       }
 
       /// <summary>
-      /// Sets a common starting state once before any condition runs. levelFilterPath then changes
+      /// Sets a common starting state before the first condition of each pass. levelFilterPath then changes
       /// only part of it per band, so later bands inherit whatever earlier bands left set.
       /// </summary>
       public void initTestSetup()
       {
-         #region init test setup - called once before loop
+         #region init test setup - called before each pass
 
          SelfTestUtils.SetGriffinFrequency(1.5e9);
          SelfTestUtils.SetGriffinScale(57343);
