@@ -184,6 +184,9 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 
                 Dut.CheckInstErrors();
 
+                if (doTestAgain)
+                    initTestSetup();
+
             } while (doTestAgain);
             //-----------Recall Original Latch Settings ---------
             SelfTestUtils.RecallLatches(latchList, latchValues);
