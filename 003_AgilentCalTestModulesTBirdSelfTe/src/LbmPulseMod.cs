@@ -57,7 +57,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             // match the limit set.
             testParams[]    lbmPulseModParams       = new testParams[]
             {
-                new testParams("Pulse Mod Off", 0.0f),
+                new testParams("Pulse Mod Off", 2.0f),
                 new testParams("Pulse Mod On", 1.0f),
             };
 
