@@ -104,6 +104,9 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                 Dut.CheckInstErrors();
                 outcome = Agilent.TMFramework.ComponentModel.PrimaryOutcome.Pass;
                 userReject = false;
+                // Put doubler 4 back to its setup state before levelling on every pass.
+                Dut.LatchWrite("M20X: DOUBLER_4_BYPASS", 0);
+                Dut.LatchWrite("M20X: ATTN_DOUBLER4_OUT", 0);
 
                 // Levels the chain stage by stage, from the input forward. Each stage is set with
                 // the stages before it already levelled, so reordering these calls changes the
