@@ -142,8 +142,8 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 											new testParams("14 dB Relative", 0x7) 
 										 };
 
-			// This runs once, outside the retry loop. A retry levels the drive again but does not
-			// write this setup again.
+			// This runs once before the retry loop. A retry writes this setup again before it
+			// levels the drive again.
 			initTestSetup(freq);
 			
 			temperature = Dut.AbusRead("M20X: TEMP_SENSE", 1024, 20, 0);
@@ -252,6 +252,9 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.debug, Environment.NewLine);
 				// Check for any errors.
 				Dut.CheckInstErrors();
+
+				if (retry2)
+					initTestSetup(freq);
 			} while (retry2);
 
 			// Restore the module
