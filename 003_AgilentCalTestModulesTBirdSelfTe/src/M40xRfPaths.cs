@@ -240,7 +240,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                         Dut.LatchWrite("MID: DBL40_CONTROL", 1536.0);
 
                         // Level the filter path to the targetVoltage.  Should work for all 3 filter paths.
-                        levelFilterPath(testValue, runTestParams[testCondIndex].doublerPath, runTestParams[testCondIndex].modFilterPath, runTestParams[testCondIndex].multiplierPath,
+                        levelFilterPath(runTestParams[testCondIndex].bypassFourthDoubler ? testValue : testValue / 2.0, runTestParams[testCondIndex].doublerPath, runTestParams[testCondIndex].modFilterPath, runTestParams[testCondIndex].multiplierPath,
                                         runTestParams[testCondIndex].bypassFourthDoubler, runTestParams[testCondIndex].targetHbdLevel);
 
                         // After leveling, S3_SEL and the DBL40 band are moved off the values used
