@@ -230,7 +230,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                   else if (boardTemp <= 2.435)
                     fanPowerCalc = 5.81;
                   else
-                    fanPowerCalc = 44.47 * boardTemp - 61.17;
+                    fanPowerCalc = 5.81 + (boardTemp - 2.435) * (13.88 - 5.81) / (2.679 - 2.435);
                 }
 
 
