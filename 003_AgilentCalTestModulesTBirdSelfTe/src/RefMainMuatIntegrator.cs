@@ -23,7 +23,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
         /// Kept in alphanumeric order for SaveLatches. KV_DIGPOT is listed because this test writes
         /// it.
         /// </summary>
-        private static string[] latchList = new string[] { "REF: IC_CTRL_OCXO_ENABLE", "REF: INT_ENABLE", "REF: KV_DIGPOT", "REF: OCXO_DAC", "REF: REF_SWITCH" };
+        private static string[] latchList = new string[] { "REF: IC_CTRL_OCXO_ENABLE", "REF: INT_ENABLE", "REF: KV_DIGPOT", "REF: OCXO_DAC", "REF: REF_SWITCH", "REF: SWITCH_MODE_SELECT", "REF: SWITCH_PLL_BW_SEL", "REF: SWITCH_REF_SELECT" };
         private static uint[] latchValues = new uint[latchList.Length];
         private bool mIsProto = false;
 
@@ -210,7 +210,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 
             } while (keepGoing); // This is the end of the user re-run/start-over loop - if pause/resume wants to start over.
 
-            // Restores the latches changed by the run. SWITCH_* latches are not in latchList.
+            // Restores the latches changed by the run. SWITCH_* latches are in latchList too.
             SelfTestUtils.RecallLatches(latchList, latchValues); // Recall latch values as saved when test started (restore user settings).
             return instrOutcome;
         }
