@@ -98,6 +98,9 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                 // Initialize outcome to success.  It will be overwriten later if test(s) fail.
                 primaryOutcome = PrimaryOutcome.Pass;
 
+                // Reapply the first settings before a repeat pass.
+                if (repeatTestLoop) initTestSetup();
+
                 // Clear flag(s) and indicator(s) used during test.
                 repeatTestLoop = false;
                 // For every test condition, measure the level.
@@ -170,8 +173,8 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, unlockStr);
                 }
 
-                // On a repeat pass the loop starts with the latches from the second settings still
-                // in place, because initTestSetup is not run again.
+                // On a repeat pass initTestSetup runs again at the top of the loop, so the first
+                // settings are back in place.
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, Environment.NewLine);
 
                 // Check for instrument hardware errors after the run.
