@@ -49,7 +49,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             SelfTestUtils.SaveLatches(latchList, latchValues);
 
             // The order sets the column index. The PFD condition must come after Normal, because
-            // its latch writes are never undone within the run.
+            // its latch writes are undone only before a rerun.
             testParams[] testConditions = {  new testParams("Mixer Phase Detector, Normal"),
                                              new testParams("Mixer Phase Detector, PFD") };
             string tempStr;
@@ -65,6 +65,11 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             do
             {
                 ((Dut.TBirdDutBase)this.Dut).CheckInstErrors();
+                if (abortingMeasurement)
+                {
+                    SelfTestUtils.RecallLatches(latchList, latchValues);
+                    initTestSetup();
+                }
                 outcome = PrimaryOutcome.Passed;
                 abortingMeasurement = false;
                 column = 0;
