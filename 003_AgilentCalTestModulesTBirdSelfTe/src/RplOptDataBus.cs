@@ -110,6 +110,8 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                 ((TBirdDutBase)Dut).CheckInstErrors();
             } while (my_repeat); // while the user has indicated s/he wants to repeat the test.
 
+            SelfTestUtils.RecallLatches(latchList, latchValues);
+
             return myOutcome;
 
         } // public override PrimaryOutcome UserRun()
