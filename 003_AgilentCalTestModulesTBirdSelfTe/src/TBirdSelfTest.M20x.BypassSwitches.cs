@@ -94,6 +94,11 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             // save the dac latches
             SelfTestUtils.SaveLatches(latchList, latchValues);
 
+            // save the doubler 2-4 switch states so a retry starts from the same configuration
+            string[] doublerLatchList = { "M20X: DOUBLER_2_BYPASS", "M20X: DOUBLER_3_BYPASS", "M20X: DOUBLER_4_BYPASS" };
+            uint[] doublerLatchValues = new uint[doublerLatchList.Length];
+            SelfTestUtils.SaveLatches(doublerLatchList, doublerLatchValues);
+
             string strMessage;
             PrimaryOutcome Result;
 
@@ -132,6 +137,11 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                 (Dut as Agilent.Etms.DutDrivers.SS.TBirdDutBase).CheckInstErrors();
 
                 Result = PrimaryOutcome.Pass;
+                if (retry)
+                {
+                    SelfTestUtils.RecallLatches(doublerLatchList, doublerLatchValues);
+                    initTestSetup(freq);
+                }
                 // loop through all the tests and do the measurement (or just one if we're debugging)
                 retry = false;
                 for (int i = 0; i < curTestParams.Length; i++)
