@@ -133,6 +133,8 @@ namespace Agilent.Tests
       var call = Task.Run(() => client.Echo(new int[3], new bool[3], new byte[3], new float[3], new double[3], new long[3]));
       Assert.True(call.Wait(30000), "the call hung");
       Assert.False(call.Result);
+      var next = Task.Run(() => Connect(port).Echo(new int[3], new bool[3], new byte[3], new float[3], new double[3], new long[3]));
+      Assert.True(next.Wait(30000) && next.Result, "the next client was not served");
       server.stop(true);
     }
   }

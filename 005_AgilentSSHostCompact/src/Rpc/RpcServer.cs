@@ -101,13 +101,15 @@ namespace Agilent.SS.Host.Compact.Rpc
     {
       int[]    functionHeader = new int[2];
       int[]    functionCode   = new int[1];
-      // Once receiving is false it stays false, so later accepted clients have their connection
-      // closed without any of their calls being read.
+      // Reset for each accepted client, with any bytes the last one left unread dropped; false
+      // ends only the current client's session.
       bool     receiving      = true;
       IRpcTransport transport = getTransport();
 
       while (m_receiveConnections && (transport != null) && transport.ServerAccept())
       {
+        receiving = true;
+        clearInput();
         // The header is the block id plus the byte count; the count is read but not used.
         while (receiving && m_receiveConnections && internalGet(functionHeader, 8))
         {
