@@ -112,7 +112,7 @@ namespace Agilent.SS.Host.Compact.Rpc
     {
       bool success = false;
 
-      if (!m_isValid)
+      if (!m_isValid && m_sharedMemory != null)
       {
         m_isValid  = m_freeEvent.Open();
         m_isValid  = m_isValid && m_serverDataAvailEvent.Open();
@@ -154,7 +154,7 @@ namespace Agilent.SS.Host.Compact.Rpc
     {
       bool success = false;
 
-      if (!m_isValid)
+      if (!m_isValid && m_sharedMemory != null)
       {
         // Server creates all of the events and sets up the file map
         m_isValid = m_sharedMemory.Create();	
@@ -324,10 +324,10 @@ namespace Agilent.SS.Host.Compact.Rpc
               bytesToProcess = MAX_BYTES_TRANSMIT;
             }
             int transferAmount = bytesToProcess > numToRead  ?  numToRead  :  bytesToProcess;
-            // The copy goes to index 0 of buf, and bufOffset is never applied.
-            if (transferAmount > buf.Length)
+            // The copy goes to bufOffset of buf and is limited to the room left there.
+            if (transferAmount > buf.Length - bufOffset)
             {
-              transferAmount = buf.Length;
+              transferAmount = buf.Length - bufOffset;
             }
             if (transferAmount < 0)
             {
@@ -337,7 +337,7 @@ namespace Agilent.SS.Host.Compact.Rpc
             // Move the shared memory pointer past the first 64 bytes to read the data
             IntPtr ptrData = new IntPtr(ptr.ToInt64() + TRANSMIT_HEADER_BYTES);
 
-            Marshal.Copy(ptrData, buf, 0, transferAmount);
+            Marshal.Copy(ptrData, buf, bufOffset, transferAmount);
             bytesRead = transferAmount;
 
             // Notify that this side has completed reading
