@@ -32,7 +32,7 @@ namespace Agilent.CalTest.Modules.TBird2CalibrationModule.WrapperServices
 		{
 			object submodule = null;
             //get the submodule from the base class GetSubmodule
-            submodule = base.GetSubmodule(requestor, moduleName, false);
+            submodule = base.GetSubmodule(requestor, moduleName, type, false);
             // The default error is built before any lookup, so a miss with throwException set
             // reports the name and type even when no exception was raised.
             System.Exception retError = new System.Exception(string.Format("SubModuleService could not find a match for {0} of type {1}", moduleName, type.Name));

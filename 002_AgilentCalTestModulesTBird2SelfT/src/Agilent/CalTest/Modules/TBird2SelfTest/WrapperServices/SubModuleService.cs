@@ -17,7 +17,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.WrapperServices {
 		/// a TBird2 DUT driver.
 		/// </summary>
 		public override object GetSubmodule(object requestor, string moduleName, Type type, bool throwException) {
-			object sm = base.GetSubmodule(requestor, moduleName, false);
+			object sm = base.GetSubmodule(requestor, moduleName, type, false);
 			// Prepared in advance so a failed lookup reports this message unless the driver
 			// creation threw its own exception.
 			Exception ex = new Exception(String.Format("SubModuleService could not find a match for {0} of type {1}",
