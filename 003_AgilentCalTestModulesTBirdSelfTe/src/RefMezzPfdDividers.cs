@@ -87,6 +87,11 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             do
             {
                 ((Dut.TBirdDutBase)this.Dut).CheckInstErrors();
+                if (abortingMeasurement)
+                {
+                    SelfTestUtils.RecallLatches(latchList, latchValues);
+                    initTestSetup();
+                }
                 outcome = PrimaryOutcome.Passed;
                 abortingMeasurement = false;
                 column = 0;
