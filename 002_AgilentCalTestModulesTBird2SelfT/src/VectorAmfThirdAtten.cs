@@ -182,6 +182,9 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                             // AT1 and AT2 found the previous time.
                             if (testParamsArray[i].testConditionName.Equals("0 dB Absolute"))
                             {
+                                // Return AT3 to its reference setting before taking the reference:
+                                SelfTestUtils.setAmfAT3Atten(testParamsArray[i].attenSetting);
+
                                 // Read the LowBand Module Input Power Detector, prior to adjusting its level.
                                 DelegateMeasObj dmo = new DelegateMeasObj(SelfTestUtils.readLbmRfDetector, "Low-Band Module RF Detector Measurement Object", 0.0, 20, 128);
 
