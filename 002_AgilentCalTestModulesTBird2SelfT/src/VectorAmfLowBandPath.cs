@@ -130,6 +130,11 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                 Dut.CheckInstErrors();
 
                 result = PrimaryOutcome.Passed;
+                if (fatalError)
+                {
+                    testGriffLvl = -1.0;
+                    initTestSetup(testAT3Atten, testGriffLvl);
+                }
                 fatalError = false;
 
                 for (int aa = 0; aa < modFilterParams.Length;  aa++)
