@@ -123,6 +123,9 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                                 // step, because nothing in the loop switches it back.
                                 Dut.LatchWrite( "LBM: DET_SEL_SW", 0 );  // routes the RFD to the ADC
 
+                                // A rerun takes the reference with ATTN_C back at its setup value.
+                                Dut.LatchWrite( "LBM: ATTN_C", testValues[i].powerLevel );
+
                                 MiscUtils.sleep( 20 );
 
                                 // rawData[0] is in dB from getRfdPowerLevel, so the relative steps
