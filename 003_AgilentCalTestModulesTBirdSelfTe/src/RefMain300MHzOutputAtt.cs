@@ -42,7 +42,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
         /// Latches this test writes; their values are saved before the run and restored afterwards
         /// so the unit is left as it was found.
         /// </summary>
-        private static string[] latchList = { "REF: DIG_ATTEN", "REF: IC_CTRL_OCXO_ENABLE", "REF: INT_ENABLE", "REF: OCXO_DAC", "REF: REF_SWITCH" };
+        private static string[] latchList = { "REF: DIG_ATTEN", "REF: IC_CTRL_OCXO_ENABLE", "REF: INT_ENABLE", "REF: OCXO_DAC", "REF: REF_SWITCH", "REF: SWITCH_MODE_SELECT", "REF: SWITCH_PLL_BW_SEL", "REF: SWITCH_REF_SELECT" };
         /// <summary>
         /// Static, so the saved values are shared by every instance of this test.
         /// </summary>

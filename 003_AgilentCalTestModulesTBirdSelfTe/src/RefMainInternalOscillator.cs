@@ -22,7 +22,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
         /// Latches saved before the run and restored after it, so the settings the run writes do
         /// not persist. The list is kept in alphanumeric order, which SaveLatches requires.
         /// </summary>
-        private static string[] latchList = new string[] { "REF: IC_CTRL_OCXO_ENABLE", "REF: INT_ENABLE", "REF: OCXO_DAC", "REF: REF_SWITCH" };
+        private static string[] latchList = new string[] { "REF: IC_CTRL_OCXO_ENABLE", "REF: INT_ENABLE", "REF: OCXO_DAC", "REF: REF_SWITCH", "REF: SWITCH_MODE_SELECT", "REF: SWITCH_PLL_BW_SEL", "REF: SWITCH_REF_SELECT" };
         /// <summary>
         /// Static and shared by every instance, filled by SaveLatches and read back by
         /// RecallLatches.

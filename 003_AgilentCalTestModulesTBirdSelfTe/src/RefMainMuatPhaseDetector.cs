@@ -23,7 +23,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
         /// Kept in alphanumeric order for SaveLatches.
         /// </summary>
         private static string[] latchList = new string[] { "REF: IC_CTRL_OCXO_ENABLE", "REF: INT_ENABLE", "REF: KV_DIGPOT", 
-            "REF: MUAT_VTUNE_POT", "REF: OCXO_DAC", "REF: REF_SWITCH" };
+            "REF: MUAT_VTUNE_POT", "REF: OCXO_DAC", "REF: REF_SWITCH", "REF: SWITCH_MODE_SELECT", "REF: SWITCH_PLL_BW_SEL", "REF: SWITCH_REF_SELECT" };
         private static uint[] latchValues = new uint[latchList.Length];
         private bool mIsProto = false;
 

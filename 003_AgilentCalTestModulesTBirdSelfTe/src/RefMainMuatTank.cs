@@ -38,6 +38,9 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                                           "REF: MUAT_TANK_TRIM_POT",
                                           "REF: OCXO_DAC",
                                           "REF: REF_SWITCH",
+                                          "REF: SWITCH_MODE_SELECT",
+                                          "REF: SWITCH_PLL_BW_SEL",
+                                          "REF: SWITCH_REF_SELECT",
                                           "REFM: PD_PFD_SELECT",
                                           "REFM: PLL_GAIN"};
 

@@ -59,7 +59,10 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                                             "REF: KV_DIGPOT",
                                             "REF: MUAT_VTUNE_POT",
                                             "REF: OCXO_DAC",
-                                            "REF: REF_SWITCH"};
+                                            "REF: REF_SWITCH",
+                                            "REF: SWITCH_MODE_SELECT",
+                                            "REF: SWITCH_PLL_BW_SEL",
+                                            "REF: SWITCH_REF_SELECT"};
 
         /// <summary>
         /// Static and shared by all instances; it depends on latchList being initialized first.
