@@ -38,7 +38,8 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 				"ACL: ALC_PRETUNE",
 				"ACL: ALC_PRETUNE_DAC",
                 "ACL: ALC_REF_DAC",
-                "ACL: PWR_DETECT_ENABLE"
+                "ACL: PWR_DETECT_ENABLE",
+				"ACL: ALC_LOOP_BW"
 			};
 		private static string[] latchListLbHbSwitch =
 			{
@@ -277,7 +278,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
 			// Force V6 Trigger
 			Dut.LatchWrite("DAC: V604_FW_TRIGGER", 1);
 
-			// Proto2 also forces "ACL: ALC_LOOP_BW", which is not in the saved list, so it is not
+			// Proto2 also forces "ACL: ALC_LOOP_BW", which is in the saved list, so it is
 			// restored afterwards.
 			if (mIsProto2)
 			{

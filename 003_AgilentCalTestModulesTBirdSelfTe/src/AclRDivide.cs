@@ -52,6 +52,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                  "ACL: ALC_GAIN_DAC",
                  "ACL: VCO_FILTERING",
                  "ACL: POWER_CONTROL",
+                 "ACL: PFD_LOOP_POLARITY",
             };
         /// <summary>
         /// List for boards whose revision is below 3. It leaves out "ACL: VCO_FILTERING", which
@@ -80,6 +81,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                  "ACL: ALC_REF_DAC",
                  "ACL: ALC_GAIN_DAC",
                  "ACL: POWER_CONTROL",
+                 "ACL: PFD_LOOP_POLARITY",
             };
         private static uint[] latchValues = new uint[latchList.Length];
 

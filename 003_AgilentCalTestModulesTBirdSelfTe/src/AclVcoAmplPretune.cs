@@ -412,6 +412,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             "ACL: ALC_PRETUNE_DAC",
             "ACL: ALC_REF_DAC",
             "ACL: POWER_CONTROL",
+            "ACL: ALC_LOOP_BW",
       };
       /// <summary>
       /// The array is sized from latchList, which has to be declared first. Static field

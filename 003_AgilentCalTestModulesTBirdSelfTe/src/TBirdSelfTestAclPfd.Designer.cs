@@ -25,7 +25,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                            "DAC: V6_FW_MOD_LEVEL", "DAC: V604_POWER", "DAC: V604_POWER_CTL",
                            "DAC: V6_FW_MOD_RF_OFF_H", "DAC: V6_CLEANUP_BYPASS", "ACL: CLEANUP_BYPASS", "ACL: CLEANUP_LOOP_CONFIG",
                            "ACL: PLL_CONTROL", "ACL: VCO_PRETUNE_DAC_BW", "ACL: VCO_PRETUNE_DAC", "ACL: OFFSET_FREQ_DIV_CNTL",
-                           "ACL: ALC_CONTROL", "ACL: ALC_PRETUNE", "ACL: ALC_PRETUNE_DAC", "ACL: ALC_REF_DAC", "ACL: ALC_GAIN_DAC", "ACL: VCO_FILTERING", "ACL: POWER_CONTROL"};
+                           "ACL: ALC_CONTROL", "ACL: ALC_PRETUNE", "ACL: ALC_PRETUNE_DAC", "ACL: ALC_REF_DAC", "ACL: ALC_GAIN_DAC", "ACL: VCO_FILTERING", "ACL: POWER_CONTROL", "ACL: PFD_LOOP_POLARITY"};
         private static uint[] latchValues = new uint[latchList.Length];
 
         // For Proto2 of the Griffin we have to remove the VCO_FILTERING latch because we cannot trust it.
@@ -35,7 +35,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                            "DAC: V6_FW_MOD_LEVEL", "DAC: V604_POWER", "DAC: V604_POWER_CTL",
                            "DAC: V6_FW_MOD_RF_OFF_H", "DAC: V6_CLEANUP_BYPASS", "ACL: CLEANUP_BYPASS", "ACL: CLEANUP_LOOP_CONFIG",
                            "ACL: PLL_CONTROL", "ACL: VCO_PRETUNE_DAC_BW", "ACL: VCO_PRETUNE_DAC", "ACL: OFFSET_FREQ_DIV_CNTL",
-                           "ACL: ALC_CONTROL", "ACL: ALC_PRETUNE", "ACL: ALC_PRETUNE_DAC", "ACL: ALC_REF_DAC", "ACL: ALC_GAIN_DAC", "ACL: POWER_CONTROL" };
+                           "ACL: ALC_CONTROL", "ACL: ALC_PRETUNE", "ACL: ALC_PRETUNE_DAC", "ACL: ALC_REF_DAC", "ACL: ALC_GAIN_DAC", "ACL: POWER_CONTROL", "ACL: PFD_LOOP_POLARITY" };
 
         private bool mIsProto2 = false;
 
