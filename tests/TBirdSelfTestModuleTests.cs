@@ -67,6 +67,15 @@ namespace Agilent.Tests
     [Fact]
     public void InfOperationsFollowTheirReadings() =>
       TBirdGroup.Check("TBird.txt", 200, 201, "abus INF: +12VD = 12, 14", "+12VD Voltage = 14 [10.8, 13.2]");
+
+    [Theory]
+    [InlineData(203, "latch INF: FPGA_CLK_FREQ_HZ = 240000000")]   // 4 % below the 250 MHz sync clock
+    [InlineData(204, "latch INF: INT_CONDITION = 24")]             // fans 0 and 1 at fault at once
+    public void AnOffNominalClockOrTwoFaultedFansFail(int id, string stateLines)
+    {
+      using (var session = new HostSession("Agilent.CalTest.Modules.TBirdSelfTest.dll", "TBird.txt", stateLines))
+        Assert.Equal(1, session.Perform(id, out string output));
+    }
   }
 
   public class TBirdRefTests
