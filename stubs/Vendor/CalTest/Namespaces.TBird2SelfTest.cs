@@ -1,0 +1,35 @@
+// Stand-in for vendor namespaces that the TBird2 self tests (002) name only in using lines. A namespace
+// reaches another assembly only when it holds a type, so each gets an internal marker class.
+namespace Agilent.Agent.SecureSession.RemoteProxy { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Apa.MfgTools.MfgFramework { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Apa.MfgTools.MfgFramework.CalData { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Apa.MfgTools.MfgUtils.Interfaces { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Apa.MfgTools.MfgUtils.WinFormsUtils { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.Common.CalTestHelp { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.Common.DatumUtilities { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.Common.Diagnostics { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.Common.HardwareTests { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.Common.Instruments.SmartDSP.HPTBird2.Specifications { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.Common.Instruments.SmartDSP.HPTBird2.Specifications.PowerSpecifications { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.Common.TestExecEngine { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.Common.UIAdapters.StatusParser { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.DataPointClasses { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.DataTypes { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.ModuleCommon.CommonAttributes { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.ModuleCommon.Event_args { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.ModuleCommon.Framework { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.SpecClasses { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.CalTest.SpecDefinition { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Etms.AbusStandalone { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Etms.Drivers.Instruments { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Etms.Drivers.Interfaces.SsApa { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Etms.Drivers.MxgSigGen { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Etms.Drivers.MxgSigGen.Enums { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Etms.Drivers.SS { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Etms.Drivers.SsApaEnums { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.Etms.DutDrivers.TestMod { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.TMFramework.ComponentModel.Loggers { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.TMFramework.DataTranslation { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.TMFramework.Framework { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.TMFramework.InstrumentFramework { internal static class TBird2SelfTestNamespaceMarker { } }
+namespace Agilent.TMFramework.MeasurementFramework { internal static class TBird2SelfTestNamespaceMarker { } }
