@@ -54,7 +54,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
             InitSelfTestUtils();
 
             bool waitAtEndOfMeasurement = false;
-            bool repeatTest = false;
+            bool abortTest = false;
             bool anotherRun = false;   // Set this to true to repeat the test, but keep the accumulated pass/fail detail
             double testTemp = 0;       // The actual reading from the DUT/Griffin box
             double testResult = -99999;
@@ -126,7 +126,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                                 result = PrimaryOutcome.Failed;
 
                             // Now, check out verbosity so we can do clean-up and flow-control...
-                            CheckFlagsAndPause(local_index, testResult, testList[ii].testConditionName, out waitAtEndOfMeasurement, out anotherRun, out repeatTest);
+                            CheckFlagsAndPause(local_index, testResult, testList[ii].testConditionName, out waitAtEndOfMeasurement, out anotherRun, out abortTest);
 
                         } while (waitAtEndOfMeasurement);
 

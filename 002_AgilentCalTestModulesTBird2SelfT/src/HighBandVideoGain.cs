@@ -147,22 +147,22 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                                 // Aims the Low-Band detector reading at Vref (0.12 V) within 1e-4,
                                 // with at most 30 iterations.
                                 var offsetLoopIter = new MinimizeOffsetIteration("Griffin Output, Low-Band RF Input Detector Offset Iteration", genSetObj, diffVoltageMeasObj, 0.0, 0.0, Vref, 1.0e-4, 0.0, 30);
-                                IterationRoutines.minimizeOffset(offsetLoopIter, out minimizeErr, out numSteps);
+                                IterationRoutines.minimizeOffset(offsetLoopIter, out numSteps, out minimizeErr);
 
                                 Vfinal = offsetLoopIter.MeasValue;
                                 Vsource = offsetLoopIter.SettingValue;
                                 feedbackMessage = String.Format("  Griffin output set to {0}, to achieve {1} volts at LBM Input RF Detector.", Vsource, Vfinal);
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, feedbackMessage);
-                                // The code treats numSteps 4 and 5 as the source pinned at its
+                                // The code treats minimizeErr 4 and 5 as the source pinned at its
                                 // minimum and maximum. Both record -999 so the limit check fails,
                                 // and found1VSetting stays unset.
-                                if (numSteps == 4)
+                                if (minimizeErr == 4)
                                 {
                                     testResult = -999;
                                     feedbackMessage = String.Format("  *** Unable to reach target voltage!  Griffin output set at minimum!\n");
                                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, feedbackMessage);
                                 }
-                                else if (numSteps == 5)
+                                else if (minimizeErr == 5)
                                 {
                                     testResult = -999;
                                     feedbackMessage = String.Format("  *** Unable to reach target voltage!  Griffin output set at maximum!\n");

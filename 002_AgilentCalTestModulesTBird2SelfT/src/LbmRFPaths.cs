@@ -80,7 +80,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
         // = = = = = = = = = = = = = = = = = = = = = = = = = = = = = = =
         {
             bool repeatTest = false;
-            bool pauseFlag = false;
+            bool abortFlag = false;
             bool retestFlag = false;
             double lbmTemp = 0;
             double lblvl = -99999;
@@ -454,7 +454,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                             // repeatTest repeats only this condition. retestFlag restarts every
                             // condition from the beginning.
                             CheckFlagsAndPause(i, lblvl, testConditions[iCond].testConditionName,
-                                out repeatTest, out retestFlag, out pauseFlag);
+                                out repeatTest, out retestFlag, out abortFlag);
 
                         } while (repeatTest);
                         

@@ -38,7 +38,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
         {
             InitSelfTestUtils();
 
-            bool passed = false, retest = false, abortingMeasurement = false;
+            bool repeatCondition = false, abortFlag = false, repeatTest = false;
             double sDatum = -99999.0, boardTemp;
             double[] data = new double[2];
 
@@ -65,17 +65,17 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             do
             {
                 ((Dut.TBirdDutBase)this.Dut).CheckInstErrors();
-                if (abortingMeasurement)
+                if (repeatTest)
                 {
                     SelfTestUtils.RecallLatches(latchList, latchValues);
                     initTestSetup();
                 }
                 outcome = PrimaryOutcome.Passed;
-                abortingMeasurement = false;
+                repeatTest = false;
                 column = 0;
                 foreach (testParams iCondition in testConditions)
                 {
-                    if ((!abortingMeasurement) && (!AbortRequested))
+                    if ((!repeatTest) && (!AbortRequested))
                     {
                         M.LoggingUtils.WriteTextBasedOnVerbosity(M.LogVerbosityEnum.Medium, Environment.NewLine);
                         tempStr = String.Format("Test Condition: {0}", iCondition.testConditionName);
@@ -102,8 +102,8 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                             // what gets recorded.
                             if (!CompareDatumToLimits(column, ref sDatum, boardTemp, iCondition.testConditionName))
                                 outcome = PrimaryOutcome.Failed;
-                            CheckFlagsAndPause(column, sDatum, iCondition.testConditionName, out passed, out abortingMeasurement, out retest);
-                        } while (passed);
+                            CheckFlagsAndPause(column, sDatum, iCondition.testConditionName, out repeatCondition, out repeatTest, out abortFlag);
+                        } while (repeatCondition);
 
                         AddTestResult(column, sDatum, iCondition.testConditionName);
                         base.IncrementProgress();
@@ -117,7 +117,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
                 M.LoggingUtils.WriteTextBasedOnVerbosity(M.LogVerbosityEnum.Medium, Environment.NewLine);
                 ((Dut.TBirdDutBase)this.Dut).CheckInstErrors();
 
-            } while (abortingMeasurement);
+            } while (repeatTest);
 
             // Latch restore happens here on the normal path. UserCleanup handles the firmware test
             // mode and the instrument mode.
