@@ -172,9 +172,7 @@ namespace Agilent.CalTest.Modules.TBird2SelfTest.Measurements
                             // Renaming confList[0] would turn it into an ordinary relative step.
                             if (confList[i].testConditionName.Equals("0 dB Absolute")) //first measurement is reference
                             {
-                                currentPathControl = Convert.ToUInt32(Dut.LatchRead("MB: OR_AMF_ATTN_PATH_CONTROL"));
-                                newPathControl = (currentPathControl & ~attenMask) | ((confList[i].attenSetting << 4) & attenMask);
-                                Dut.LatchWrite("MB: OR_AMF_ATTN_PATH_CONTROL", (double)newPathControl);
+                                SelfTestUtils.setAmfAT1Atten(confList[i].attenSetting);
                                 SelfTestUtils.adjustAlum1InputAtten(targetVoltage, SelfTestUtils.RfDet.AMFDet);
                                 SelfTestUtils.AdjustRfLvlViaGriffin("AMF: RF_DET", targetVoltage, ref griffinLevel, out targetPwrLvl, out griffinOutOfRange, out selectedHRSSHW);
                                 // The call above overwrites selectedHRSSHW with a status code.
