@@ -90,6 +90,9 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             // Track test progress
 			base.SetProgressBarTotalSteps(5);
 
+            // Save instrument latches
+            SelfTestUtils.SaveLatches(latchList, latchValues);
+
             // GRIFFIN board temperature range: 32-52C
             // ABUS node DAC: GRIFFIN_BOARD_TEMP is used to measure the GRIFFIN board temperature, which 
             // is used to guard-band the lower limit of the ABUS nodes used to measure the ATemp and DTemp sensors. 
