@@ -83,6 +83,17 @@ namespace Agilent.Tests
     [Fact]
     public void RefOperationsFollowTheirReadings() =>
       TBirdGroup.Check("TBird.txt", 300, 301, "abus REF: +26VF = 26, 20", "+26VF Voltage = 20 [23.4, 28.6]");
+
+    [Fact]
+    public void AnUnlockedMezzanineFailsTheLockCheck()
+    {
+      const string Locked = "latch REF: STATUS_MUAT_LOCK_INT = 0\nlatch REF: STATUS_MUAT_LOCK_VTUNE = 0\n";
+      using (var session = new HostSession("Agilent.CalTest.Modules.TBirdSelfTest.dll", "TBird.txt", Locked + "latch REF: STATUS_DRO_UNLOCK = 1"))
+      {
+        Assert.Equal(1, session.Perform(391, out string output));
+        Assert.Contains("Record 391: REF MEZZ LOCK STATUS = 1 [0, 0]", output);
+      }
+    }
   }
 
   public class TBirdRefmTests

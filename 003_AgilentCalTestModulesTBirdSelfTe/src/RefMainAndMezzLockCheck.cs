@@ -47,7 +47,7 @@ namespace Agilent.CalTest.Modules.TBirdSelfTest.Measurements
             #region Measurement Condition Parameters
             // Create local variables
 
-            string [] latchArray = { "REF: STATUS_MUAT_LOCK_VTUNE", "REF: STATUS_MUAT_LOCK_INT", "REF: STATUS_MEZZ_DB_PRESENT"};
+            string [] latchArray = { "REF: STATUS_MUAT_LOCK_VTUNE", "REF: STATUS_MUAT_LOCK_INT", "REF: STATUS_DRO_UNLOCK"};
             // Must stay parallel with latchArray, because the same index selects the latch, the
             // name and the limits.
             string[] nameArray = {"REF MAIN MUAT VTUNE LOCK STATUS", "REF MAIN MUAT INTEGRATOR LOCK STATUS", "REF MEZZ LOCK STATUS"};
